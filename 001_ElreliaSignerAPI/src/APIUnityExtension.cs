@@ -1,0 +1,40 @@
+using Elrelia.Signer.API.Interfaces;
+using Elrelia.Signer.API.Services;
+using Microsoft.Practices.Unity;
+
+namespace Elrelia.Signer.API
+{
+    /// <summary>
+    /// The API unity extension.
+    /// </summary>
+    public class APIUnityExtension : UnityContainerExtension
+    {
+        #region Methods
+
+        /// <summary>
+        /// The initialize.
+        /// </summary>
+        protected override void Initialize()
+        {
+            // Every service is registered with ContainerControlledLifetimeManager, so the
+            // container hands out one shared instance per interface. State such as the selected
+            // certificate or an open signature transaction is therefore shared by every caller
+            // that resolves the same service.
+            this.Container.RegisterType<IServiceAdministrator, ServiceAdministrator>(new ContainerControlledLifetimeManager());
+            this.Container.RegisterType<IConfigurationService, ConfigurationService>(new ContainerControlledLifetimeManager());
+            this.Container.RegisterType<IEnrollService, EnrollService>(new ContainerControlledLifetimeManager());
+            this.Container.RegisterType<ICertificateService, CertificateService>(new ContainerControlledLifetimeManager());
+            this.Container.RegisterType<ISignatureService, SignatureService>(new ContainerControlledLifetimeManager());
+            this.Container.RegisterType<INetworkService, NetworkService>(new ContainerControlledLifetimeManager());
+            this.Container.RegisterType<IVerificationService, VerificationService>(new ContainerControlledLifetimeManager());
+            this.Container.RegisterType<IReportingService, ReportingService>(new ContainerControlledLifetimeManager());
+            // IMapperService is registered here but is not one of the ServiceAdministrator
+            // constructor parameters, so it is resolved only by whatever else asks for it.
+            this.Container.RegisterType<IMapperService, MapperService>(new ContainerControlledLifetimeManager());
+            this.Container.RegisterType<ISecurityService, SecurityService>(new ContainerControlledLifetimeManager());
+            this.Container.RegisterType<IFileTransferService, FileTransferService>(new ContainerControlledLifetimeManager());
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,25 @@
+using Elrelia.Signer.API.DataTransferObjects;
+using System;
+using System.Threading.Tasks;
+
+namespace Elrelia.Signer.API.Interfaces
+{
+    /// <summary>
+    /// GetOutboxPath and GetValidFileName derive local names from remote URLs.
+    /// </summary>
+    public interface IFileTransferService
+    {
+        String DownloadFile(string sourceUrl, string fileName);
+
+        /// <summary>
+        /// Reports failures through the ResultDTO rather than by throwing.
+        /// </summary>
+        Task<ResultDTO> UploadFile(String source, String destUrl);
+
+        String GetValidFileName(string sourceUrl);
+
+        bool CheckRemoteFile(string target);
+
+        String GetOutboxPath(string sourceUrl);
+    }
+}

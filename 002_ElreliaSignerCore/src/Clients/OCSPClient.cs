@@ -1,0 +1,189 @@
+using System;
+using System.Collections;
+using System.Linq;
+using System.Text;
+using Org.BouncyCastle.Asn1.Ocsp;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Ocsp;
+using Org.BouncyCastle.X509;
+using Elrelia.Signer.Core.Certificates;
+using Elrelia.Signer.Core.Utils;
+using Org.BouncyCastle.Utilities;
+using Org.BouncyCastle.Asn1;
+using System.Security.Cryptography;
+using Org.BouncyCastle.Math;
+
+namespace Elrelia.Signer.Core.Clients
+{
+    public class OcspClient
+    {
+        public enum CertificateStatus
+        {
+            /// <summary>
+            /// A status value for GOOD
+            /// </summary>
+            Good = 0,
+            /// <summary>
+            /// A status value for REVOKED
+            /// </summary>
+            Revoked = 1,
+            /// <summary>
+            /// A status value for UNKNOWN
+            /// </summary>
+            Unknown = 2
+        };
+
+        public void Verify(Elrelia.Signer.Core.Certificates.Certificate cert)
+        {
+            var signerCert = cert.SigningCertificate;
+            var url = cert.GetAuthorityInformationAccess(Elrelia.Signer.Core.Certificates.Certificate.AccessDescriptions.OCSP).AccessLocation.Name.ToString();
+            var issuerCert = cert.GetIssuerCertificate();
+
+            OcspReq request;
+            byte[] answer;
+            if (cert.CertificatePath != null && cert.CertificatePath.Count > 1)
+            {
+                issuerCert = cert.CertificatePath.First();
+            }
+            else
+            {
+                var caIssuersURL = cert.GetAuthorityInformationAccess(Certificates.Certificate.AccessDescriptions.CA).AccessLocation.Name.ToString();
+
+                var innnerHtml = HttpHelper.GetInnerHtml(caIssuersURL);
+                var data = HttpHelper.GetData(innnerHtml);
+                var issuer = new X509CertificateParser().ReadCertificate(data);
+                issuerCert = issuer;
+            }
+
+            request = GenerateOcspRequest(issuerCert, signerCert.SerialNumber);
+
+            answer = HttpHelper.PostData(url, request.GetEncoded(), "application/ocsp-request", "application/ocsp-response");
+            ProcessOcspResponse(signerCert, issuerCert, answer);
+        }
+
+        private void ProcessOcspResponse(X509Certificate signerCert, X509Certificate issuerCert, byte[] binaryResp)
+        {
+            var ocspResp = new OcspResp(binaryResp);
+            ValidateResponse(ocspResp, issuerCert);
+            var basicResp = (BasicOcspResp)ocspResp.GetResponseObject();
+            VerifyResponseSignature(basicResp, issuerCert);
+
+            if (basicResp.Responses.Length == 1)
+            {
+                var singleResp = basicResp.Responses[0];
+                ValidateCertificateId(issuerCert, signerCert, singleResp.GetCertID());
+                object certificateStatus = singleResp.GetCertStatus();
+                if (certificateStatus == Org.BouncyCastle.Ocsp.CertificateStatus.Good)
+                {
+                    return;
+                }
+                else if (certificateStatus is RevokedStatus)
+                {
+                    throw new HandledException("Revoked certificate", HandledException.Errors.OCSP_CERT_REVOKED);
+                }
+                else if (certificateStatus is Org.BouncyCastle.Ocsp.UnknownStatus)
+                {
+                    throw new HandledException("Unknown certificate status", HandledException.Errors.OCSP_CERT_UNKNOWN);
+                }
+            }
+        }
+
+        private void ValidateResponse(OcspResp r, X509Certificate issuerCert)
+        {
+            switch (r.Status)
+            {
+                case OcspRespGenerator.InternalError:
+                    throw new HandledException(Resource.ErrorOCSPServer, HandledException.Errors.OCSP_ERROR_500);
+                case OcspRespGenerator.MalformedRequest:
+                    throw new HandledException(Resource.ErrorOCSPServer + " - Your request is not in the RFC 2560 standard", HandledException.Errors.OCSP_ERROR_400);
+                case OcspRespGenerator.SigRequired:
+                    throw new HandledException(Resource.ErrorOCSPServer + " - Your request is not signed", HandledException.Errors.OCSP_ERROR_401);
+                case OcspRespGenerator.TryLater:
+                    throw new HandledException(Resource.ErrorOCSPServer + " - Server is too busy", HandledException.Errors.OCSP_ERROR_503);
+                case OcspRespGenerator.Unauthorized:
+                    throw new HandledException(Resource.ErrorOCSPServer + " - Server can not authenticate", HandledException.Errors.OCSP_ERROR_502);
+                case 0:
+                    break;
+                default:
+                    throw new HandledException(Resource.ErrorOCSPServer + " - Unknown response code (int: " + r.Status + ")", HandledException.Errors.OCSP_ERROR_UNKNOWN);
+            }
+        }
+
+        private void VerifyResponseSignature(BasicOcspResp basicResp, X509Certificate issuerCert)
+        {
+            try
+            {
+                if (basicResp.Verify(issuerCert.GetPublicKey()))
+                {
+                    return;
+                }
+
+                X509Certificate[] certs = basicResp.GetCerts();
+                if (certs != null)
+                {
+                    foreach (X509Certificate responderCert in certs)
+                    {
+                        if (!basicResp.Verify(responderCert.GetPublicKey())) continue;
+
+                        IList eku = responderCert.GetExtendedKeyUsage();
+                        if (eku == null || !eku.Contains(KeyPurposeID.IdKPOcspSigning.Id)) continue;
+
+                        responderCert.Verify(issuerCert.GetPublicKey());
+                        responderCert.CheckValidity();
+                        return;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                throw new HandledException(Resource.ErrorOCSPServer + " - Invalid response signature", e, HandledException.Errors.OCSP_ISSUER_MISMATCH);
+            }
+
+            throw new HandledException(Resource.ErrorOCSPServer + " - Invalid response signature", HandledException.Errors.OCSP_ISSUER_MISMATCH);
+        }
+
+        private void ValidateCertificateId(X509Certificate issuerCert, X509Certificate eeCert, CertificateID certificateId)
+        {
+            var ownCertificateId = new CertificateID(CertificateID.HashSha1, issuerCert, eeCert.SerialNumber);
+            if (!ownCertificateId.SerialNumber.Equals(certificateId.SerialNumber))
+            {
+                throw new HandledException(Resource.ErrorOCSPServer + " - Invalid certificate ID in response", HandledException.Errors.OCSP_SERIAL_MISMATCH);
+            }
+
+            //Verify that issuer is the same in certificate in our request and the response
+            if (!Arrays.AreEqual(ownCertificateId.GetIssuerNameHash(), certificateId.GetIssuerNameHash()))
+            {
+                throw new HandledException(Resource.ErrorOCSPServer + " - Invalid certificate Issuer in response", HandledException.Errors.OCSP_ISSUER_MISMATCH);
+            }
+        }
+
+
+        private OcspReq GenerateOcspRequest(X509Certificate issuerCert, BigInteger serialNumber)
+        {
+            var certificateId = new CertificateID("1.3.14.3.2.26", issuerCert, serialNumber);
+
+            ArrayList oids = new ArrayList();
+            ArrayList values = new ArrayList();
+            var ocspGenerator = new OcspReqGenerator();
+            Asn1OctetString privKeyAsn = new DerOctetString(createDocumentId());
+            oids.Add(OcspObjectIdentifiers.PkixOcspNonce);
+
+
+            X509Extension nonceExt = new X509Extension(true, privKeyAsn);
+            ocspGenerator.AddRequest(certificateId);
+            values.Add(nonceExt);
+            ocspGenerator.SetRequestExtensions(new X509Extensions(oids, values));
+
+            return ocspGenerator.Generate();
+        }
+
+        private byte[] createDocumentId()
+        {
+            SHA1 sha = SHA1.Create();
+            String nonce = DateTime.Now.ToString();
+            byte[] ChallengeData = System.Text.Encoding.ASCII.GetBytes(nonce);
+            byte[] ChallengeDataHash = sha.ComputeHash(ChallengeData);
+            return ChallengeDataHash;
+        }
+    }
+}

@@ -1,0 +1,154 @@
+using Elrelia.Signer.Core.SignApplication;
+using Elrelia.Signer.Core.Utils;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+
+namespace Elrelia.Signer.Core
+{
+    public class SignatureConfiguration
+    {
+        /// <summary>
+        /// Save and Reset use this name, while InitConfiguration always uses FILENAME.
+        /// </summary>
+        public string filename = FILENAME;
+        public List<Provider> Providers { get; set; }
+        public Tsa Tsa { get; set; }
+        public int Version { get; set; } = 0;
+        public Appearance Appareance { get; set; }
+        public Boolean CheckCrl { get; set; }
+        public Boolean CheckOcsp { get; set; }
+        public int SelectedProviderKey { get; set; }
+        private List<AppearanceTemplate> Templates { get; set; }
+        public ProxyConfiguration Proxy { get; set; }
+        private static String FILENAME = "signature-config";
+
+
+
+        public SignatureConfiguration() { }
+
+        public static SignatureConfiguration InitConfiguration()
+        {
+            // Creating the folder first lets the first save of the defaults succeed.
+            if (!Directory.Exists(Constants.APP_DATA_PATH))
+            {
+                Directory.CreateDirectory(Constants.APP_DATA_PATH);
+            }
+
+             // On initialization we make sure that we have the correct config;
+             SignatureConfiguration o = XmlHelper.GetObjectfromXML<SignatureConfiguration>(typeof(SignatureConfiguration), FILENAME);
+             // A null result means no stored settings could be read. Defaults are built and
+             // written at once, so later starts load them from disk.
+             if (o == null)
+             {
+                 o = new SignatureConfiguration();
+                 o.filename = FILENAME;
+                 o.Appareance = new Appearance()
+                 {
+                      Contact = "",
+                      Location = "",
+                      Page = "",
+                      Reason = "",
+                      WatermarkFrom = "",
+                      WatermarkName = "",
+                      MarginX=0,
+                      MarginY=0,
+                      SignatureBoxHeight=55,
+                      SignatureBoxWidth=200,
+                      StampTitleType=2,
+                      IncludeDate=true
+                 };
+                 o.Tsa = new Tsa()
+                 {
+                     Url ="http://tsa.timestamp-authority.example/servicioTS",
+                      Active = true,
+                      ShouldContinueOnError = false,
+                      ShouldTryHttp = true
+                 };
+                 o.Providers = new List<Provider>(){
+                     new Provider()
+                     {
+                         Hardware = System.Environment.SystemDirectory +@"\asepkcs.dll",
+                         Name ="Athena Token USB",
+                         Key = 1
+                     },
+                     new Provider()
+                     {
+                         Hardware = System.Environment.SystemDirectory +@"\etpkcs11.dll",
+                         Name ="Safenet Token USB",
+                         Key = 2
+                     },
+                     new Provider()
+                     {
+                         Hardware = System.Environment.SystemDirectory +@"\eps2003csp11.dll",
+                         Name ="Feitian ePass2003 Token",
+                         Key = 3
+                     }
+                 };
+                 o.Proxy = new ProxyConfiguration()
+                 {
+                     UsesProxy =false,
+                     ProxyURL = "",
+                     UsesDefaultCredentials = true,
+                     ConnectionUsername = "",
+                     ConnectionPassword =""
+                 };
+                 o.SelectedProviderKey = 1;
+                 // Recording the running major version keeps the check below from migrating
+                 // settings that were just created.
+                 o.Version = Assembly.GetEntryAssembly().GetName().Version.Major;
+                 o.CheckCrl = true;
+                 o.CheckOcsp = true;
+                 XmlHelper.SetXMLForObject(o, FILENAME);
+             }
+             // Runs on freshly written defaults too, but they already carry the current major
+             // version, so only a file saved by an older major version reaches Migrate.
+             if (o.Version < Assembly.GetEntryAssembly().GetName().Version.Major)
+                 o = Migrate(o);
+             return o;
+        }
+
+        public String Save()
+        {
+            XmlHelper.SetXMLForObject(this, filename);
+            return filename;
+        }
+
+        public SignatureConfiguration Reset()
+        {
+            
+            // Deletes the settings file under the application data folder. InitConfiguration then
+            // finds no file and writes the defaults again, so the caller must use the returned
+            // object instead of this one.
+            File.Delete(Constants.APP_DATA_PATH+filename);
+            return InitConfiguration();
+        }
+
+        public static SignatureConfiguration Migrate(SignatureConfiguration config)
+        {
+            
+            // Files older than version 2 have no proxy section, so it gets default values. The
+            // signature box is also forced to 55 by 200, which overwrites any size the user had
+            // set.
+            if (config.Version < 2)
+            {
+                config.Proxy = new ProxyConfiguration()
+                {
+                    ConnectionPassword = "",
+                     ConnectionUsername ="",
+                     ProxyURL ="",
+                     UsesDefaultCredentials = true,
+                     UsesProxy = false
+                };
+                config.Appareance.SignatureBoxHeight = 55;
+                config.Appareance.SignatureBoxWidth = 200;
+            }
+            // The file is stamped with the running major version and saved right away, so each
+            // upgrade step runs once per file.
+            config.Version = Assembly.GetEntryAssembly().GetName().Version.Major;
+            config.Save();
+            return config;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Elrelia.Signer.WindowsService.Helpers
+{
+    enum BindPortResult
+    {
+        FREE = 1,
+        INSTALLED = 2,
+        BUSSY = 3
+    }
+}
