@@ -1,6 +1,10 @@
+using AutoMapper;
+using Elrelia.Signer.API.DataTransferObjects;
 using Elrelia.Signer.API.Interfaces;
 using Elrelia.Signer.API.Services;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Extension;
+using Unity.Lifetime;
 
 namespace Elrelia.Signer.API
 {
@@ -33,6 +37,11 @@ namespace Elrelia.Signer.API
             this.Container.RegisterType<IMapperService, MapperService>(new ContainerControlledLifetimeManager());
             this.Container.RegisterType<ISecurityService, SecurityService>(new ContainerControlledLifetimeManager());
             this.Container.RegisterType<IFileTransferService, FileTransferService>(new ContainerControlledLifetimeManager());
+
+            // NetHelper.GetConfiguration maps with AutoMapper's static Mapper, set up here with the
+            // facade; Reset lets every new container set it up again.
+            Mapper.Reset();
+            Mapper.Initialize(cfg => cfg.CreateMap<Core.Configuration, ConfigurationDTO>());
         }
 
         #endregion

@@ -11,6 +11,7 @@ using Elrelia.Signer.Core.Utils.CRLogger;
 
 using Properties = Elrelia.Signer.API.Properties;
 using Elrelia.Signer.Core.Utils;
+using HashAlgorithm = Elrelia.Signer.API.DataTransferObjects.HashAlgorithm;
 
 namespace Elrelia.Signer.API
 {
@@ -573,9 +574,7 @@ namespace Elrelia.Signer.API
         {
             try
             {
-                // prependDirectory is not forwarded. The result is the same as
-                // GetPrependedFilePath(source, prependText).
-                return this.SignatureService.GetPrependedFilePath(source, prependText);
+                return this.SignatureService.GetPrependedDirectoryPath(source, prependDirectory, prependText);
             }
             catch (Exception ex)
             {

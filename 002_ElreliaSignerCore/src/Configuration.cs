@@ -35,6 +35,10 @@ namespace Elrelia.Signer.Core
 
         public string Suffix { get; set; }
 
+        public List<SignTemplate> SignTemplates { get; set; }
+
+        public string AcroField { get; set; }
+
         public static Configuration Load()
         {
             if(!Directory.Exists(Constants.APP_DATA_PATH))
@@ -208,6 +212,8 @@ namespace Elrelia.Signer.Core
 
         public int TemplateID { get; set; }
 
+        public bool Landscape { get; set; }
+
         public double PositionX { get; set; }
 
         public double PositionY { get; set; }
@@ -236,6 +242,8 @@ namespace Elrelia.Signer.Core
 
         [XmlElement(ElementName = "Location")]
         public string OptionalField3 { get; set; }
+
+        public string SeletedSignTemplate { get; set; }
     }
 
     public class AppearanceTemplate
@@ -246,7 +254,7 @@ namespace Elrelia.Signer.Core
 
         public Color BackgroundColor { get; set; } = Color.White;
 
-        public iTextSharp.text.Font TextFont { get; set; } = new iTextSharp.text.Font(iTextSharp.text.Font.FontFamily.TIMES_ROMAN, 12f, iTextSharp.text.Font.NORMAL);
+        public iTextSharp.text.Font TextFont { get; set; } = new iTextSharp.text.Font(iTextSharp.text.Font.TIMES_ROMAN, 12f, iTextSharp.text.Font.NORMAL);
 
         public int WatermarkPosition { get; set; } = 0;
 
@@ -261,6 +269,16 @@ namespace Elrelia.Signer.Core
         public Color BorderColor { get; set; } = Color.Black;
 
         public bool IgnoresText { get; set; } = false;
+
+        /// <summary>
+        /// Values of WatermarkPosition: where the watermark image goes beside the text.
+        /// </summary>
+        public static class WatermarkPositioning
+        {
+            public const int HIGH_TEXT_LOW_IMAGE = 0;
+            public const int LOW_TEXT_HIGH_IMAGE = 2;
+            public const int BACKGROUND_IMAGE_WITH_DEFAULT_TEXT_FORMATTING = 5;
+        }
 
         public static int Count
         {
@@ -287,7 +305,7 @@ namespace Elrelia.Signer.Core
                         PreviewImage = "Template_Left_Optimized",
                         WatermarkPosition = 2,
                         BackgroundColor = Color.White,
-                        TextFont = new iTextSharp.text.Font(iTextSharp.text.Font.FontFamily.TIMES_ROMAN, 12f, iTextSharp.text.Font.NORMAL),
+                        TextFont = new iTextSharp.text.Font(iTextSharp.text.Font.TIMES_ROMAN, 12f, iTextSharp.text.Font.NORMAL),
                         WatermarkTopBottomMargin = 2,
                         WatermarkLeftRightMargin = 2,
                         WatermarkSpacePercentage = 30,
@@ -302,7 +320,7 @@ namespace Elrelia.Signer.Core
                         PreviewImage = "Template_Right_Optimized",
                         WatermarkPosition = 0,
                         BackgroundColor = Color.White,
-                        TextFont = new iTextSharp.text.Font(iTextSharp.text.Font.FontFamily.TIMES_ROMAN, 12f, iTextSharp.text.Font.NORMAL),
+                        TextFont = new iTextSharp.text.Font(iTextSharp.text.Font.TIMES_ROMAN, 12f, iTextSharp.text.Font.NORMAL),
                         WatermarkTopBottomMargin = 2,
                         WatermarkLeftRightMargin = 2,
                         WatermarkSpacePercentage = 30,
@@ -317,7 +335,7 @@ namespace Elrelia.Signer.Core
                         PreviewImage = "Template_Watermark_Only",
                         WatermarkPosition = 5,
                         BackgroundColor = Color.White,
-                        TextFont = new iTextSharp.text.Font(iTextSharp.text.Font.FontFamily.TIMES_ROMAN, 12f, iTextSharp.text.Font.NORMAL),
+                        TextFont = new iTextSharp.text.Font(iTextSharp.text.Font.TIMES_ROMAN, 12f, iTextSharp.text.Font.NORMAL),
                         WatermarkTopBottomMargin = 2,
                         WatermarkLeftRightMargin = 2,
                         WatermarkSpacePercentage = 100,

@@ -81,6 +81,24 @@ namespace Elrelia.Signer.Core
             VerificationFailedSignatureTest = 99004
         }
 
+        /// <summary>
+        /// The OCSP codes by the names the OCSP client uses; the values are those of Codes.
+        /// </summary>
+        public static class Errors
+        {
+            public const int OCSP_AUTHORITY_INFORMATION_ACCESS = (int)Codes.CertificateAuthorityInformationAccessError;
+            public const int OCSP_CERT_REVOKED = (int)Codes.OCSPRevokedCertificateError;
+            public const int OCSP_CERT_UNKNOWN = (int)Codes.OCSPUnknownCertificateStatusError;
+            public const int OCSP_ERROR_500 = (int)Codes.OCSPServerError;
+            public const int OCSP_ERROR_400 = (int)Codes.OCSPServerRFCError;
+            public const int OCSP_ERROR_401 = (int)Codes.OCSPServerUnsignedError;
+            public const int OCSP_ERROR_503 = (int)Codes.OCSPServerDoSError;
+            public const int OCSP_ERROR_502 = (int)Codes.OCSPServerAuthenticationError;
+            public const int OCSP_ERROR_UNKNOWN = (int)Codes.OCSPServerUnknownResponseError;
+            public const int OCSP_SERIAL_MISMATCH = (int)Codes.OCSPInvalidCertificateIDError;
+            public const int OCSP_ISSUER_MISMATCH = (int)Codes.OCSPInvalidIssuerError;
+        }
+
         public HandledException(string Message)
             : base(Message)
         {

@@ -1,4 +1,7 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Elrelia.Signer.Core.Utils;
 using Newtonsoft.Json;
 
@@ -39,9 +42,64 @@ namespace Elrelia.Signer.Core
 
             return result;
         }
-        public static void UpdateServices(ServiceConfiguration config)
+        /// <summary>
+        /// The local signing service program (006) this process started, while it runs.
+        /// </summary>
+        private static Process service;
+
+        /// <summary>
+        /// The address the started service took: the first free one when it was started.
+        /// </summary>
+        private static string serviceUrl;
+
+        /// <summary>
+        /// Starts the local signing service program when services are allowed and stops it when
+        /// not. AccessPaths.SignerService holds the program, or the folder it is installed in.
+        /// </summary>
+        public static async Task UpdateServices(ServiceConfiguration config)
         {
-           }
+            await Task.Run(() =>
+            {
+                bool running = service != null && !service.HasExited;
+
+                if (config.AllowServices && !running)
+                {
+                    string path = AccessPaths.Load().SignerService;
+                    if (string.IsNullOrEmpty(path))
+                        throw new InvalidOperationException("The signing service program path is not set.");
+                    string program = File.Exists(path) ? path : Path.Combine(path, "Elrelia.Signer.WindowsService.exe");
+
+                    // Under Mono a .NET program is started through the mono runtime.
+                    var info = Type.GetType("Mono.Runtime") != null
+                        ? new ProcessStartInfo("mono", "\"" + program + "\"")
+                        : new ProcessStartInfo(program);
+                    info.UseShellExecute = false;
+                    info.WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(program));
+                    serviceUrl = UrlHelper.GetUrlAsync(config.ServiceHTTPSMode).Result;
+                    service = Process.Start(info);
+                }
+                else if (!config.AllowServices && running)
+                {
+                    service.Kill();
+                    service.WaitForExit();
+                    service = null;
+                }
+            });
+        }
+
+        /// <summary>
+        /// The base address of the local signing service: the one it took when this process started
+        /// it, else the one it would take now (HTTPS or HTTP on a free local port); null when
+        /// services are not allowed.
+        /// </summary>
+        public static async Task<string> GetServiceUrl(ServiceConfiguration config)
+        {
+            if (!config.AllowServices)
+                return null;
+            if (service != null && !service.HasExited)
+                return serviceUrl;
+            return await UrlHelper.GetUrlAsync(config.ServiceHTTPSMode);
+        }
 
         public string Save()
         {

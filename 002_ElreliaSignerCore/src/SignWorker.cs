@@ -217,7 +217,7 @@ namespace Elrelia.Signer.Core
             {
                 logger.BeginReportGroup(caption);
 
-                Signer signer = SignerFactory.getSigner(input, output, cert);
+                Signers.Signer signer = SignerFactory.getSigner(input, output, cert);
                 logger.BeginReportGroup(Resource.SigningDocument);
                 signer.Sign(signatureData);
 

@@ -1,4 +1,3 @@
-using Elrelia.Signer.Core.SignApplication;
 using Elrelia.Signer.Core.Utils;
 using System;
 using System.Collections.Generic;
@@ -46,10 +45,10 @@ namespace Elrelia.Signer.Core
                  o.filename = FILENAME;
                  o.Appareance = new Appearance()
                  {
-                      Contact = "",
-                      Location = "",
+                      OptionalField2 = "",
+                      OptionalField3 = "",
                       Page = "",
-                      Reason = "",
+                      OptionalField1 = "",
                       WatermarkFrom = "",
                       WatermarkName = "",
                       MarginX=0,
@@ -90,7 +89,6 @@ namespace Elrelia.Signer.Core
                  {
                      UsesProxy =false,
                      ProxyURL = "",
-                     UsesDefaultCredentials = true,
                      ConnectionUsername = "",
                      ConnectionPassword =""
                  };
@@ -138,7 +136,6 @@ namespace Elrelia.Signer.Core
                     ConnectionPassword = "",
                      ConnectionUsername ="",
                      ProxyURL ="",
-                     UsesDefaultCredentials = true,
                      UsesProxy = false
                 };
                 config.Appareance.SignatureBoxHeight = 55;

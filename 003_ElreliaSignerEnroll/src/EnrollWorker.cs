@@ -15,7 +15,7 @@ namespace Elrelia.Signer.Enroll {
 			EnrollModel enrollModel;
 			// Each operation opens its own token transaction on the given slot and library, and
 			// the using block disposes it before the result is returned.
-			using (TokenTransaction tokenTransaction = new TokenTransaction( slot, librarySelected, "")) {
+			using (TokenTransaction tokenTransaction = new TokenTransaction( slot, librarySelected, password)) {
 				// The free space check runs before any key pair is generated on the token.
 				tokenTransaction.HasEnoughSpace();
 				Dictionary<string, byte[]> csrKeys = tokenTransaction.CreateCsrForToken(userName, labelCommon);

@@ -113,7 +113,7 @@ namespace Elrelia.Signer.API.Services
                 // token certificates; callers may need to check the runtime type.
                 SelectedCertificateDTO = _mapperService.Map<CertificateStore, StoreCertificateDTO>(certificate);
             }
-            CRLogger.TreeLogger.Instance.ReportProgress("Selected Certificate from Store (SN): " + (certificateStore == null ? "none" : certificateStore.SerialNumber), false);
+            Core.Utils.CRLogger.TreeLogger.Instance.ReportProgress("Selected Certificate from Store (SN): " + (certificateStore == null ? "none" : certificateStore.SerialNumber), false);
         }
 
         public CertificateDTO GetSelectedCertificateDTO()

@@ -62,6 +62,8 @@ namespace Elrelia.Signer.API.Services
         /// </summary>
         public void SaveEnrollCertificateData(string certificate, string filename)
         {
+            // The file may name a subfolder (004 passes Certificates\<name>), which is created first.
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Constants.APP_DATA_PATH + filename));
             XmlHelper.SetXMLForObject(certificate, filename);
         }
         public string LoadEnrollCertificateData(string filename)

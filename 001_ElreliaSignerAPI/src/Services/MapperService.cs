@@ -78,7 +78,7 @@ namespace Elrelia.Signer.API.Services {
                 cfg.CreateMap<SignTemplateKeysDTO, Core.SignTemplateKeys>();
 
                 // HashAlgorithm Mapper
-                cfg.CreateMap<DataTransferObjects.HashAlgorithm, Utils.HashAlgorithm>();
+                cfg.CreateMap<DataTransferObjects.HashAlgorithm, Core.Utils.HashAlgorithm>();
 
             });
             

@@ -65,7 +65,7 @@ namespace Elrelia.Signer.API.Services {
         /// Runs synchronously and returns the helper's in-use result unchanged.
         /// </summary>
         public async Task<bool> CheckPortAvailability(int port) {
-            return await Task.FromResult(Utils.PortHelper.PortInUse(port));
+            return await Task.FromResult(Core.Utils.PortHelper.PortInUse(port));
         }
 
         public async Task<int> FindAvailablePort(int minPort, int maxPort, bool safePort = false) {
@@ -73,9 +73,9 @@ namespace Elrelia.Signer.API.Services {
             // The safe search is given an empty exclusion list, so no port is skipped beyond what
             // the helper itself rules out.
             if (safePort) {
-                availablePort = Utils.PortHelper.GetAvailableSafePort(minPort, maxPort, new System.Collections.Generic.List<int>());
+                availablePort = Core.Utils.PortHelper.GetAvailableSafePort(minPort, maxPort, new System.Collections.Generic.List<int>());
             } else {
-                availablePort = Utils.PortHelper.GetAvailablePort(minPort, maxPort);
+                availablePort = Core.Utils.PortHelper.GetAvailablePort(minPort, maxPort);
             }
             return availablePort;
 

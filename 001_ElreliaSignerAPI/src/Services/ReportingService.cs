@@ -41,7 +41,7 @@ namespace Elrelia.Signer.API.Services {
                 return ((includeErrors && (x.LogLevel == (int)Logger.LogLevel.Error || x.LogLevel == (int)Logger.LogLevel.Exception)) ||
                         (includeWarning && x.LogLevel == (int)Logger.LogLevel.Warning) ||
                         (includeDebug && x.LogLevel == (int)Logger.LogLevel.Debug) ||
-                        (includeSign && x.Contents?.Contains("Firma del document") == true)) &&
+                        (includeSign && x.Contents?.Contains("Firmando il file") == true)) &&
                         (!collapsed || x.IsHeader);
             }).Select(x => {
                 return MapperService.Map<Models.Report, ReportDTO>(x);

@@ -131,7 +131,7 @@ namespace Elrelia.Signer.Core.Certificates
             List<X509Certificate> certificateList = new List<X509Certificate>();
 
             X509Certificate currentCertificate = signingCertificate;
-            ISet trustAnchors = new HashSet();
+            HashSet<TrustAnchor> trustAnchors = new HashSet<TrustAnchor>();
 
             List<X509Certificate> allCertificates = new List<X509Certificate>();
 
@@ -173,9 +173,8 @@ namespace Elrelia.Signer.Core.Certificates
                 certSelector.Certificate = currentCertificate;
 
                 PkixBuilderParameters parameters = new PkixBuilderParameters(trustAnchors, certSelector);
-                parameters.AddStore(X509StoreFactory.Create(
-                    "Certificate/Collection",
-                    new X509CollectionStoreParameters(allCertificates)));
+                parameters.AddStoreCert(CollectionUtilities.CreateStore(
+                    allCertificates));
                 parameters.IsRevocationEnabled = false;
 
                 PkixCertPathBuilder builder = new PkixCertPathBuilder();

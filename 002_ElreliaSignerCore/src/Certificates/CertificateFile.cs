@@ -28,7 +28,8 @@ namespace Elrelia.Signer.Core.Certificates
 
 			try
 			{
-				pkcs12Store = new Pkcs12Store(new FileStream(path, FileMode.Open, FileAccess.Read), Password.ToCharArray());
+				pkcs12Store = new Pkcs12StoreBuilder().Build();
+				pkcs12Store.Load(new FileStream(path, FileMode.Open, FileAccess.Read), Password.ToCharArray());
 			}
 			catch (Exception e)
 			{

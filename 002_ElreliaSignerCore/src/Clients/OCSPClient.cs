@@ -43,7 +43,7 @@ namespace Elrelia.Signer.Core.Clients
             byte[] answer;
             if (cert.CertificatePath != null && cert.CertificatePath.Count > 1)
             {
-                issuerCert = cert.CertificatePath.First();
+                issuerCert = cert.CertificatePath.ElementAt(1);
             }
             else
             {
@@ -92,15 +92,15 @@ namespace Elrelia.Signer.Core.Clients
         {
             switch (r.Status)
             {
-                case OcspRespGenerator.InternalError:
+                case OcspRespStatus.InternalError:
                     throw new HandledException(Resource.ErrorOCSPServer, HandledException.Errors.OCSP_ERROR_500);
-                case OcspRespGenerator.MalformedRequest:
+                case OcspRespStatus.MalformedRequest:
                     throw new HandledException(Resource.ErrorOCSPServer + " - Your request is not in the RFC 2560 standard", HandledException.Errors.OCSP_ERROR_400);
-                case OcspRespGenerator.SigRequired:
+                case OcspRespStatus.SigRequired:
                     throw new HandledException(Resource.ErrorOCSPServer + " - Your request is not signed", HandledException.Errors.OCSP_ERROR_401);
-                case OcspRespGenerator.TryLater:
+                case OcspRespStatus.TryLater:
                     throw new HandledException(Resource.ErrorOCSPServer + " - Server is too busy", HandledException.Errors.OCSP_ERROR_503);
-                case OcspRespGenerator.Unauthorized:
+                case OcspRespStatus.Unauthorized:
                     throw new HandledException(Resource.ErrorOCSPServer + " - Server can not authenticate", HandledException.Errors.OCSP_ERROR_502);
                 case 0:
                     break;
@@ -125,8 +125,8 @@ namespace Elrelia.Signer.Core.Clients
                     {
                         if (!basicResp.Verify(responderCert.GetPublicKey())) continue;
 
-                        IList eku = responderCert.GetExtendedKeyUsage();
-                        if (eku == null || !eku.Contains(KeyPurposeID.IdKPOcspSigning.Id)) continue;
+                        var eku = responderCert.GetExtendedKeyUsage();
+                        if (eku == null || !eku.Contains(KeyPurposeID.IdKPOcspSigning)) continue;
 
                         responderCert.Verify(issuerCert.GetPublicKey());
                         responderCert.CheckValidity();
@@ -162,8 +162,8 @@ namespace Elrelia.Signer.Core.Clients
         {
             var certificateId = new CertificateID("1.3.14.3.2.26", issuerCert, serialNumber);
 
-            ArrayList oids = new ArrayList();
-            ArrayList values = new ArrayList();
+            var oids = new System.Collections.Generic.List<DerObjectIdentifier>();
+            var values = new System.Collections.Generic.List<X509Extension>();
             var ocspGenerator = new OcspReqGenerator();
             Asn1OctetString privKeyAsn = new DerOctetString(createDocumentId());
             oids.Add(OcspObjectIdentifiers.PkixOcspNonce);

@@ -272,8 +272,7 @@ namespace Elrelia.Signer.Core.Clients
             if (tsaCert != null)
             {
                 // Create cert
-                X509Certificate2 cert2 = new X509Certificate2();
-                cert2.Import(tsaCert.GetEncoded());
+                X509Certificate2 cert2 = new X509Certificate2(tsaCert.GetEncoded());
 
                 webRequest.Headers.Add("ClientCertSerialNumber", cert2.GetSerialNumberString());
                 webRequest.Headers.Add("ClientCertIssuerName", cert2.IssuerName.Name);

@@ -73,6 +73,9 @@ namespace Elrelia.Signer.Core.DataStructures
         /// Simple enum in which success conditions are represented.
         /// </summary>
         public enum ResultStates : int { Success = 0, Warning, Failure }
+        public const int RESULT_OK = (int)ResultStates.Success;
+        public const int RESULT_WARNING = (int)ResultStates.Warning;
+        public const int RESULT_FAIL = (int)ResultStates.Failure;
         private static string LineSeparator = "================";
     }
 }

@@ -32,6 +32,9 @@ namespace Elrelia.Signer.Core.Pkcs11Helper
 
             foreach (var dllPath in providers)
             {
+                if (!File.Exists(dllPath))
+                    continue;
+
                 using (var pkcsExplorer = new Pkcs11Explorer(dllPath))
                 {
                     var tokens = pkcsExplorer.GetTokens();

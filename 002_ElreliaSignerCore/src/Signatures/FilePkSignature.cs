@@ -107,7 +107,7 @@ namespace Elrelia.Signer.Core.Signatures
         /// <returns>Retorna el arreglo de bytes encriptados</returns>
         static byte[] Encrypt(byte[] data, AsymmetricKeyParameter key)
         {
-            RsaEngine engine = new RsaEngine();
+            IAsymmetricBlockCipher engine = new Org.BouncyCastle.Crypto.Encodings.Pkcs1Encoding(new RsaEngine());
             engine.Init(true, key);
             int blockSize = engine.GetInputBlockSize();
 

@@ -19,9 +19,9 @@ namespace Elrelia.Signer.Core.Signatures
         {
             IExternalSignature sign = null;
             if (cert.Pk != null)
-                sign = new PrivateKeySignature(cert.Pk, DigestAlgorithms.SHA256);
+                sign = new PrivateKeySignature(cert.Pk, DigestAlgorithms.Sha256);
             else
-                sign = new X509Certificate2Signature(cert.x509Certificate, DigestAlgorithms.SHA256);
+                sign = new X509Certificate2Signature(cert.x509Certificate, DigestAlgorithms.Sha256);
 
             return sign;
         }

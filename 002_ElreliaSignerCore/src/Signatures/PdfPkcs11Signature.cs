@@ -93,7 +93,7 @@ namespace Elrelia.Signer.Core.Signatures
         /// </summary>
         public void CloseSignature()
         {
-            signature.Dispose();
+            signature?.Dispose();
             signature = null;
         }
     }

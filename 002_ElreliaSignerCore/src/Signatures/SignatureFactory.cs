@@ -38,9 +38,7 @@ namespace Elrelia.Signer.Core.Signatures
         /// <returns>La firma del archivo.</returns>
         public static ISignature<byte[]> GetFileSignature(byte[] data, Certificate cert)
         {
-            if (_fileSignature != null)
-                return _fileSignature;
-
+            // A new signature each time: it holds the data, which differs from file to file.
             if (cert.GetType() == typeof(CertificateToken))
             {
                 _fileSignature = new FilePkcs11Signature(data, (CertificateToken)cert);
@@ -58,11 +56,10 @@ namespace Elrelia.Signer.Core.Signatures
                 _pdfSignature is PdfPkcs11Signature)
             {
                 PdfPkcs11Signature pdfsig = (PdfPkcs11Signature)_pdfSignature;
-                Pkcs11Signature.Close((Net.Pkcs11Interop.PDF.Pkcs11RsaSignature)pdfsig.GetSignature());
                 pdfsig.CloseSignature();
             }
-            else if (_pdfSignature != null &&
-                    _pdfSignature is PdfPkcs11Signature)
+            else if (_fileSignature != null &&
+                    _fileSignature is FilePkcs11Signature)
             {
                 FilePkcs11Signature filesig = (FilePkcs11Signature)_fileSignature;
                 filesig.CloseSignature();

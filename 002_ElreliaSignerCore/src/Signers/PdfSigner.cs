@@ -79,7 +79,7 @@ namespace Elrelia.Signer.Core.Signers
                             crlClient = new List<ICrlClient>() { new CrlClientOnline(signingCertificate) };
                         IOcspClient ocspClient = null;
                         if (signatureData.CheckOcsp)
-                            ocspClient = new OcspClientBouncyCastleSingleRequest();
+                            ocspClient = new OcspClientBouncyCastleSingleRequest(cert.CertificatePath);
 
                         //Restrictions / Certificate
                         PdfSignatureAppearance stamp = GetAppearance(stamper, signatureData, cert);
@@ -103,9 +103,11 @@ namespace Elrelia.Signer.Core.Signers
                         //Hashes y metadata
                         MakeSignature.SignDetached(stamp,
                             signature,
-                            signingCertificate, crlClient, ocspClient, tsaClient, 
+                            // The port's SignDetached signs the CRLs into the attributes but leaves them out of the
+                            // encoded signature, which then never verifies: the CRLs are checked, not embedded.
+                            signingCertificate, null, ocspClient, tsaClient.AsTsaClient(), 
             0, 
-            CryptoStandard.CMS // Estandar
+            CryptoStandard.Cms // Estandar
             );
 
                         stamper.Close();
@@ -153,6 +155,7 @@ namespace Elrelia.Signer.Core.Signers
             else if (signatureData.Tsa.ShouldContinueOnError)
             {
                 signatureData.Tsa.Active = false;
+                Sign(signatureData);
             }
             // Si no fueron aplicadas las dos configuraciones entonces se genera el error.
             else
@@ -194,8 +197,9 @@ namespace Elrelia.Signer.Core.Signers
                 {
                     AppearanceTemplate stampPaper =
                     AppearanceTemplate.GetTemplate(signatureData.Appareance.TemplateID);
-                    appearance.SignatureRenderingMode =
-                        PdfSignatureAppearance.RenderingMode.GRAPHIC;
+                    // Graphic only: the port has no such mode, so the stamp is layer 2's image over the whole box, without text.
+                    appearance.Render = PdfSignatureAppearance.SignatureRender.Description;
+                    appearance.Layer2Text = "";
 
                     Image tmp =
                         Stamp.StampHelper.GetStampImage(signatureData, cert);
@@ -215,7 +219,7 @@ namespace Elrelia.Signer.Core.Signers
                     y1 = cropBox.Top - moveYby;
                     Rectangle signatureRectangle = new Rectangle(x, y, x1, y1);
                     appearance.SetVisibleSignature(signatureRectangle, page, Guid.NewGuid().ToString());
-                    appearance.SignatureGraphic = tmp;
+                    appearance.SignatureGraphic = appearance.Image = tmp;
                     appearance.SignatureGraphic.Alignment = Image.DEFAULT;
                     appearance.Acro6Layers = true;
                 }

@@ -13,9 +13,9 @@ namespace Elrelia.Signer.Core.Stamp
 		const string signedBy = "Firmado por ";
 		public static Image GetStampImage(Configuration signatureData, Certificate certificate)
 		{
-			return Image.GetInstance(
+			return DrawingImage.GetInstance(
 				GetStampDrawing(signatureData, certificate),
-				BaseColor.WHITE);
+				BaseColor.White);
 		}
 
 		public static System.Drawing.Image GetStampDrawing(Configuration signatureData, Certificate certificate)
@@ -29,6 +29,14 @@ namespace Elrelia.Signer.Core.Stamp
 			return Utils.ImageGenerationHelper.DrawSignature(marca, GetContents(signatureData, certificate), tpl, signatureData.Appareance);
 		}
 
+
+		/// <summary>
+		/// The form field the signature goes into, as the configuration names it (none when empty).
+		/// </summary>
+		public static object GetAcroFields(Configuration signatureData)
+		{
+			return signatureData.AcroField;
+		}
 
 		public static string GetTitle(Configuration signatureData, Certificate cert)
 		{

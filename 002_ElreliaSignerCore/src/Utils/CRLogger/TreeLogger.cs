@@ -24,6 +24,10 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
         private List<Report> _filedFreeReports = null;
         private ILog secureLogger;
         public event Action<string> evLogUpdate = (message) => { };
+        /// <summary>
+        /// Called after reports are filed, so a view of Reports can reload.
+        /// </summary>
+        public Action Refresh { get; set; }
         private TreeLogger() {
             secureLogger = LogManager.GetLogger("ApplicationLog");
         }
@@ -133,6 +137,8 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                 // in the cached tree.
                 JsonNodeLoggerHandler.Save(TreeReportFilePath, FiledTreeRoots);
                 ActiveTreeRoot = null;
+                PointerNode = null;
+                Refresh?.Invoke();
             }
             else
             {
@@ -220,6 +226,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                 newReport.IsHeader = true;
                 FiledFreeReports.Add(newReport);
                 JsonReportLoggerHandler.Save(FreeReportFilePath, FiledFreeReports);
+                Refresh?.Invoke();
             }
             else
             {
@@ -243,6 +250,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                 newReport.IsHeader = true;
                 FiledFreeReports.Add(newReport);
                 JsonReportLoggerHandler.Save(FreeReportFilePath, FiledFreeReports);
+                Refresh?.Invoke();
             }
             else
             {
@@ -266,6 +274,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                 newReport.IsHeader = true;
                 FiledFreeReports.Add(newReport);
                 JsonReportLoggerHandler.Save(FreeReportFilePath, FiledFreeReports);
+                Refresh?.Invoke();
             }
             else
             {
@@ -281,7 +290,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
             secureLogger.Warn(warning);
             Report newReport = new Report()
             {
-                LogLevel = 0,
+                LogLevel = 1,
                 Contents = warning,
                 ReportTime = DateTime.Now
             };
@@ -290,6 +299,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                 newReport.IsHeader = true;
                 FiledFreeReports.Add(newReport);
                 JsonReportLoggerHandler.Save(FreeReportFilePath, FiledFreeReports);
+                Refresh?.Invoke();
             }
             else
             {

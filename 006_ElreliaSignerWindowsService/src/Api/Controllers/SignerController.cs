@@ -463,7 +463,7 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
 
                 string Extension = MimeHelper.GetExtensionForFile(destination).Split('/')[1].ToLowerInvariant();
 
-                if (Extension.Equals("pdf"))
+                if (Extension.Equals("pdf") && !destination.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                 {
                     File.Move(destination, destination + ".pdf");
                     destination += ".pdf";

@@ -12,7 +12,7 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers.Base
         #region Métodos comunes.
         public Configuration GetSignatureConfig()
         {
-            return Configuration.Load();
+            return Core.Configuration.Load();
         }
 
         public string GetInboxDirectory()

@@ -1,0 +1,172 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using Elrelia.Signer.Core;
+using Elrelia.Signer.Core.Certificates;
+using Elrelia.Signer.Core.DataStructures;
+using Elrelia.Signer.Core.Utils.CRLogger;
+using Elrelia.Signer.Tests.Support;
+using iTextSharp.text.pdf;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Pkcs;
+using Xunit;
+
+namespace Elrelia.Signer.Tests.CoreLibrary
+{
+    // SignWorker.Sign / SignMultiple with PKCS#12 file and store certificates; TSA, CRL and OCSP off.
+    public class SignWorkerTests
+    {
+        private readonly Configuration config;
+        private readonly string dir = TestEnv.NewTempDir();
+
+        public SignWorkerTests()
+        {
+            config = Configuration.Load();
+            config.Tsa.Active = false;
+            config.CheckCrl = false;
+            config.CheckOcsp = false;
+            config.Appareance.Visible = true;
+            config.RestrictionLevel = 3;
+        }
+
+        private static Certificate FileCert() => new CertificateFile(TestEnv.SignerP12, TestEnv.Pin);
+
+        private static Org.BouncyCastle.X509.X509Certificate SignerCert()
+        {
+            var store = new Pkcs12StoreBuilder().Build();
+            using (var stream = File.OpenRead(TestEnv.SignerP12))
+                store.Load(stream, TestEnv.Pin.ToCharArray());
+            return store.GetCertificate(store.Aliases.First(store.IsKeyEntry)).Certificate;
+        }
+
+        private Result Sign(string input, string output, Certificate cert) => new SignWorker().Sign(input, output, cert, config).Result;
+
+        private string Text(string name)
+        {
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path, "text to sign " + name);
+            return path;
+        }
+
+        private static void AssertPdfSignedWithStamp(string pdf)
+        {
+            using (var reader = new PdfReader(pdf))
+            {
+                string name = reader.AcroFields.GetSignatureNames().Single();
+                var pkcs7 = reader.AcroFields.VerifySignature(name);
+                Assert.True(pkcs7.Verify());
+                Assert.Equal(SignerCert(), pkcs7.SigningCertificate);
+                // The visible stamp: a widget with a real box whose appearance draws the stamp image.
+                var widget = reader.AcroFields.GetFieldItem(name).GetWidget(0);
+                var rect = widget.GetAsArray(PdfName.Rect);
+                Assert.True(rect.GetAsNumber(2).FloatValue - rect.GetAsNumber(0).FloatValue > 10);
+                var normal = (PdfDictionary)PdfReader.GetPdfObject(widget.GetAsDict(PdfName.Ap).Get(PdfName.N));
+                Assert.True(HasImage(normal.GetAsDict(PdfName.Resources)));
+            }
+            Assert.Contains("Signature is Valid.", TestEnv.Run("pdfsig", "\"" + pdf + "\""));
+        }
+
+        private static bool HasImage(PdfDictionary resources)
+        {
+            var xobjects = resources?.GetAsDict(PdfName.Xobject);
+            return xobjects != null && xobjects.Keys.Select(k => (PdfDictionary)PdfReader.GetPdfObject(xobjects.Get(k)))
+                .Any(x => PdfName.Image.Equals(x.GetAsName(PdfName.Subtype)) || HasImage(x.GetAsDict(PdfName.Resources)));
+        }
+
+        private static void AssertDetachedSigned(string input, string output)
+        {
+            byte[] data = File.ReadAllBytes(input);
+            Assert.Equal(data, File.ReadAllBytes(output));
+            var cms = new CmsSignedData(new CmsProcessableByteArray(data), File.ReadAllBytes(Path.ChangeExtension(output, ".p7s")));
+            Assert.True(cms.GetSignerInfos().GetSigners().Single().Verify(SignerCert()));
+        }
+
+        [Fact]
+        public void SignsPdfWithFileCertificate()
+        {
+            string output = Path.Combine(dir, "out", "doc_signed.pdf");
+            Result result = Sign(TestEnv.MakePdf(Path.Combine(dir, "doc.pdf")), output, FileCert());
+            Assert.NotEqual(Result.RESULT_FAIL, result.SuccessState);
+            AssertPdfSignedWithStamp(output);
+        }
+
+        [Fact]
+        public void SignsPdfWithStoreCertificate()
+        {
+            var cert = new X509Certificate2(TestEnv.SignerP12, TestEnv.Pin, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
+            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            // Mono names stored certificates by issuer key and serial: drop one left by an earlier test environment.
+            store.RemoveRange(store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, cert.Subject, false));
+            store.Add(cert);
+            var stored = store.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false)[0];
+            store.Close();
+
+            string output = Path.Combine(dir, "doc_store.pdf");
+            Result result = Sign(TestEnv.MakePdf(Path.Combine(dir, "doc.pdf")), output, new CertificateStore(stored));
+            Assert.NotEqual(Result.RESULT_FAIL, result.SuccessState);
+            AssertPdfSignedWithStamp(output);
+        }
+
+        [Fact]
+        public void SignsOtherFileAsDetachedP7s()
+        {
+            string input = Text("note.txt"), output = Path.Combine(dir, "out", "note_signed.txt");
+            Assert.NotEqual(Result.RESULT_FAIL, Sign(input, output, FileCert()).SuccessState);
+            AssertDetachedSigned(input, output);
+        }
+
+        [Fact]
+        public void SignMultipleWritesEachFileIntoOutputFolderWithSuffix()
+        {
+            config.Suffix = "_firmado";
+            string outDir = Path.Combine(dir, "multi");
+            var inputs = new List<string> { TestEnv.MakePdf(Path.Combine(dir, "a.pdf")), Text("b.txt"), Text("c.txt") };
+
+            List<Result> results = new SignWorker().SignMultiple(inputs, FileCert(), config, outDir).Result;
+
+            Assert.Equal(3, results.Count);
+            Assert.All(results, r => Assert.Equal(Result.RESULT_OK, r.SuccessState));
+            AssertPdfSignedWithStamp(Path.Combine(outDir, "a_firmado.pdf"));
+            AssertDetachedSigned(inputs[1], Path.Combine(outDir, "b_firmado.txt"));
+            AssertDetachedSigned(inputs[2], Path.Combine(outDir, "c_firmado.txt"));
+        }
+
+        [Fact]
+        public void RefusesToSignCertifiedPdf()
+        {
+            config.RestrictionLevel = 0;
+            string certified = Path.Combine(dir, "certified.pdf");
+            Assert.NotEqual(Result.RESULT_FAIL, Sign(TestEnv.MakePdf(Path.Combine(dir, "doc.pdf")), certified, FileCert()).SuccessState);
+
+            Result result = Sign(certified, Path.Combine(dir, "again.pdf"), FileCert());
+
+            Assert.Equal(Result.RESULT_FAIL, result.SuccessState);
+            Assert.Contains(10003, result.Codes);
+        }
+
+        [Fact]
+        public void MissingInputGives80001()
+        {
+            Result result = Sign(Path.Combine(dir, "missing.pdf"), Path.Combine(dir, "out.pdf"), FileCert());
+
+            Assert.Equal(Result.RESULT_FAIL, result.SuccessState);
+            Assert.Contains(80001, result.Codes);
+        }
+
+        [Fact]
+        public void TreeLoggerRecordsTheGroupsOfASign()
+        {
+            TreeLogger.Instance.PurgeAllRecords();
+
+            Sign(Text("log.txt"), Path.Combine(dir, "log_signed.txt"), FileCert());
+
+            var reports = TreeLogger.Instance.Reports;
+            Assert.All(reports, r => Assert.Equal("1", r.nodeRef.id.Split('_')[0]));
+            Assert.Contains(reports, r => r.IsHeader && r.nodeRef.parent == null);
+            Assert.Contains(reports, r => r.Contents == "Verifica certificato" && r.nodeRef.parent != null);
+            Assert.Contains(reports, r => r.Contents == "Firmato con successo" && r.nodeRef.parent.parent != null);
+        }
+    }
+}
