@@ -110,7 +110,7 @@ namespace Elrelia.Signer.Tests.ApiServices
         [Fact]
         public void VerifyChecksCrlAndOcspAsConfigured()
         {
-            using (new RevocationServers())
+            using (new StandInServers())
             {
                 var (pdf, text) = SignFiles(Path.Combine(TestEnv.Dir, "revoked.p12"));
                 Assert.Equal(new[] { 99001 }, Verify(pdf, Checks(true, false)).Codes);
