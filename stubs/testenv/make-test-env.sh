@@ -48,7 +48,12 @@ openssl x509 -in ca.crt -outform der -out ca.der
 cp ca.der www/ca.crt
 
 issue() { # name, subject
-  openssl genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:2048 -out "$1.key" 2>/dev/null
+  # Mono's certificate store keeps the numbers of a key padded to full length, and its X509Certificate2 drops a
+  # key whose number then starts with a zero byte (HasPrivateKey false): draw again until none is short.
+  until openssl genpkey -algorithm RSA -pkeyopt rsa_keygen_bits:2048 -out "$1.key" 2>/dev/null &&
+    openssl rsa -in "$1.key" -outform der -traditional 2>/dev/null | openssl asn1parse -inform der |
+    awk '/INTEGER/ { n++; v = $0; sub(/.*:/, "", v); if (n > 3 && length(v) < (n == 4 ? 512 : 256)) short = 1 } END { exit short }'
+  do :; done
   openssl req -new -key "$1.key" -subj "$2" -out "$1.csr"
   openssl ca -batch -config ca.cnf -extensions usr -preserveDN -notext -in "$1.csr" -out "$1.crt" 2>/dev/null
   openssl x509 -in "$1.crt" -outform der -out "$1.der"

@@ -171,8 +171,8 @@ namespace Elrelia.Signer.Tests.Api
             Assert.Null(admin.GetSelectedCertificate());
         }
 
-        // Calls select with a timer that, once the picker shows, answers it on the dialog's own message loop.
-        private static void Answering(Action<Form> answer, Action select)
+        // Calls select on the UI thread with a timer that, once the picker shows, answers it on the dialog's own message loop.
+        private static void Answering(Action<Form> answer, Action select) => UiThread.Run(() =>
         {
             using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
             {
@@ -188,7 +188,7 @@ namespace Elrelia.Signer.Tests.Api
                 timer.Start();
                 select();
             }
-        }
+        });
 
         [Fact]
         public void PagePreviewSizeAndPaths()

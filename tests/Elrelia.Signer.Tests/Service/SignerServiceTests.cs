@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Elrelia.Signer.Core;
 using Elrelia.Signer.Core.Pkcs11Helper;
 using Elrelia.Signer.Core.Utils;
@@ -54,7 +55,7 @@ namespace Elrelia.Signer.Tests.Service
 
             // The controllers are found among the loaded assemblies: load the service program's, as running it does.
             _ = typeof(SignerController).Assembly;
-            Context = new SignerApplicationContext();
+            Context = UiThread.Run(() => new SignerApplicationContext());
         }
 
         public byte[] Pdf { get; } = File.ReadAllBytes(TestEnv.MakePdf(Path.Combine(TestEnv.NewTempDir(), "in.pdf")));
@@ -78,14 +79,13 @@ namespace Elrelia.Signer.Tests.Service
             }
         }
 
-        // Exit ends the calling thread's message loop (Application.Exit) as the tray item does on the UI thread:
-        // give it a thread of its own, so later dialogs on the test threads still run.
-        public static void Exit(SignerApplicationContext context)
+        // Exit on the UI thread, as the tray item does: its Application.Exit posts a WM_QUIT to that thread's queue,
+        // which Program's message loop would take; take it here, or the next dialog there would end at once (Cancel).
+        public static void Exit(SignerApplicationContext context) => UiThread.Run(() =>
         {
-            var thread = new Thread(() => context.Exit(null, EventArgs.Empty));
-            thread.Start();
-            thread.Join();
-        }
+            context.Exit(null, EventArgs.Empty);
+            Application.DoEvents();
+        });
 
         public void Dispose()
         {
@@ -273,7 +273,7 @@ namespace Elrelia.Signer.Tests.Service
         [Fact]
         public void Exit_StopsServer()
         {
-            var context = new SignerApplicationContext();
+            var context = UiThread.Run(() => new SignerApplicationContext());
             Assert.NotEqual(f.Context.Url, context.Url);
             Assert.Equal(HttpStatusCode.NotFound, f.Client.GetAsync(context.Url + "nothing/here").Result.StatusCode);
 

@@ -20,6 +20,7 @@ using Resources = Elrelia.Signer.View.Properties.Resources;
 
 namespace Elrelia.Signer.Tests.View
 {
+    // Each test runs on the UI thread (Support/UiThread), where the forms' awaits and the answering timer run.
     public class LiteSignerTests
     {
         // The SoftHSM providers and the visible stamp; no TSA, CRL or OCSP server is needed for these runs.
@@ -35,7 +36,7 @@ namespace Elrelia.Signer.Tests.View
         }
 
         [Fact]
-        public void SignWritesASignedPdfWithTheTokenCertificateChosenInCertSelectForm()
+        public void SignWritesASignedPdfWithTheTokenCertificateChosenInCertSelectForm() => UiThread.Run(() =>
         {
             SaveTokenConfiguration();
             string dir = TestEnv.NewTempDir();
@@ -61,10 +62,10 @@ namespace Elrelia.Signer.Tests.View
                 Assert.True(stamp[3] > stamp[1] && stamp[4] > stamp[2]);
                 Assert.Contains("CN=Test Signer", pkcs7.SigningCertificate.SubjectDN.ToString());
             }
-        }
+        });
 
         [Fact]
-        public void CertSelectFormResolvesTheTokenAndTheCertificateWithTheGivenPin()
+        public void CertSelectFormResolvesTheTokenAndTheCertificateWithTheGivenPin() => UiThread.Run(() =>
         {
             SaveTokenConfiguration();
             using (var answerer = new DialogAnswerer(DialogAnswerer.Token(null)))
@@ -76,10 +77,10 @@ namespace Elrelia.Signer.Tests.View
                 Assert.Equal(TestEnv.Pin, cert.tokenAttributes.Pin);
                 Assert.Contains("CN=Test Signer", cert.SigningCertificate.SubjectDN.ToString());
             }
-        }
+        });
 
         [Fact]
-        public void SendReportMailsTheContactAndSystemBlockBeforeTheReport()
+        public void SendReportMailsTheContactAndSystemBlockBeforeTheReport() => UiThread.Run(() =>
         {
             TreeLogger.Instance.BeginReportGroup("Firma de prueba");
             TreeLogger.Instance.ReportException(new Exception("Falla de prueba"));
@@ -107,10 +108,10 @@ namespace Elrelia.Signer.Tests.View
                 int report = mail.IndexOf("Falla de prueba");
                 Assert.True(contact >= 0 && contact < system && system < report, mail);
             }
-        }
+        });
 
         [Fact]
-        public void ResetConfigurationRestoresTheFactoryValuesOnceConfirmed()
+        public void ResetConfigurationRestoresTheFactoryValuesOnceConfirmed() => UiThread.Run(() =>
         {
             SaveTokenConfiguration();
             var answers = new Dictionary<string, Action<Form>>
@@ -123,7 +124,7 @@ namespace Elrelia.Signer.Tests.View
             Configuration config = Configuration.Load();
             Assert.True(config.Tsa.Active);
             Assert.Equal(3, config.Providers.Count);
-        }
+        });
 
         // A local SMTP server that takes one mail and returns the dialogue with the body decoded.
         private sealed class SmtpSink : IDisposable
