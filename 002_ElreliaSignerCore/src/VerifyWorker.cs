@@ -221,34 +221,10 @@ namespace Elrelia.Signer.Core
             }
 
             if (configuration != null && configuration.CheckCrl)
-            {
-                logger.BeginReportGroup(Resource.CheckingCRL);
-                if (signingCertificate.VerifyCRL())
-                {
-                    logger.ReportProgress(string.Format(Resource.CRLOk, signerName), false);
-                }
-                else
-                {
-                    logger.ReportWarning(string.Format(Resource.CRLWarning, signerName));
-                    results.Add(new Result(99001) { SuccessState = Result.RESULT_FAIL, Message = string.Format(Resource.CRLWarning, signerName) });
-                }
-                logger.FinalizeReportGroup(Resource.CheckingCRL);
-            }
+                CheckRevocation(Resource.CheckingCRL, signingCertificate.VerifyCRL, Resource.CRLOk, Resource.CRLWarning, 99001, signerName, results);
 
             if (configuration != null && configuration.CheckOcsp)
-            {
-                logger.BeginReportGroup(Resource.CheckingOCSP);
-                if (signingCertificate.VerifyOcsp())
-                {
-                    logger.ReportProgress(string.Format(Resource.OCSPOk, signerName), false);
-                }
-                else
-                {
-                    logger.ReportWarning(string.Format(Resource.OCSPWarning, signerName));
-                    results.Add(new Result(99002) { SuccessState = Result.RESULT_FAIL, Message = string.Format(Resource.OCSPWarning, signerName) });
-                }
-                logger.FinalizeReportGroup(Resource.CheckingOCSP);
-            }
+                CheckRevocation(Resource.CheckingOCSP, signingCertificate.VerifyOcsp, Resource.OCSPOk, Resource.OCSPWarning, 99002, signerName, results);
 
             if (hasTimestamp && !timestampValid)
             {
@@ -262,6 +238,25 @@ namespace Elrelia.Signer.Core
             string valid = string.Format(Resource.ValidationOK, Path.GetFileName(input), utcDate, signerName);
             logger.ReportProgress(valid, false);
             return new Result(0) { SuccessState = Result.RESULT_OK, Message = valid };
+        }
+
+        /// <summary>
+        /// One revocation check (CRL or OCSP) in its report group; a failed check adds its code to the results.
+        /// </summary>
+        private void CheckRevocation(string group, Func<bool> verify, string ok, string warning, int code, string signerName, List<Result> results)
+        {
+            TreeLogger logger = TreeLogger.Instance;
+            logger.BeginReportGroup(group);
+            if (verify())
+            {
+                logger.ReportProgress(string.Format(ok, signerName), false);
+            }
+            else
+            {
+                logger.ReportWarning(string.Format(warning, signerName));
+                results.Add(new Result(code) { SuccessState = Result.RESULT_FAIL, Message = string.Format(warning, signerName) });
+            }
+            logger.FinalizeReportGroup(group);
         }
 
         private X509Certificate LoadCertificate(string certificatePath)

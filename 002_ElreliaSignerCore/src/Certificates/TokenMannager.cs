@@ -1,5 +1,4 @@
-using Net.Pkcs11Interop.Common;
-using Net.Pkcs11Interop.HighLevelAPI;
+using Net.Pkcs11Interop.PDF;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.X509;
@@ -7,18 +6,16 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using HashAlgorithm = Elrelia.Signer.Core.Utils.HashAlgorithm;
 
 namespace Elrelia.Signer.Core.Certificates
 {
     /// <summary>
-    /// Signs binaries with the private key of a PKCS#11 token, giving a CMS SignedData. The session
-    /// (library, token session, login and key) lives from InitSession to ReleaseSession.
+    /// Signs binaries with the private key of a PKCS#11 token, giving a CMS SignedData. The token
+    /// signature (session, login and key, through Pkcs11RsaSignature) lives from InitSession to ReleaseSession.
     /// </summary>
     public class TokenMannager
     {
-        private readonly Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
         private string libraryPath;
         private string tokenSerial;
         private string tokenLabel;
@@ -27,9 +24,7 @@ namespace Elrelia.Signer.Core.Certificates
         private string ckaId;
         private HashAlgorithm hashAlgorithm;
 
-        private IPkcs11Library library;
-        private ISession session;
-        private IObjectHandle privateKey;
+        private Pkcs11RsaSignature signature;
 
         public TokenMannager(string libraryPath, string tokenSerial, string tokenLabel, string pin, string ckaLabel, string ckaId, HashAlgorithm hashAlgorithm)
         {
@@ -43,43 +38,13 @@ namespace Elrelia.Signer.Core.Certificates
         }
 
         /// <summary>
-        /// Loads the library, opens a session on the token, logs the user in and finds the key.
+        /// Opens a session on the token, logs the user in and finds the key.
         /// </summary>
         public void InitSession()
         {
             ReleaseSession();
-            library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, libraryPath, AppType.MultiThreaded);
-            try
-            {
-                ISlot slot = library.GetSlotList(SlotsType.WithTokenPresent).FirstOrDefault(x =>
-                    x.GetTokenInfo().SerialNumber == tokenSerial && (tokenLabel == null || x.GetTokenInfo().Label == tokenLabel));
-                if (slot == null)
-                    throw new Exception("Token " + tokenSerial + " not found in " + libraryPath);
-
-                session = slot.OpenSession(SessionType.ReadOnly);
-                try
-                {
-                    session.Login(CKU.CKU_USER, pin);
-                }
-                catch (Pkcs11Exception e) when (e.RV == CKR.CKR_USER_ALREADY_LOGGED_IN)
-                {
-                    // Another session of this application holds the login.
-                }
-
-                var search = new List<IObjectAttribute> { factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY) };
-                if (ckaLabel != null)
-                    search.Add(factories.ObjectAttributeFactory.Create(CKA.CKA_LABEL, ckaLabel));
-                if (ckaId != null)
-                    search.Add(factories.ObjectAttributeFactory.Create(CKA.CKA_ID, ConvertUtils.HexStringToBytes(ckaId)));
-                privateKey = session.FindAllObjects(search).FirstOrDefault();
-                if (privateKey == null)
-                    throw new Exception("Private key " + ckaLabel + " (" + ckaId + ") not found on token " + tokenSerial);
-            }
-            catch
-            {
-                ReleaseSession();
-                throw;
-            }
+            signature = new Pkcs11RsaSignature(libraryPath, tokenSerial, tokenLabel, pin, ckaLabel, ckaId,
+                (Net.Pkcs11Interop.PDF.HashAlgorithm)Enum.Parse(typeof(Net.Pkcs11Interop.PDF.HashAlgorithm), hashAlgorithm.ToString()));
         }
 
         /// <summary>
@@ -97,7 +62,7 @@ namespace Elrelia.Signer.Core.Certificates
             signedAttributesVector.Add(new Org.BouncyCastle.Asn1.Cms.Attribute(CmsAttributes.SigningTime, new DerSet(new Org.BouncyCastle.Asn1.Cms.Time(new DerUtcTime(DateTime.UtcNow)))));
             DerSet signedAttributes = new DerSet(signedAttributesVector);
 
-            byte[] signedDigest = session.Sign(factories.MechanismFactory.Create(GetMechanism()), privateKey, signedAttributes.GetDerEncoded());
+            byte[] signedDigest = signature.Sign(signedAttributes.GetDerEncoded());
 
             SignerInfo signerInfo = new SignerInfo(
                 new SignerIdentifier(new IssuerAndSerialNumber(cert.IssuerDN, cert.SerialNumber)),
@@ -122,36 +87,12 @@ namespace Elrelia.Signer.Core.Certificates
         }
 
         /// <summary>
-        /// Logs out, closes the session and unloads the library; nothing happens when none is open.
+        /// Closes the token session; nothing happens when none is open.
         /// </summary>
         public void ReleaseSession()
         {
-            if (session != null)
-            {
-                // Closing the last session of the token logs the user out.
-                session.Dispose();
-                session = null;
-            }
-            privateKey = null;
-            // The library stays initialised: C_Finalize would end the sessions other signers hold on it.
-            library = null;
-        }
-
-        private CKM GetMechanism()
-        {
-            switch (hashAlgorithm)
-            {
-                case HashAlgorithm.SHA1:
-                    return CKM.CKM_SHA1_RSA_PKCS;
-                case HashAlgorithm.SHA384:
-                    return CKM.CKM_SHA384_RSA_PKCS;
-                case HashAlgorithm.SHA512:
-                    return CKM.CKM_SHA512_RSA_PKCS;
-                case HashAlgorithm.MD5:
-                    return CKM.CKM_MD5_RSA_PKCS;
-                default:
-                    return CKM.CKM_SHA256_RSA_PKCS;
-            }
+            signature?.Dispose();
+            signature = null;
         }
     }
 }
