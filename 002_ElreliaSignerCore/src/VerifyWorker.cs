@@ -128,7 +128,10 @@ namespace Elrelia.Signer.Core
                 bool hasTimestamp = pkcs7.TimeStampToken != null;
                 DateTime date = hasTimestamp ? pkcs7.TimeStampDate : pkcs7.SignDate;
 
-                return CheckSignature(input, pkcs7.SigningCertificate, date, hasTimestamp, hasTimestamp && pkcs7.VerifyTimestampImprint(), configuration, expected);
+                byte[] contents = fields.GetSignatureDictionary(names[0]).GetAsString(PdfName.Contents).GetOriginalBytes();
+                bool timestampValid = hasTimestamp && ImprintMatches(pkcs7.TimeStampToken, new CmsSignedData(contents).GetSignerInfos().GetSigners()[0].GetSignature());
+
+                return CheckSignature(input, pkcs7.SigningCertificate, date, hasTimestamp, timestampValid, configuration, expected);
             }
         }
 
@@ -193,12 +196,20 @@ namespace Elrelia.Signer.Core
             if (timestamp != null)
             {
                 TimeStampToken token = new TimeStampToken(Org.BouncyCastle.Asn1.Cms.ContentInfo.GetInstance(timestamp.AttrValues[0]));
-                byte[] imprint = DigestUtilities.CalculateDigest(token.TimeStampInfo.HashAlgorithm.Algorithm, signer.GetSignature());
-                timestampValid = Arrays.AreEqual(imprint, token.TimeStampInfo.GetMessageImprintDigest());
+                timestampValid = ImprintMatches(token, signer.GetSignature());
                 date = token.TimeStampInfo.GenTime;
             }
 
             return CheckSignature(input, certificate, date, timestamp != null, timestampValid, configuration, expected);
+        }
+
+        /// <summary>
+        /// The time-stamp token's imprint is the digest of the signature value, made with the token's own algorithm.
+        /// </summary>
+        private static bool ImprintMatches(TimeStampToken token, byte[] signature)
+        {
+            byte[] imprint = DigestUtilities.CalculateDigest(token.TimeStampInfo.HashAlgorithm.Algorithm, signature);
+            return Arrays.AreEqual(imprint, token.TimeStampInfo.GetMessageImprintDigest());
         }
 
         /// <summary>

@@ -12,10 +12,13 @@ using Elrelia.Signer.Core.Certificates;
 using Elrelia.Signer.Core.Utils;
 using Elrelia.Signer.Core.Utils.CRLogger;
 using Elrelia.Signer.Tests.Support;
+using iTextSharp.text.pdf;
 using log4net;
 using log4net.Appender;
 using log4net.Config;
 using log4net.Layout;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Security;
 using Unity;
 using Xunit;
 
@@ -37,10 +40,12 @@ namespace Elrelia.Signer.Tests.ApiServices
             admin.LoadConfiguration();
         }
 
-        private static Configuration SignConfiguration()
+        // tsa: the TSA stand-in of StandInServers time-stamps the signatures.
+        private static Configuration SignConfiguration(bool tsa = false)
         {
             var config = Configuration.Load();
-            config.Tsa.Active = false;
+            config.Tsa.Active = tsa;
+            config.Tsa.Url = "http://127.0.0.1:18082/";
             config.CheckCrl = false;
             config.CheckOcsp = false;
             return config;
@@ -55,15 +60,15 @@ namespace Elrelia.Signer.Tests.ApiServices
         }
 
         // Signs a PDF (embedded signature) and a text file (beside it a detached .p7s) into dir.
-        private (string pdf, string text) SignFiles(string p12 = null)
+        private (string pdf, string text) SignFiles(string p12 = null, bool tsa = false)
         {
             var cert = new CertificateFile(p12 ?? TestEnv.SignerP12, TestEnv.Pin);
             string pdf = Path.Combine(dir, "doc_signed.pdf"), text = Path.Combine(dir, "note_signed.txt");
             string textSource = Path.Combine(dir, "note.txt");
             File.WriteAllText(textSource, "Elrelia note " + Guid.NewGuid());
             // Signed with warnings only (CRL and OCSP off).
-            Assert.Equal(1, new SignWorker().Sign(TestEnv.MakePdf(Path.Combine(dir, "doc.pdf")), pdf, cert, SignConfiguration()).Result.SuccessState);
-            Assert.Equal(1, new SignWorker().Sign(textSource, text, cert, SignConfiguration()).Result.SuccessState);
+            Assert.Equal(1, new SignWorker().Sign(TestEnv.MakePdf(Path.Combine(dir, "doc.pdf")), pdf, cert, SignConfiguration(tsa)).Result.SuccessState);
+            Assert.Equal(1, new SignWorker().Sign(textSource, text, cert, SignConfiguration(tsa)).Result.SuccessState);
             File.Delete(Path.Combine(dir, "doc.pdf"));
             File.Delete(textSource);
             return (pdf, text);
@@ -119,6 +124,34 @@ namespace Elrelia.Signer.Tests.ApiServices
                 var (goodPdf, _) = SignFiles();
                 var good = Verify(goodPdf, Checks(true, true));
                 Assert.True(good.SuccessState == 0, string.Join(",", good.Codes) + good.Message);
+            }
+        }
+
+        [Fact]
+        public void VerifyChecksTheTimestampImprint()
+        {
+            using (new StandInServers())
+            {
+                var (pdf, text) = SignFiles(tsa: true);
+                foreach (var file in new[] { pdf, text })
+                {
+                    var result = Verify(file);
+                    Assert.True(result.SuccessState == 0, file + ": " + string.Join(",", result.Codes) + result.Message);
+                }
+
+                // One hex digit of the token's imprint (the SHA-256 of the signature value) changed; the signed bytes stay.
+                byte[] contents;
+                using (var reader = new PdfReader(pdf))
+                    contents = reader.AcroFields.GetSignatureDictionary(reader.AcroFields.GetSignatureNames().Single()).GetAsString(PdfName.Contents).GetOriginalBytes();
+                string imprint = BitConverter.ToString(DigestUtilities.CalculateDigest("SHA-256", new CmsSignedData(contents).GetSignerInfos().GetSigners().Single().GetSignature())).Replace("-", "");
+                byte[] bytes = File.ReadAllBytes(pdf);
+                int at = Encoding.ASCII.GetString(bytes).IndexOf(imprint, StringComparison.OrdinalIgnoreCase);
+                Assert.True(at > 0);
+                bytes[at] = (byte)(bytes[at] == '0' ? '1' : '0');
+                File.WriteAllBytes(pdf, bytes);
+                var mismatch = Verify(pdf);
+                Assert.Equal(2, mismatch.SuccessState);
+                Assert.Equal(new[] { 99003 }, mismatch.Codes);
             }
         }
 
