@@ -1,3 +1,4 @@
+using Elrelia.Signer.Core;
 using Elrelia.Signer.Core.Utils;
 using Microsoft.Owin.Hosting;
 using System;
@@ -40,8 +41,8 @@ namespace Elrelia.Signer.Service
             notifyIcon.ContextMenu = new ContextMenu(new System.Windows.Forms.MenuItem[] { exitMenuItem });
             notifyIcon.Visible = true;
 
-            // HTTP on the first free port of 10011..10022.
-            url = UrlHelper.GetUrlAsync(false).Result;
+            // As the stored service configuration says: HTTPS on a port of 10016..10020, HTTP on the first free one of 10011..10022.
+            url = UrlHelper.GetUrlAsync(ServiceConfiguration.Load().ServiceHTTPSMode).Result;
 
             try
             {

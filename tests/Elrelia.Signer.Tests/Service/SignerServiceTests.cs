@@ -39,6 +39,7 @@ namespace Elrelia.Signer.Tests.Service
             config.CheckCrl = false;
             config.CheckOcsp = false;
             config.Save();
+            new ServiceConfiguration { ServiceHTTPSMode = false }.Save();
 
             var libraries = config.Providers.ToDictionary(x => x.Name, x => x.Hardware);
             var tokens = TokenHelper.GetTokens(libraries);
@@ -270,9 +271,31 @@ namespace Elrelia.Signer.Tests.Service
             Assert.True(File.Exists(marker));
         }
 
+        // HTTPS as the stored setting asks, with the ports' certificate set up for HttpListener as the README says.
+        [Fact]
+        public void HttpsSetting_SignsOverHttps()
+        {
+            string dir = TestEnv.NewTempDir();
+            TestEnv.Run("bash", "-c \"cd '" + dir + "' && makecert -r -n CN=127.0.0.1 -sv svc.pvk svc.cer && for p in 10016 10017 10018 10019 10020; do httpcfg -del -port $p; httpcfg -add -port $p -cert svc.cer -pvk svc.pvk; done\"");
+            new ServiceConfiguration { ServiceHTTPSMode = true }.Save();
+            var context = UiThread.Run(() => new SignerApplicationContext());
+            try
+            {
+                Assert.StartsWith("https://127.0.0.1:", context.Url);
+                using (var client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (message, certificate, chain, errors) => true }))
+                    Assert.Equal(HttpStatusCode.OK, client.GetAsync(context.Url + "signer/sign?" + SignQuery("tls.pdf", dir, f.TargetToken)).Result.StatusCode);
+                AssertValidSignature(Path.Combine(dir, "tls_signed.pdf"));
+            }
+            finally
+            {
+                ServiceFixture.Exit(context);
+            }
+        }
+
         [Fact]
         public void Exit_StopsServer()
         {
+            new ServiceConfiguration { ServiceHTTPSMode = false }.Save();
             var context = UiThread.Run(() => new SignerApplicationContext());
             Assert.NotEqual(f.Context.Url, context.Url);
             Assert.Equal(HttpStatusCode.NotFound, f.Client.GetAsync(context.Url + "nothing/here").Result.StatusCode);
