@@ -16,6 +16,9 @@ using Elrelia.Signer.Core.Utils;
 using Elrelia.Signer.Service;
 using Elrelia.Signer.Tests.Support;
 using Elrelia.Signer.WindowsService.Api.Controllers;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -141,12 +144,26 @@ namespace Elrelia.Signer.Tests.Service
         public void Sign_FromUrl_IntoFolder_WithSuffix()
         {
             string dir = TestEnv.NewTempDir();
+            var repository = LogManager.GetLogger("ApplicationLog").Logger.Repository;
+            var log = new MemoryAppender();
+            BasicConfigurator.Configure(repository, log);
 
-            var (status, body) = Get(SignQuery("get.pdf", dir, f.TargetToken));
+            try
+            {
+                var (status, body) = Get(SignQuery("get.pdf", dir, f.TargetToken));
 
-            Assert.Equal(HttpStatusCode.OK, status);
-            Assert.Contains("File get.pdf successfully signed.", body);
-            AssertValidSignature(Path.Combine(dir, "get_signed.pdf"));
+                Assert.Equal(HttpStatusCode.OK, status);
+                Assert.Contains("File get.pdf successfully signed.", body);
+                AssertValidSignature(Path.Combine(dir, "get_signed.pdf"));
+                // The request is logged without the token password.
+                string request = log.GetEvents().Select(x => x.RenderedMessage).Single(x => x.StartsWith("Sign request"));
+                Assert.Contains("tokenPassword=***&", request);
+                Assert.DoesNotContain("tokenPassword=" + TestEnv.Pin, request);
+            }
+            finally
+            {
+                repository.ResetConfiguration();
+            }
         }
 
         [Fact]
@@ -214,6 +231,18 @@ namespace Elrelia.Signer.Tests.Service
             Assert.Equal("document", part.Headers.ContentDisposition.Name.Trim('"'));
             Assert.Equal("multi.pdf", part.Headers.ContentDisposition.FileName.Trim('"'));
             AssertValidSignature(part.ReadAsByteArrayAsync().Result);
+
+            // Without an alias the part is named "file", as for GET signer/sign.
+            (status, body) = Post("signFromBase64", new
+            {
+                input_base64 = Convert.ToBase64String(f.Pdf), input_filename = "multi64.pdf", output_url = f.WebUrl + "upload", returnMultiPart = true,
+                tokenPassword = TestEnv.Pin, targetToken = f.TargetToken, targetCert = f.TargetCert, disableTsa = true
+            });
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.True(f.Uploads.TryDequeue(out upload));
+            content = new ByteArrayContent(upload.Body);
+            content.Headers.TryAddWithoutValidation("Content-Type", upload.ContentType);
+            Assert.Equal("file", content.ReadAsMultipartAsync().Result.Contents.Single().Headers.ContentDisposition.Name.Trim('"'));
         }
 
         [Fact]

@@ -14,6 +14,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Http;
 
 
@@ -95,7 +96,7 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
             string tsaURL = null
         )
         {
-            LogHelper.Log.Info($"Sign request {Request.RequestUri}");
+            LogHelper.Log.Info($"Sign request {Regex.Replace(Request.RequestUri.AbsoluteUri, "(tokenPassword=)[^&]*", "$1***", RegexOptions.IgnoreCase)}");
 
             try
             {
@@ -170,7 +171,7 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
             public bool visibleStamp = true;
             public string stampPositionX;
             public string stampPositionY;
-            public string returnMultiPartAlias = "application/pdf";
+            public string returnMultiPartAlias = "file";
             public string page = "first";
             public string watermarkPath;
             public bool lockDocument;
@@ -309,7 +310,7 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
             public bool visibleStamp = true;
             public string stampPositionX;
             public string stampPositionY;
-            public string returnMultiPartAlias = "application/pdf";
+            public string returnMultiPartAlias = "file";
             public string page = "first";
             public string watermarkPath;
             public bool lockDocument;
@@ -512,8 +513,8 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
             configuration.Appareance.SignatureBoxWidth = 35 / ratio;
             configuration.Appareance.SignatureBoxHeight = 27 / ratio;
 
-            configuration.Appareance.PositionX = ratio * (string.IsNullOrEmpty(stampPositionX) ? configuration.Appareance.PositionX : double.Parse(stampPositionX));
-            configuration.Appareance.PositionY = ratio * (string.IsNullOrEmpty(stampPositionY) ? configuration.Appareance.PositionY : double.Parse(stampPositionY));
+            configuration.Appareance.PositionX = ratio * (string.IsNullOrEmpty(stampPositionX) ? configuration.Appareance.PositionX : double.Parse(stampPositionX, CultureInfo.InvariantCulture));
+            configuration.Appareance.PositionY = ratio * (string.IsNullOrEmpty(stampPositionY) ? configuration.Appareance.PositionY : double.Parse(stampPositionY, CultureInfo.InvariantCulture));
 
             configuration.Appareance.Visible = visibleStamp;
 
@@ -535,16 +536,17 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
                 configuration.RestrictionLevel = 2;
             }
 
+            string tmpFile = null;
             if (!string.IsNullOrEmpty(watermarkPath))
             {
                 if (watermarkPath.Contains("http://") || watermarkPath.Contains("https://"))
                 {
                     var fileNameSplitted = watermarkPath.Split('.');
                     var extension = fileNameSplitted.Last();
-                    var tmpFile = Path.GetTempPath() + Guid.NewGuid().ToString() + "." + extension;
+                    tmpFile = Path.GetTempPath() + Guid.NewGuid().ToString() + "." + extension;
 
-                    WebClient client = new WebClient();
-                    client.DownloadFile(watermarkPath, tmpFile);
+                    using (WebClient client = new WebClient())
+                        client.DownloadFile(watermarkPath, tmpFile);
 
                     watermarkPath = tmpFile;
                 }
@@ -555,6 +557,8 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
             signer.Sign(src, dest, cert, configuration).Wait();
 
             DeleteFile(src);
+            if (tmpFile != null)
+                DeleteFile(tmpFile);
         }
 
         
@@ -596,8 +600,8 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
             configuration.Appareance.SignatureBoxWidth = 35 / ratio;
             configuration.Appareance.SignatureBoxHeight = 27 / ratio;
 
-            configuration.Appareance.PositionX = ratio * (string.IsNullOrEmpty(stampPositionX) ? configuration.Appareance.PositionX : double.Parse(stampPositionX));
-            configuration.Appareance.PositionY = ratio * (string.IsNullOrEmpty(stampPositionY) ? configuration.Appareance.PositionY : double.Parse(stampPositionY));
+            configuration.Appareance.PositionX = ratio * (string.IsNullOrEmpty(stampPositionX) ? configuration.Appareance.PositionX : double.Parse(stampPositionX, CultureInfo.InvariantCulture));
+            configuration.Appareance.PositionY = ratio * (string.IsNullOrEmpty(stampPositionY) ? configuration.Appareance.PositionY : double.Parse(stampPositionY, CultureInfo.InvariantCulture));
 
             configuration.Appareance.Visible = visibleStamp;
 
@@ -619,6 +623,7 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
                 configuration.RestrictionLevel = 2;
             }
 
+            string tmpFile = null;
             if (!string.IsNullOrEmpty(watermarkPath))
             {
 
@@ -626,10 +631,10 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
                 {
                     var fileNameSplitted = watermarkPath.Split('.');
                     var extension = fileNameSplitted.Last();
-                    var tmpFile = Path.GetTempPath() + Guid.NewGuid().ToString() + "." + extension;
+                    tmpFile = Path.GetTempPath() + Guid.NewGuid().ToString() + "." + extension;
 
-                    WebClient client = new WebClient();
-                    client.DownloadFile(watermarkPath, tmpFile);
+                    using (WebClient client = new WebClient())
+                        client.DownloadFile(watermarkPath, tmpFile);
 
                     watermarkPath = tmpFile;
                 }
@@ -640,6 +645,8 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
             signer.Sign(src, dest, cert, configuration).Wait();
 
             DeleteFile(src);
+            if (tmpFile != null)
+                DeleteFile(tmpFile);
         }
 
         [STAThread]
@@ -677,7 +684,7 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
                 };
                 url_parameters = WebUtilities.AddQueryString(url_parameters, querystringParams);
 
-                var request = new HttpRequestMessage(HttpMethod.Post, url_parameters);
+                using var request = new HttpRequestMessage(HttpMethod.Post, url_parameters);
                 request.Content = sc;
 
                 if (!string.IsNullOrEmpty(sessionID) && !string.IsNullOrEmpty(sessionToken))
@@ -686,7 +693,7 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
                     request.Headers.Add("sessionToken", sessionToken);
                 }
 
-                HttpResponseMessage response = httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).Result;
+                using HttpResponseMessage response = httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).Result;
 
                 if (!response.IsSuccessStatusCode)
                 {
