@@ -41,11 +41,10 @@ namespace Elrelia.Signer.API.Services
             }
             catch (Exception ex)
             {
-                // The failure result also has SuccessState 0, so callers must tell success from
-                // failure by the code 80003 or the message.
+                // The failure result has the Failure state, with the code 80003 and the message.
                 var result = new Result(80003)
                 {
-                    SuccessState = 0,
+                    SuccessState = Result.RESULT_FAIL,
                     HandledException = ex,
                     Message = ex.Message
                 };

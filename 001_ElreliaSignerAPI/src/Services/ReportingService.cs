@@ -116,7 +116,7 @@ namespace Elrelia.Signer.API.Services {
                     Children = null,
                     IsActive = false
                 };
-                r.Contents = source.nodeName;
+                r.Contents = child.nodeName;
                 r.Children = GatherChildren(child);
                 target.Add(r);
             }

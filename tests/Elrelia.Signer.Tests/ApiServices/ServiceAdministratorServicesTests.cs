@@ -186,6 +186,14 @@ namespace Elrelia.Signer.Tests.ApiServices
             var expanded = admin.GetExpandedReportFor(report);
             Assert.NotEmpty(expanded.Children);
 
+            // A child group is labelled with its own name.
+            string outer = "outer " + Guid.NewGuid();
+            TreeLogger.Instance.BeginReportGroup(outer);
+            TreeLogger.Instance.BeginReportGroup("inner group");
+            TreeLogger.Instance.FinalizeReportGroup(outer);
+            var group = admin.GetExpandedReportFor(admin.GetFilteredReports(true, true, true, true).Single(x => x.Contents == outer));
+            Assert.Equal("inner group", group.Children.Single(x => x.Children != null).Contents);
+
             // A failed sign files a header raised to the error level; a warning has its own level.
             string missing = Path.Combine(dir, "missing-" + Guid.NewGuid() + ".pdf");
             new SignWorker().Sign(missing, missing + ".out", new CertificateFile(TestEnv.SignerP12, TestEnv.Pin), SignConfiguration()).Wait();
@@ -286,7 +294,8 @@ namespace Elrelia.Signer.Tests.ApiServices
                 Assert.Equal("%PDF-signed", Encoding.ASCII.GetString(server.Uploads["/out?Filename=out.pdf"]));
 
                 File.WriteAllText(outbox, "%PDF-signed");
-                Assert.Equal(80003, admin.UploadFile(outbox, server.Url + "fail").Result.Code);
+                var failed = admin.UploadFile(outbox, server.Url + "fail").Result;
+                Assert.Equal((80003, 2), (failed.Code, failed.SuccessState));
             }
         }
     }
