@@ -75,6 +75,7 @@ namespace Elrelia.Signer.Enroll
                 var session = PKCS11Token.OpenSession(aSlot, (int) (SessionFlags.CKF_SERIAL_SESSION | SessionFlags.CKF_RW_SESSION));
                 if (session.Login(1, sessionData.Pass) != (int) PKCS11Rv.CKR_OK)
                 {
+                    aSlot.CloseAllSessions();
                     throw new Exception("Not Login Complete.");
                 }
 
@@ -107,14 +108,10 @@ namespace Elrelia.Signer.Enroll
                     throw new Exception("No hay token USB conectado.");
                 }
 
-                // int.MinValue means no slot was chosen. When more than one token is present, that
-                // value reaches the indexer and throws.
-                if (sessionData.Slot != int.MinValue)
+                // int.MinValue means no slot was chosen, which only a single token resolves.
+                if (sessionData.Slot != int.MinValue || slots.Length > 1)
                 {
-                    // Both conditions test the same thing, so an index equal to slots.Length
-                    // passes here and fails only when the slot is indexed below. A negative index
-                    // other than int.MinValue also passes.
-                    if (slots.Length < sessionData.Slot || sessionData.Slot > slots.Length)
+                    if (sessionData.Slot < 0 || sessionData.Slot >= slots.Length)
                         throw new Exception("Nro de Slot incorrecto. Slots existentes: " + string.Join("-", slots));
                 }
                 if (slots.Length == 1)
@@ -159,13 +156,14 @@ namespace Elrelia.Signer.Enroll
 
         private Session GetSession(Elrelia.Signer.Enroll.Pkcs11.Slot slot, TokenSessionData sessionData)
         {
-            // The session is cached in a static field and reused for every later call and every
-            // TokenManager instance. The PIN is used only on the first login, until CloseSession
-            // clears the field.
+            // The session is cached in a static field once logged in and reused for every later call
+            // and every TokenManager instance. The PIN is used only on the first successful login,
+            // until CloseSession clears the field.
             if (_session == null)
             {
-                _session = slot.Token.OpenSession(false);
-                _session.Login(UserType.CKU_USER, sessionData.Pass);
+                Session session = slot.Token.OpenSession(false);
+                session.Login(UserType.CKU_USER, sessionData.Pass);
+                _session = session;
             }
             return _session;
         }

@@ -98,9 +98,10 @@ namespace Elrelia.Signer.Enroll
             {
                 var session = PKCS11Token.OpenSession(aSlot, (int) (SessionFlags.CKF_SERIAL_SESSION | SessionFlags.CKF_RW_SESSION));
                 // The value 1 is passed as the user type, and any return code other than CKR_OK
-                // stops the work. The session opened above is not closed on this path.
+                // closes the sessions and stops the work.
                 if (session.Login(1, _sessionData.Pass) != (int) PKCS11Rv.CKR_OK)
                 {
+                    aSlot.CloseAllSessions();
                     throw new Exception("Not Login Complete.");
                 }
 
@@ -130,11 +131,10 @@ namespace Elrelia.Signer.Enroll
                     throw new Exception("No hay token USB conectado.");
                 }
 
-                if (_sessionData.Slot != int.MinValue)
+                // int.MinValue means no slot was chosen, which only a single token resolves.
+                if (_sessionData.Slot != int.MinValue || slots.Length > 1)
                 {
-                    // This check lets an index equal to the slot count through, so that index
-                    // throws only when it is used below.
-                    if (slots.Length < _sessionData.Slot || _sessionData.Slot > slots.Length)
+                    if (_sessionData.Slot < 0 || _sessionData.Slot >= slots.Length)
                         throw new Exception("Nro de Slot incorrecto. Slots existentes: " + string.Join("-", slots));
                 }
                 if (slots.Length == 1) {

@@ -239,6 +239,27 @@ namespace Elrelia.Signer.Tests.Enroll
         }
 
         [Fact]
+        public void TokenManagerLogsInWithTheRightPinAfterAWrongOne()
+        {
+            var manager = TokenManager.InitTokenManager();
+            var data = new TokenSessionData { Library = TestEnv.SoftHsmLibrary, Pass = "0000", Slot = SlotIndex };
+            try
+            {
+                var e = Assert.Throws<Pkcs11Exception>(() => manager.DoWithFirstSlotWhileLoggedIn(data, session => { }));
+                Assert.Equal(CKR.CKR_PIN_INCORRECT, e.RV);
+
+                // The session handed on is logged in: a second login is refused.
+                data.Pass = TestEnv.Pin;
+                e = Assert.Throws<Pkcs11Exception>(() => manager.DoWithFirstSlotWhileLoggedIn(data, session => session.Login(Elrelia.Signer.Enroll.Pkcs11.UserType.CKU_USER, TestEnv.Pin)));
+                Assert.Equal(CKR.CKR_USER_ALREADY_LOGGED_IN, e.RV);
+            }
+            finally
+            {
+                manager.CloseSession(data);
+            }
+        }
+
+        [Fact]
         public void GenerateKeyPairAndCsrWith004TemplatesRequestsTheSubjectAndAlternativeNames()
         {
             try
