@@ -144,6 +144,10 @@ namespace Elrelia.Signer.Service
                 {
                     dllName = tokens.Keys.ElementAt(l.position);
                 }
+                else
+                {
+                    return;
+                }
             }
             SecurePassForm spf;
             try
@@ -187,7 +191,7 @@ namespace Elrelia.Signer.Service
         private void ConfirmSelect()
         {
             SignWorker sw = new SignWorker();
-            Cert = new CertificateToken(this.certificateInToken);
+            Cert = this.certificateInToken == null ? null : new CertificateToken(this.certificateInToken);
             this.Close();
         }
 

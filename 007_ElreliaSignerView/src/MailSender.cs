@@ -91,7 +91,7 @@ namespace Elrelia.Signer.View
 			// Fields are not zero-padded: 9 h, 7 min and 3 s give "9:7:3". The date is
 			// day/month/year.
 			messageBody = messageBody + "\n" + Resources.ReportTimeOfSending + string.Format("{0}/{1}/{2} - {3}:{4}:{5}", now.Day, now.Month, now.Year, now.Hour, now.Minute, now.Second );
-			messageBody += Resources.Separator;
+			messageBody = messageBody + "\n" + Resources.Separator;
 			// The new block goes first, so the report text shown in the event log stays at the end
 			// of the mail.
 			baseMail.Body = messageBody + "\n" + this.baseMail.Body;

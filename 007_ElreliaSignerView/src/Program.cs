@@ -76,7 +76,7 @@ namespace Elrelia.Signer.View
 			{
 				try
 				{
-					System.Windows.Forms.MessageBox.Show(Resources.FatalError, Resources.FatalError + excp.Message,
+					System.Windows.Forms.MessageBox.Show(Resources.FatalError + excp.Message, Resources.FatalError,
 					MessageBoxButtons.OK, MessageBoxIcon.Stop);
 				}
 				finally

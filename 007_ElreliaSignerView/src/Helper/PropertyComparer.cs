@@ -12,14 +12,10 @@ namespace Elrelia.Signer.View.Helper
     {
         private PropertyDescriptor propertyDescriptor;
         private int reverse;
-        private readonly IComparer comparer;
+        private IComparer comparer;
         public PropertyComparer(PropertyDescriptor property, ListSortDirection direction)
         {
-            this.propertyDescriptor = property;
-            var comparerForPropertyType = typeof(Comparer<>).MakeGenericType(property.PropertyType);
-            // The property type is known only at run time, so Comparer<T>.Default is fetched by
-            // reflection. Compare throws if that type has no IComparable.
-            this.comparer = (IComparer)comparerForPropertyType.InvokeMember("Default", BindingFlags.Static | BindingFlags.GetProperty | BindingFlags.Public, null, null, null);
+            SetPropertyDescriptor(property);
             SetListSortDirection(direction);
         }
         public int Compare(T x, T y)
@@ -31,6 +27,10 @@ namespace Elrelia.Signer.View.Helper
         private void SetPropertyDescriptor(PropertyDescriptor descriptor)
         {
             propertyDescriptor = descriptor;
+            var comparerForPropertyType = typeof(Comparer<>).MakeGenericType(descriptor.PropertyType);
+            // The property type is known only at run time, so Comparer<T>.Default is fetched by
+            // reflection. Compare throws if that type has no IComparable.
+            this.comparer = (IComparer)comparerForPropertyType.InvokeMember("Default", BindingFlags.Static | BindingFlags.GetProperty | BindingFlags.Public, null, null, null);
         }
         private void SetListSortDirection(ListSortDirection direction)
         {

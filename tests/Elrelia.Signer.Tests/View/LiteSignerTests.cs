@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -14,6 +15,7 @@ using Elrelia.Signer.Core.Utils.CRLogger;
 using Elrelia.Signer.Service;
 using Elrelia.Signer.Tests.Support;
 using Elrelia.Signer.View;
+using Elrelia.Signer.View.Helper;
 using iTextSharp.text.pdf;
 using Xunit;
 using Resources = Elrelia.Signer.View.Properties.Resources;
@@ -78,6 +80,35 @@ namespace Elrelia.Signer.Tests.View
                 Assert.Contains("CN=Test Signer", cert.SigningCertificate.SubjectDN.ToString());
             }
         });
+
+        [Fact]
+        public void CertSelectFormContinuedWithoutACertificateSelectsNone() => UiThread.Run(() =>
+        {
+            SaveTokenConfiguration();
+            var answers = DialogAnswerer.Token(TestEnv.Pin);
+            answers["ListsForm"] = form => DialogAnswerer.Press(form, DialogResult.Cancel);
+            using (var answerer = new DialogAnswerer(answers))
+            using (var signer = new LiteSigner())
+            {
+                signer.ChooseCertificate();
+                Assert.Empty(answerer.Unexpected);
+                Assert.Null(signer.cert);
+            }
+        });
+
+        [Fact]
+        public void PropertyComparerSortsByTheNewPropertyAfterSetPropertyAndDirection()
+        {
+            var properties = TypeDescriptor.GetProperties(typeof(Tuple<int, string>));
+            var items = new List<Tuple<int, string>> { Tuple.Create(1, "b"), Tuple.Create(2, "a") };
+            var comparer = new PropertyComparer<Tuple<int, string>>(properties["Item1"], ListSortDirection.Descending);
+            items.Sort(comparer);
+            Assert.Equal(2, items[0].Item1);
+
+            comparer.SetPropertyAndDirection(properties["Item2"], ListSortDirection.Ascending);
+            items.Sort(comparer);
+            Assert.Equal("a", items[0].Item2);
+        }
 
         [Fact]
         public void SendReportMailsTheContactAndSystemBlockBeforeTheReport() => UiThread.Run(() =>
