@@ -63,9 +63,19 @@ namespace Elrelia.Signer.Core.Certificates
             }
         }
 
+        /// <summary>
+        /// The certificate that issued SigningCertificate: the next one of CertificatePath, or else the
+        /// one the "CA Issuers" access location serves, which must have signed SigningCertificate.
+        /// </summary>
         public X509Certificate GetIssuerCertificate()
         {
-            return this.SigningCertificate;
+            if (this.CertificatePath != null && this.CertificatePath.Count > 1)
+                return this.CertificatePath.ElementAt(1);
+
+            var caIssuersURL = GetAuthorityInformationAccess(AccessDescriptions.CA).AccessLocation.Name.ToString();
+            var issuer = new X509CertificateParser().ReadCertificate(HttpHelper.GetData(HttpHelper.GetInnerHtml(caIssuersURL)));
+            this.SigningCertificate.Verify(issuer.GetPublicKey());
+            return issuer;
         }
 
         public AccessDescription GetAuthorityInformationAccess(AccessDescriptions accessDescriptionType)
@@ -92,9 +102,12 @@ namespace Elrelia.Signer.Core.Certificates
                 var enumAccessDescription = authority_info_access.GetAccessDescriptions().GetEnumerator();
                 while (enumAccessDescription.MoveNext())
                 {
-                    authorityInformationAccess = (AccessDescription)enumAccessDescription.Current;
-                    if (authorityInformationAccess.AccessMethod.Id == accessDescriptionTypeOid)
+                    var accessDescription = (AccessDescription)enumAccessDescription.Current;
+                    if (accessDescription.AccessMethod.Id == accessDescriptionTypeOid)
+                    {
+                        authorityInformationAccess = accessDescription;
                         break;
+                    }
                 }
             }
             catch (Exception e)
@@ -112,7 +125,7 @@ namespace Elrelia.Signer.Core.Certificates
                 return null;
             }
 
-            byte[] bytes = cert.GetExtensionValue(new DerObjectIdentifier(oid)).GetOctets();
+            byte[] bytes = cert.GetExtensionValue(new DerObjectIdentifier(oid))?.GetOctets();
             if (bytes == null)
             {
                 return null;

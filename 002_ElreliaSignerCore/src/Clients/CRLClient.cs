@@ -13,10 +13,11 @@ namespace Elrelia.Signer.Core.Clients
         public void Verify(Elrelia.Signer.Core.Certificates.Certificate cert)
         {
             var urls = GetUrls(cert);
+            var issuerCert = cert.GetIssuerCertificate();
 
             foreach(var url in urls)
             {
-                VerifyCertificateCRLs(cert.SigningCertificate, url);
+                VerifyCertificateCRLs(cert.SigningCertificate, issuerCert, url);
             }
         }
 
@@ -24,7 +25,8 @@ namespace Elrelia.Signer.Core.Clients
         {
             List<string> urls = new List<string>();
 
-            Byte[] crldpExt = cert.SigningCertificate.GetExtensionValue(new Org.BouncyCastle.Asn1.DerObjectIdentifier(X509Extensions.CrlDistributionPoints.Id)).GetOctets();
+            Byte[] crldpExt = cert.SigningCertificate.GetExtensionValue(new Org.BouncyCastle.Asn1.DerObjectIdentifier(X509Extensions.CrlDistributionPoints.Id))?.GetOctets();
+            if (crldpExt == null) throw new Exception("No CRL distribution point in the certificate");
             Asn1InputStream oct = new Asn1InputStream(crldpExt);
             Asn1Object obj = oct.ReadObject();
 
@@ -38,9 +40,12 @@ namespace Elrelia.Signer.Core.Clients
             return urls;
         }
 
-        private void VerifyCertificateCRLs(X509Certificate cert, string url)
+        private void VerifyCertificateCRLs(X509Certificate cert, X509Certificate issuerCert, string url)
         {
             X509Crl crl = DownloadCRL(url);
+            // The CRL must be the issuer's: its issuer name and its signature by the issuer's key.
+            if (!crl.IssuerDN.Equivalent(cert.IssuerDN)) throw new Exception("CRL of another issuer");
+            crl.Verify(issuerCert.GetPublicKey());
             if (crl.IsRevoked(cert)) throw new Exception("Revoked Cert");
             if (crl.NextUpdate.Value < DateTime.Now) throw new Exception("Cert expired");
         }

@@ -41,19 +41,6 @@ namespace Elrelia.Signer.Core.Clients
 
             OcspReq request;
             byte[] answer;
-            if (cert.CertificatePath != null && cert.CertificatePath.Count > 1)
-            {
-                issuerCert = cert.CertificatePath.ElementAt(1);
-            }
-            else
-            {
-                var caIssuersURL = cert.GetAuthorityInformationAccess(Certificates.Certificate.AccessDescriptions.CA).AccessLocation.Name.ToString();
-
-                var innnerHtml = HttpHelper.GetInnerHtml(caIssuersURL);
-                var data = HttpHelper.GetData(innnerHtml);
-                var issuer = new X509CertificateParser().ReadCertificate(data);
-                issuerCert = issuer;
-            }
 
             request = GenerateOcspRequest(issuerCert, signerCert.SerialNumber);
 
@@ -86,6 +73,9 @@ namespace Elrelia.Signer.Core.Clients
                     throw new HandledException("Unknown certificate status", HandledException.Errors.OCSP_CERT_UNKNOWN);
                 }
             }
+
+            // Not one single response, or a status that is none of the above: the certificate's status was not given.
+            throw new HandledException(Resource.ErrorOCSPServer + " - No status for the certificate in response", HandledException.Errors.OCSP_SERIAL_MISMATCH);
         }
 
         private void ValidateResponse(OcspResp r, X509Certificate issuerCert)

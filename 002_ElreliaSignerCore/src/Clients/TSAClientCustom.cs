@@ -135,6 +135,8 @@ namespace Elrelia.Signer.Core.Clients
 
             // Handle the TSA response
             TimeStampResponse tsaResponse = new TimeStampResponse(response);
+            // The token must answer this request: its imprint, algorithm and nonce.
+            tsaResponse.Validate(new TimeStampRequest(requestBytes));
             TimeStampToken tsToken = tsaResponse.TimeStampToken;
 
             if (tsToken == null)
