@@ -71,9 +71,14 @@ namespace Elrelia.Signer.Core.Certificates
         /// </summary>
         public Byte[] GetSignature(Byte[] data)
         {
-            var result= tokenMannager.GenerateSignature(data, true, SigningCertificate, CertificatePath);
-            ReleaseToken();
-            return result;
+            try
+            {
+                return tokenMannager.GenerateSignature(data, true, SigningCertificate, CertificatePath);
+            }
+            finally
+            {
+                ReleaseToken();
+            }
            
         }
 

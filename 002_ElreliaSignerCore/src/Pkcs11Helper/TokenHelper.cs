@@ -26,8 +26,8 @@ namespace Elrelia.Signer.Core.Pkcs11Helper
         public static TokenCertificate ReadTokenCert(string certId, string pin, List<string> providers)
         {
             // Every certificate found is appended to CertificatePath, across all libraries and
-            // tokens. When certId matches more than once, the last match wins. With no match,
-            // Certificate and TokenAttributes keep their initial values.
+            // tokens. When certId matches more than once, the last match wins. With no match, or no
+            // key for the match, Certificate and TokenAttributes keep their initial values.
             var certificate = new TokenCertificate();
 
             foreach (var dllPath in providers)
@@ -53,10 +53,11 @@ namespace Elrelia.Signer.Core.Pkcs11Helper
                             certificate.CertificatePath.Add(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(tokenCertificate.Data));
                             if (tokenCertificate.Id == certId)
                             {
-                                // Keys are paired with certificates by position. This requires
-                                // privateKeys to hold at least as many entries as certificates, in
-                                // the same order.
-                                PrivateKey privateKey = privateKeys[i];
+                                // The key is the one that matches the certificate, as in GetCerts;
+                                // a certificate without its key on the token is skipped.
+                                PrivateKey privateKey = privateKeys.FirstOrDefault(x => tokenCertificate.Matches(x) == true);
+                                if (privateKey == null)
+                                    continue;
                                 certificate.TokenAttributes = new TokenAttributes(dllPath, token.SerialNumber, token.Label, pin, privateKey.Label, privateKey.Id);
                                 certificate.Certificate = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(tokenCertificate.Data);
                             }
@@ -91,9 +92,9 @@ namespace Elrelia.Signer.Core.Pkcs11Helper
 
                     foreach (var token in tokens)
                     {
-                        // Add throws on a repeated serial number, for example when two libraries
-                        // expose the same token. The value reads as "Label - Model (library key)".
-                        dict.Add(token.SerialNumber, $"{token.Label} - {token.Model} ({dllPath.Key})");
+                        // A serial number seen again, for example when two libraries expose the same
+                        // token, keeps the last library. The value reads as "Label - Model (library key)".
+                        dict[token.SerialNumber] = $"{token.Label} - {token.Model} ({dllPath.Key})";
                     }
                 }
             }
@@ -122,14 +123,14 @@ namespace Elrelia.Signer.Core.Pkcs11Helper
 
                     foreach (var token in tokens)
                     {
-                        // Same duplicate rule as GetTokens: a serial number seen twice throws.
-                        dict.Add(token.SerialNumber, new TokenDetail()
+                        // Same duplicate rule as GetTokens: a serial number seen twice keeps the last library.
+                        dict[token.SerialNumber] = new TokenDetail()
                         {
                             ID = token.SerialNumber,
                             TokenName = $"{token.Label} - {token.Model} ({dllPath.Key})",
                             LibraryName = dllPath.Key,
                             LibraryPath = dllPath.Value
-                        });
+                        };
                     }
                 }
             }

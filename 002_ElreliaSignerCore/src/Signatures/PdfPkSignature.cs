@@ -28,7 +28,7 @@ namespace Elrelia.Signer.Core.Signatures
 
         public void Close(IExternalSignature signature)
         {
-            ((Pkcs11RsaSignature)signature).Dispose();
+            (signature as System.IDisposable)?.Dispose();
         }
     }
 }

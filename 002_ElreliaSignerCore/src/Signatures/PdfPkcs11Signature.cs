@@ -82,7 +82,7 @@ namespace Elrelia.Signer.Core.Signatures
         {
             if (signature == null)
             {
-                var hashType = Net.Pkcs11Interop.PDF.HashAlgorithm.SHA1;
+                var hashType = Net.Pkcs11Interop.PDF.HashAlgorithm.SHA256;
                 signature = new Pkcs11RsaSignature(libraryPath, this.tokenSerial, this.tokenLabel, this.pin, this.ckaLabel, this.ckaId, hashType);
             }
             return signature;

@@ -58,7 +58,7 @@ namespace Elrelia.Signer.Core.Signatures
                 PdfPkcs11Signature pdfsig = (PdfPkcs11Signature)_pdfSignature;
                 pdfsig.CloseSignature();
             }
-            else if (_fileSignature != null &&
+            if (_fileSignature != null &&
                     _fileSignature is FilePkcs11Signature)
             {
                 FilePkcs11Signature filesig = (FilePkcs11Signature)_fileSignature;

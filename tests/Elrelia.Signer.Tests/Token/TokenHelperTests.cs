@@ -67,6 +67,37 @@ namespace Elrelia.Signer.Tests.Token
         }
 
         [Fact]
+        public void GetTokensAndDetailedTokensListATokenOnceWhenTwoLibrariesExposeIt()
+        {
+            var libraries = Libraries();
+            libraries.Add("SoftHSM again", TestEnv.SoftHsmLibrary);
+
+            Assert.Single(TokenHelper.GetTokens(libraries), x => x.Value.StartsWith("ElreliaTest - "));
+            Assert.Single(TokenHelper.GetDetailedTokens(libraries).Values, x => x.TokenName.StartsWith("ElreliaTest - "));
+        }
+
+        // The token also holds the CA certificate (id 00, no key), so each certificate's place differs from its key's.
+        [Fact]
+        public void ReadTokenCertPairsEachCertificateWithItsKeyBesideACaCertificate()
+        {
+            string module = "--module " + TestEnv.SoftHsmLibrary + " --token-label ElreliaTest --login --pin " + TestEnv.Pin;
+            TestEnv.Run("pkcs11-tool", module + " --write-object \"" + Path.Combine(TestEnv.Dir, "ca.der") + "\" --type cert --id 00 --label \"Elrelia CA\"");
+            try
+            {
+                var other = TokenHelper.ReadTokenCert("02", TestEnv.Pin, Libraries().Values.ToList());
+                var signer = TokenHelper.ReadTokenCert("01", TestEnv.Pin, Libraries().Values.ToList());
+
+                Assert.Equal(3, other.CertificatePath.Count);
+                Assert.Equal((Cert("other"), "Elrelia Other", "02"), (other.Certificate, other.TokenAttributes.CkaLabel, other.TokenAttributes.CkaId));
+                Assert.Equal((Cert("signer"), "Elrelia Signer", "01"), (signer.Certificate, signer.TokenAttributes.CkaLabel, signer.TokenAttributes.CkaId));
+            }
+            finally
+            {
+                TestEnv.Run("pkcs11-tool", module + " --delete-object --type cert --id 00");
+            }
+        }
+
+        [Fact]
         public void GetCertsWithAWrongPinFailsWithPinIncorrect()
         {
             var e = Assert.Throws<Pkcs11Exception>(() => TokenHelper.GetCerts(Libraries(), Serial(), "9999"));

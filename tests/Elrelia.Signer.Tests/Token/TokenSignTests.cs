@@ -4,6 +4,7 @@ using Elrelia.Signer.Core;
 using Elrelia.Signer.Core.Certificates;
 using Elrelia.Signer.Core.DataStructures;
 using Elrelia.Signer.Core.Pkcs11Helper;
+using Elrelia.Signer.Core.Signatures;
 using Elrelia.Signer.Tests.Support;
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.Cms;
@@ -68,6 +69,29 @@ namespace Elrelia.Signer.Tests.Token
         public void SignsAPdfOnTheToken()
         {
             AssertPdfSigned(Sign(new CertificateToken(signer), TestEnv.MakePdf(Path.Combine(dir, "doc.pdf"))));
+        }
+
+        [Fact]
+        public void TokenPdfSignatureDigestIsSha256AndVerifies()
+        {
+            string pdf = Sign(new CertificateToken(signer), TestEnv.MakePdf(Path.Combine(dir, "doc.pdf")));
+
+            AssertPdfSigned(pdf);
+            using (var reader = new PdfReader(pdf))
+                Assert.Equal("SHA256", reader.AcroFields.VerifySignature(reader.AcroFields.GetSignatureNames().Single()).GetHashAlgorithm());
+            Result verified = new VerifyWorker().Verify(pdf, config).Result;
+            Assert.True(verified.SuccessState == Result.RESULT_OK, verified.Message);
+        }
+
+        // The signature of a PKCS#12 certificate, closed the way the PDF signer closes the token's.
+        [Fact]
+        public void PdfPkSignatureClosesTheSignatureItGives()
+        {
+            var cert = new CertificateFile(TestEnv.SignerP12, TestEnv.Pin);
+            cert.ProcessCert();
+            var signature = new PdfPkSignature(cert);
+
+            signature.Close(signature.GetSignature());
         }
 
         [Fact]
