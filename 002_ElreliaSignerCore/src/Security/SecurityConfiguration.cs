@@ -1,3 +1,4 @@
+using System;
 using System.Security.Cryptography;
 using Elrelia.Signer.Core.Utils;
 using System.IO;
@@ -11,6 +12,7 @@ namespace Elrelia.Signer.Core.Security
     public class SecurityConfiguration
     {
         private static string FILENAME = "security-file";
+        private const int ITERATIONS = 100000;
         public static bool IsInitialized
         {
             get
@@ -52,7 +54,10 @@ namespace Elrelia.Signer.Core.Security
             SecurityConfiguration configuration = SecurityConfiguration.Load();
             if (configuration != null)
                 Restore();
-            string encryptPw = Encrypt(newPassword);
+            byte[] salt = new byte[16];
+            using (var random = RandomNumberGenerator.Create())
+                random.GetBytes(salt);
+            string encryptPw = Encrypt(newPassword, Convert.ToBase64String(salt));
             SecurityConfiguration securityConfigurationFile = new SecurityConfiguration(encryptPw);
             XmlHelper.SetXMLForObject(securityConfigurationFile, FILENAME);
         }
@@ -61,7 +66,9 @@ namespace Elrelia.Signer.Core.Security
         {
             LogHelper.Log.Info("Validating password");
             var securityConfigurationFile = SecurityConfiguration.Load();
-            string inputEncryptPw = Encrypt(password);
+            // A password stored before the salted hash is a bare SHA-256, without "salt:".
+            string stored = securityConfigurationFile?.Password ?? string.Empty;
+            string inputEncryptPw = Encrypt(password, stored.Contains(":") ? stored.Substring(0, stored.IndexOf(':')) : null);
 
             if (securityConfigurationFile == null || securityConfigurationFile.Password != inputEncryptPw)
                 return false;
@@ -77,12 +84,20 @@ namespace Elrelia.Signer.Core.Security
             Configuration.Restore();
         }
 
-        private static string Encrypt(string password)
+        /// <summary>
+        /// With a salt (Base64), "salt:" and the PBKDF2 (SHA-256) hash of the password; without one, the
+        /// bare SHA-256 that older files hold.
+        /// </summary>
+        private static string Encrypt(string password, string salt = null)
         {
             byte[] bytesInput = System.Text.Encoding.UTF8.GetBytes(password);
-            SHA256Managed sha256 = new SHA256Managed();
-            byte[] uniqueMachineValue = sha256.ComputeHash(bytesInput);
-            string encodedValue = string.Empty;
+            byte[] uniqueMachineValue;
+            if (salt == null)
+                uniqueMachineValue = new SHA256Managed().ComputeHash(bytesInput);
+            else
+                using (var pbkdf2 = new Rfc2898DeriveBytes(bytesInput, Convert.FromBase64String(salt), ITERATIONS, HashAlgorithmName.SHA256))
+                    uniqueMachineValue = pbkdf2.GetBytes(32);
+            string encodedValue = salt == null ? string.Empty : salt + ":";
             foreach (byte b in uniqueMachineValue)
             {
                 encodedValue += string.Format("{0:x2}", b);
