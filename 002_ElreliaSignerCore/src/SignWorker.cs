@@ -18,6 +18,7 @@ namespace Elrelia.Signer.Core
             return await Task.Run(() =>
             {
                 TreeLogger logger = TreeLogger.Instance;
+                signatureData = signatureData ?? Configuration.Load();
                 var caption = string.Format(Resource.SignStart, input == null ? "<empty>" : input);
                 logger.BeginReportGroup(caption);
                 List<Result> process;
@@ -30,6 +31,9 @@ namespace Elrelia.Signer.Core
                 {
                     process = new List<Result> { new Result(-1000) { SuccessState = Result.RESULT_FAIL, Message = e.Message, HandledException = e } };
                     logger.ReportException(e);
+                    // No signing with a certificate that failed; closing the caption closes the groups left open under it.
+                    logger.FinalizeReportGroup(caption);
+                    return new Result(process);
                 }
                 
                 Result sign;
@@ -68,6 +72,7 @@ namespace Elrelia.Signer.Core
             {
                 List<Result> results = new List<Result>();
                 TreeLogger logger = TreeLogger.Instance;
+                signatureData = signatureData ?? Configuration.Load();
                 string caption = string.Format(Resource.MultipleSign, inputs.Count);
                 logger.BeginReportGroup(caption);
 
@@ -223,7 +228,6 @@ namespace Elrelia.Signer.Core
 
                 logger.ReportProgress(Resource.Done, false);
                 logger.FinalizeReportGroup(Resource.SigningDocument);
-                logger.FinalizeReportGroup(Resource.SignStart);
             }
             catch (HandledException ex)
             {

@@ -185,7 +185,7 @@ namespace Elrelia.Signer.Core.Signers
         {
             PdfSignatureAppearance appearance = stamper.SignatureAppearance;
             int page = 1;
-            if (signatureData.Appareance.Page == "0")
+            if (signatureData?.Appareance?.Page == "0")
             {
                 page = stamper.Reader.NumberOfPages;
             }
@@ -208,10 +208,10 @@ namespace Elrelia.Signer.Core.Signers
                                             tmp.Height;
 
                     //Se calcula por posicion
-                    Rectangle cropBox = stamper.Reader.GetCropBox(1);
+                    Rectangle cropBox = stamper.Reader.GetCropBox(page);
                     float x,y,x1,y1;
-                    int moveXby = (int)(stamper.Reader.GetPageSize(1).Width * signatureData.Appareance.PositionX / 100.0);
-                    int moveYby = (int)(stamper.Reader.GetPageSize(1).Height * signatureData.Appareance.PositionY / 100.0);
+                    int moveXby = (int)(stamper.Reader.GetPageSize(page).Width * signatureData.Appareance.PositionX / 100.0);
+                    int moveYby = (int)(stamper.Reader.GetPageSize(page).Height * signatureData.Appareance.PositionY / 100.0);
 
                     x = cropBox.Left + moveXby;
                     x1 = cropBox.GetLeft(calculatedwidth) + moveXby;

@@ -168,5 +168,35 @@ namespace Elrelia.Signer.Tests.CoreLibrary
             Assert.Contains(reports, r => r.Contents == "Verifica certificato" && r.nodeRef.parent != null);
             Assert.Contains(reports, r => r.Contents == "Firmato con successo" && r.nodeRef.parent.parent != null);
         }
+
+        [Fact]
+        public void SignWithoutConfigurationUsesTheStoredOne()
+        {
+            config.Save();
+            try
+            {
+                string input = Text("stored.txt"), output = Path.Combine(dir, "stored_signed.txt");
+                Result result = new SignWorker().Sign(input, output, FileCert()).Result;
+                Assert.NotEqual(Result.RESULT_FAIL, result.SuccessState);
+                AssertDetachedSigned(input, output);
+            }
+            finally
+            {
+                Configuration.Restore();
+            }
+        }
+
+        [Fact]
+        public void SignsPdfWithoutAppearanceSettings()
+        {
+            config.Appareance = null;
+            string output = Path.Combine(dir, "no_appearance.pdf");
+
+            Result result = Sign(TestEnv.MakePdf(Path.Combine(dir, "doc.pdf")), output, FileCert());
+
+            Assert.NotEqual(Result.RESULT_FAIL, result.SuccessState);
+            using (var reader = new PdfReader(output))
+                Assert.True(reader.AcroFields.VerifySignature(reader.AcroFields.GetSignatureNames().Single()).Verify());
+        }
     }
 }
