@@ -6,6 +6,7 @@ using Elrelia.Signer.Core;
 using Elrelia.Signer.Core.Certificates;
 using Elrelia.Signer.Core.DataStructures;
 using Elrelia.Signer.Core.Utils.CRLogger;
+using Elrelia.Signer.Core.Utils.CRLogger.Models;
 using Elrelia.Signer.Tests.Support;
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.Cms;
@@ -197,6 +198,71 @@ namespace Elrelia.Signer.Tests.CoreLibrary
             Assert.NotEqual(Result.RESULT_FAIL, result.SuccessState);
             using (var reader = new PdfReader(output))
                 Assert.True(reader.AcroFields.VerifySignature(reader.AcroFields.GetSignatureNames().Single()).Verify());
+        }
+
+        [Fact]
+        public void ReportAfterASignIsAFreeHeader()
+        {
+            TreeLogger.Instance.PurgeAllRecords();
+            Sign(Text("free.txt"), Path.Combine(dir, "free_signed.txt"), FileCert());
+
+            TreeLogger.Instance.ReportProgress("after the sign");
+
+            Assert.Contains(TreeLogger.Instance.Reports, r => r.Contents == "after the sign" && r.IsHeader && r.nodeRef == null);
+        }
+
+        [Fact]
+        public void TreeLoggerGivesNullForANodeItDoesNotHold()
+        {
+            TreeLogger.Instance.PurgeAllRecords();
+            Sign(Text("ids.txt"), Path.Combine(dir, "ids_signed.txt"), FileCert());
+
+            Assert.NotNull(TreeLogger.Instance.GetReportFromIDs("1", 0));
+            Assert.Null(TreeLogger.Instance.GetReportFromIDs("7", 0));
+            Assert.Null(TreeLogger.Instance.GetReportFromIDs("1_40", 0));
+        }
+
+        [Fact]
+        public void SavedReportsFindTheirNodesWhenLoaded()
+        {
+            TreeLogger.Instance.PurgeAllRecords();
+            Sign(Text("reload.txt"), Path.Combine(dir, "reload_signed.txt"), FileCert());
+            string file = Path.Combine(dir, "reports.json");
+
+            JsonReportLoggerHandler.Save(file, TreeLogger.Instance.Reports);
+            List<Report> loaded = JsonReportLoggerHandler.Load(file);
+
+            Assert.NotEmpty(loaded);
+            Assert.All(loaded, r => Assert.Equal(r.NodeID, r.nodeRef?.id));
+            Assert.Contains(loaded, r => r.nodeRef != null && r.nodeRef.contents[r.ReportID].Contents == r.Contents);
+        }
+
+        [Fact]
+        public void ExportingANodeLeavesTheRestOfItsTree()
+        {
+            LogNode Node(int order, LogNode parent) => new LogNode
+            {
+                orderID = order, parent = parent, nodeName = "n" + order, children = new List<LogNode>(),
+                contents = new List<Report> { new Report { Contents = "r" + order } },
+            };
+            LogNode root = Node(1, null), first = Node(0, root), inner = Node(0, first), second = Node(1, root);
+            root.id = "1";
+            root.children.AddRange(new[] { first, second });
+            first.children.Add(inner);
+
+            string file = JsonNodeLoggerHandler.SaveForAttachment(first);
+            try
+            {
+                Assert.Contains("\"1_0_0\"", File.ReadAllText(file));
+                Assert.Same(root, first.parent);
+                Assert.Same(root, second.parent);
+                Assert.Null(second.id);
+                Assert.Equal("", second.contents[0].NodeID);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }

@@ -99,7 +99,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
 
         /// <summary>
         /// Exports a node and its subtree to the first unused NodeLog_N file, running the same
-        /// id-assigning and link-clearing walk as Save from this node.
+        /// id-assigning and link-clearing walk as Save over that subtree only.
         /// </summary>
         public static string SaveForAttachment(LogNode node)
         {
@@ -116,6 +116,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
             {
                 StreamWriter streamWriter = new StreamWriter(utilityFileStream);
                 var queueNode = node;
+                var nodeParent = node.parent;
                 List<LogNode> checkedNodes = new List<LogNode>();
                 while (queueNode != null)
                 {
@@ -132,7 +133,8 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                             }
                             queueNode.parent = null;
                         }
-                        queueNode = parentNode;
+                        // The walk ends at the exported node: its parent and siblings are not part of it.
+                        queueNode = queueNode == node ? null : parentNode;
                     }
                     else
                     {
@@ -142,6 +144,8 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                     }
                 }
                 string json = JsonConvert.SerializeObject(node);
+                // The node's own link is dropped only while it is written, so the tree it sits in stays whole.
+                node.parent = nodeParent;
                 streamWriter.Write(json);
                 streamWriter.Close();
             }

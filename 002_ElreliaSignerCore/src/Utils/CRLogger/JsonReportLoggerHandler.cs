@@ -25,7 +25,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                 toReturn = toReturn == null ? new List<Report>() : toReturn;
                 var nodeLogger = TreeLogger.Instance;
                 foreach (var report in toReturn)
-                    if (string.IsNullOrEmpty(report.NodeID))
+                    if (!string.IsNullOrEmpty(report.NodeID))
                         report.nodeRef = nodeLogger.RetrieveNodeForID(report.NodeID);
                 return toReturn;
             }

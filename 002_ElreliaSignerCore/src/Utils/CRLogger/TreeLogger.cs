@@ -312,7 +312,8 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
         /// <summary>
         /// The id is a path of child indexes joined by '_'. For example, "5_0_2" means the root
         /// with id "5", its child 0, then that child's child 2. Non-numeric parts make int.Parse
-        /// throw. The node is returned only if its stored id equals the id asked for.
+        /// throw. The node is returned only if its stored id equals the id asked for; an id naming no
+        /// saved root or child gives null.
         /// </summary>
         public LogNode RetrieveNodeForID(string id)
         {
@@ -323,12 +324,12 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                 return null;
             LogNode toReturn = RetrieveTreeRootForID(queueLocs[0]);
             queueLocs.RemoveAt(0);
-            while (queueLocs.Count > 0)
+            while (toReturn != null && queueLocs.Count > 0)
             {
-                toReturn = toReturn.children[queueLocs[0]];
+                toReturn = queueLocs[0] < toReturn.children.Count ? toReturn.children[queueLocs[0]] : null;
                 queueLocs.RemoveAt(0);
             }
-            if (toReturn.id == id)
+            if (toReturn != null && toReturn.id == id)
                 return toReturn;
             else
                 return null;
