@@ -43,9 +43,10 @@ namespace Elrelia.Signer.Core.Utils
                 // Watermark takes this percentage of the content width and the text gets the rest;
                 // 30% of 788 gives 236 and 551, with truncation dropping a pixel.
                 var watermarkSize = new Size((int)(template.WatermarkSpacePercentage / 100f * scaledContentSize.Width), scaledContentSize.Height);
-                var textSize = new Size((int)((1 - (template.WatermarkSpacePercentage / 100f)) * scaledContentSize.Width), scaledContentSize.Height);
+                // Over a background watermark the text has the whole content area.
+                var textSize = template.WatermarkPosition == AppearanceTemplate.WatermarkPositioning.BACKGROUND_IMAGE_WITH_DEFAULT_TEXT_FORMATTING ? scaledContentSize : new Size((int)((1 - (template.WatermarkSpacePercentage / 100f)) * scaledContentSize.Width), scaledContentSize.Height);
                 // When IgnoresText is set, textImage stays null and the side-by-side cases below
-                // pass that null into MergeImagesInLine.
+                // merge the watermark alone.
                 Image textImage = template.IgnoresText ? null : DrawTextWrapped(text, template, textSize);
 
                 // Size accounting for margins of watermark
@@ -59,6 +60,7 @@ namespace Elrelia.Signer.Core.Utils
 
                 // Add margins to image(scaling the image in the process)
                 Image resizedWatermarkWithMargins = AddMargins(resizedWatermark, template.WatermarkTopBottomMargin, template.WatermarkLeftRightMargin, template.BackgroundColor);
+                resizedWatermark.Dispose();
                 Image combinedImage = null;
 
                 // Only these three positions set combinedImage; any other value leaves it null
@@ -66,20 +68,32 @@ namespace Elrelia.Signer.Core.Utils
                 switch (template.WatermarkPosition)
                 {
                     case AppearanceTemplate.WatermarkPositioning.LOW_TEXT_HIGH_IMAGE: //Image on left, text on right
-                        combinedImage = MergeImagesInLine(new Image[] { resizedWatermarkWithMargins, textImage }, Color.White, VerticalAlign.Center); // Staple them together
+                        combinedImage = MergeImagesInLine(new Image[] { resizedWatermarkWithMargins, textImage }.Where(x => x != null).ToArray(), Color.White, VerticalAlign.Center); // Staple them together
                         break;
                     case AppearanceTemplate.WatermarkPositioning.HIGH_TEXT_LOW_IMAGE: //Text on left, Image on right
-                        combinedImage = MergeImagesInLine(new Image[] { textImage, resizedWatermarkWithMargins }, Color.White, VerticalAlign.Center); // Staple them together
+                        combinedImage = MergeImagesInLine(new Image[] { textImage, resizedWatermarkWithMargins }.Where(x => x != null).ToArray(), Color.White, VerticalAlign.Center); // Staple them together
                         break;
                     case AppearanceTemplate.WatermarkPositioning.BACKGROUND_IMAGE_WITH_DEFAULT_TEXT_FORMATTING: //Image in background
-                        // Both branches place the image and text side by side rather than layered,
-                        // so the only difference is whether the text is included.
+                        // With text, the text is drawn over the watermark, both centred on a canvas as
+                        // large as the larger of them; the text's white background is left out.
                         if (!template.IgnoresText)
-                            combinedImage = MergeImagesInLine(new Image[] { resizedWatermarkWithMargins, textImage }, Color.White, VerticalAlign.Center); // Overlay them
+                        {
+                            combinedImage = new Bitmap(Math.Max(resizedWatermarkWithMargins.Width, textImage.Width), Math.Max(resizedWatermarkWithMargins.Height, textImage.Height));
+                            using (var graphics = Graphics.FromImage(combinedImage))
+                            using (var whiteAsClear = new ImageAttributes())
+                            {
+                                whiteAsClear.SetColorKey(Color.White, Color.White);
+                                graphics.Clear(Color.White);
+                                graphics.DrawImage(resizedWatermarkWithMargins, new Rectangle((combinedImage.Width - resizedWatermarkWithMargins.Width) / 2, (combinedImage.Height - resizedWatermarkWithMargins.Height) / 2, resizedWatermarkWithMargins.Width, resizedWatermarkWithMargins.Height));
+                                graphics.DrawImage(textImage, new Rectangle((combinedImage.Width - textImage.Width) / 2, (combinedImage.Height - textImage.Height) / 2, textImage.Width, textImage.Height), 0, 0, textImage.Width, textImage.Height, GraphicsUnit.Pixel, whiteAsClear); // Overlay them
+                            }
+                        }
                         else
                             combinedImage = MergeImagesInLine(new Image[] { resizedWatermarkWithMargins }, Color.White, VerticalAlign.Center); // Just use image with white background
                         break;
                 }
+                resizedWatermarkWithMargins.Dispose();
+                textImage?.Dispose();
 
                 // Determine vertical & horizontal whitespace
                 var horizontalWhitespace = scaledContentSize.Width - combinedImage.Width;
@@ -88,13 +102,13 @@ namespace Elrelia.Signer.Core.Utils
                 var verticalWhitespace = scaledContentSize.Height - combinedImage.Height;
 
                 // Add whitespace to make output the same size as signature box size(with base 4 scaling)
-                combinedImage = AddMargins(combinedImage, verticalWhitespace, 0, 0, horizontalWhitespace, Color.White);
+                combinedImage = Replace(combinedImage, AddMargins(combinedImage, verticalWhitespace, 0, 0, horizontalWhitespace, Color.White));
 
                 // Border
-                combinedImage = AddMargins(combinedImage, template.BorderWidth, template.BorderWidth, template.BorderColor);
+                combinedImage = Replace(combinedImage, AddMargins(combinedImage, template.BorderWidth, template.BorderWidth, template.BorderColor));
 
                 // Background
-                return AddMargins(combinedImage, template.BorderWidth * 2, template.BorderWidth * 2, Color.White);
+                return Replace(combinedImage, AddMargins(combinedImage, template.BorderWidth * 2, template.BorderWidth * 2, Color.White));
             }
             else
             {
@@ -116,13 +130,13 @@ namespace Elrelia.Signer.Core.Utils
                     var verticalWhitespace = scaledContentSize.Height - textImage.Height;
 
                     // Add whitespace to make output the same size as signature box size(with base 4 scaling)
-                    textImage = AddMargins(textImage, verticalWhitespace, 0, 0, horizontalWhitespace, Color.White);
+                    textImage = Replace(textImage, AddMargins(textImage, verticalWhitespace, 0, 0, horizontalWhitespace, Color.White));
 
                     // Border
-                    textImage = AddMargins(textImage, template.BorderWidth, template.BorderWidth, template.BorderColor);
+                    textImage = Replace(textImage, AddMargins(textImage, template.BorderWidth, template.BorderWidth, template.BorderColor));
 
                     // Background
-                    return AddMargins(textImage, template.BorderWidth * 2, template.BorderWidth * 2, Color.White);
+                    return Replace(textImage, AddMargins(textImage, template.BorderWidth * 2, template.BorderWidth * 2, Color.White));
                 }
                 else
                 {
@@ -162,6 +176,7 @@ namespace Elrelia.Signer.Core.Utils
                 var fontWidth = (float)fontTestingImage.Width / FontTester.Length;
                 // Height per line is image height divided by line count, which is 3 here.
                 var fontHeight = (float)fontTestingImage.Height / (fontTestText.Count(x => x == '\n') + 1);
+                fontTestingImage.Dispose();
 
                 var lastSpace = -1;
                 var lastWrap = -1;
@@ -195,7 +210,9 @@ namespace Elrelia.Signer.Core.Utils
                 }
 
                 // Create image with transparent background
-                finalTextImage = AddMargins(DrawText(wrappedText, scaledFont, Color.Black, Color.Transparent), 0, 0, Color.White);
+                finalTextImage?.Dispose();
+                using (var drawnText = DrawText(wrappedText, scaledFont, Color.Black, Color.Transparent))
+                    finalTextImage = AddMargins(drawnText, 0, 0, Color.White);
 
                 // Check if text is confined or not
                 if (finalTextImage.Height > textBoxSize.Height)
@@ -203,8 +220,11 @@ namespace Elrelia.Signer.Core.Utils
                     // Leading and trailing whitespace can add height, so the text is drawn again
                     // trimmed before the fit check.
                     wrappedText = wrappedText.Trim();
-                    finalTextImage = AddMargins(DrawText(wrappedText, scaledFont, Color.Black, Color.Transparent), 0, 0, Color.White);
+                    finalTextImage.Dispose();
+                    using (var drawnText = DrawText(wrappedText, scaledFont, Color.Black, Color.Transparent))
+                        finalTextImage = AddMargins(drawnText, 0, 0, Color.White);
                 }
+                scaledFont.Dispose();
 
                 if (finalTextImage.Width <= textBoxSize.Width && finalTextImage.Height <= textBoxSize.Height) //return data if it fits in both width and height
                     shouldContinue = false;
@@ -254,6 +274,7 @@ namespace Elrelia.Signer.Core.Utils
 
             // Dispose temporary objects
             textBrush.Dispose();
+            upscaledFont.Dispose();
             graphics.Dispose();
 
             return bitmap;
@@ -436,6 +457,15 @@ namespace Elrelia.Signer.Core.Utils
             graphics.Dispose();
 
             return newImage;
+        }
+
+        /// <summary>
+        /// Disposes the image a step replaced and returns the step's result
+        /// </summary>
+        private static Image Replace(Image replaced, Image result)
+        {
+            replaced.Dispose();
+            return result;
         }
 
         public static float RecalculateImageHeight(float originalHeight, AppearanceTemplate config, int missingLines = 0)

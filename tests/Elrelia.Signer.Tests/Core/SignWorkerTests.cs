@@ -1,10 +1,12 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Elrelia.Signer.Core;
 using Elrelia.Signer.Core.Certificates;
 using Elrelia.Signer.Core.DataStructures;
+using Elrelia.Signer.Core.Utils;
 using Elrelia.Signer.Core.Utils.CRLogger;
 using Elrelia.Signer.Core.Utils.CRLogger.Models;
 using Elrelia.Signer.Tests.Support;
@@ -262,6 +264,59 @@ namespace Elrelia.Signer.Tests.CoreLibrary
             finally
             {
                 File.Delete(file);
+            }
+        }
+
+        private readonly AppearanceTemplate WatermarkTemplate = new AppearanceTemplate
+        {
+            WatermarkTopBottomMargin = 2, WatermarkLeftRightMargin = 2, WatermarkSpacePercentage = 40, BorderWidth = 2,
+        };
+
+        private static Bitmap RedWatermark()
+        {
+            var watermark = new Bitmap(400, 100);
+            watermark.SetResolution(96, 96);
+            using (var graphics = Graphics.FromImage(watermark))
+                graphics.Clear(Color.Red);
+            return watermark;
+        }
+
+        private static bool IsRed(Color c) => c.R > 200 && c.G < 60 && c.B < 60;
+
+        [Theory]
+        [InlineData(AppearanceTemplate.WatermarkPositioning.LOW_TEXT_HIGH_IMAGE)]
+        [InlineData(AppearanceTemplate.WatermarkPositioning.HIGH_TEXT_LOW_IMAGE)]
+        public void StampOfAWatermarkBesideIgnoredText(int position)
+        {
+            WatermarkTemplate.WatermarkPosition = position;
+            WatermarkTemplate.IgnoresText = true;
+
+            using (var stamp = (Bitmap)ImageGenerationHelper.DrawSignature(RedWatermark(), "Firmado por Elrelia Signer", WatermarkTemplate,
+                new Appearance { SignatureBoxWidth = 200, SignatureBoxHeight = 55 }))
+            {
+                Assert.Equal(new Size(800, 220), stamp.Size);
+                Assert.Contains(Enumerable.Range(0, stamp.Width), x => IsRed(stamp.GetPixel(x, stamp.Height - 20)));
+            }
+        }
+
+        [Fact]
+        public void BackgroundWatermarkLiesBehindTheText()
+        {
+            WatermarkTemplate.WatermarkPosition = AppearanceTemplate.WatermarkPositioning.BACKGROUND_IMAGE_WITH_DEFAULT_TEXT_FORMATTING;
+            WatermarkTemplate.IgnoresText = false;
+
+            using (var stamp = (Bitmap)ImageGenerationHelper.DrawSignature(RedWatermark(), "Firmado por Elrelia Signer con una firma de prueba del documento",
+                WatermarkTemplate, new Appearance { SignatureBoxWidth = 200, SignatureBoxHeight = 55 }))
+            {
+                Assert.Equal(new Size(800, 220), stamp.Size);
+                // Some letter of the text is drawn over the watermark: red lies on both sides of it in its row.
+                bool textOverWatermark = Enumerable.Range(0, stamp.Height).Any(y =>
+                {
+                    var row = Enumerable.Range(0, stamp.Width).Select(x => stamp.GetPixel(x, y)).ToList();
+                    int firstRed = row.FindIndex(IsRed), lastRed = row.FindLastIndex(IsRed);
+                    return Enumerable.Range(firstRed + 1, System.Math.Max(0, lastRed - firstRed - 1)).Any(x => row[x].R < 100 && row[x].G < 100 && row[x].B < 100);
+                });
+                Assert.True(textOverWatermark);
             }
         }
     }
