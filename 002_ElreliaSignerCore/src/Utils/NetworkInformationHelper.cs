@@ -37,10 +37,9 @@ namespace Elrelia.Signer.Core.Utils
         {
             get
             {
-                // Returns the adapter description of the first interface that is up, not a DNS
-                // name.
+                // Returns the machine's host name while an interface is up, else null.
                 var firstOrDefaultNetworkInterface = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault((net) => net.OperationalStatus == OperationalStatus.Up);
-                return firstOrDefaultNetworkInterface != null ? firstOrDefaultNetworkInterface.Description : null;
+                return firstOrDefaultNetworkInterface != null ? Dns.GetHostName() : null;
             }
         }
 
@@ -75,9 +74,8 @@ namespace Elrelia.Signer.Core.Utils
                     return null;
 
                 var host = Dns.GetHostEntry(Dns.GetHostName());
-                // Picks the first IPv4 address. With no IPv4 address, FirstOrDefault yields null
-                // and ToString throws.
-                var address = host.AddressList.FirstOrDefault((ip) => ip.AddressFamily == AddressFamily.InterNetwork).ToString();
+                // Picks the first IPv4 address; with none it returns null.
+                var address = host.AddressList.FirstOrDefault((ip) => ip.AddressFamily == AddressFamily.InterNetwork)?.ToString();
                 return address;
             }
         }

@@ -26,26 +26,32 @@ namespace Elrelia.Signer.Core.Utils
             // Always uses the same file, so each call overwrites the previous preview.
             string outputPath = GetAvailableTempPath();
 
-            f.OpenPdf(InputPath);
-            // Page numbers are 1-based. A negative value passes this check, and 0 means the last
-            // page.
-            if (f.PageCount > 0 && PageNumber <= f.PageCount)
+            try
             {
-                f.ImageOptions.ImageFormat = ImageFormat.Jpeg;
-                f.ImageOptions.Dpi = 120;
-                f.ImageOptions.JpegQuality = 90;
+                f.OpenPdf(InputPath);
+                // Page numbers are 1-based. A negative value passes this check, and 0 means the last
+                // page.
+                if (f.PageCount > 0 && PageNumber <= f.PageCount)
+                {
+                    f.ImageOptions.ImageFormat = ImageFormat.Jpeg;
+                    f.ImageOptions.Dpi = 120;
+                    f.ImageOptions.JpegQuality = 90;
 
-                if (PageNumber == 0)
-                    PageNumber = f.PageCount;
+                    if (PageNumber == 0)
+                        PageNumber = f.PageCount;
 
-                int result = f.ToImage(outputPath, PageNumber);
-                // The PDF is closed only on this path; when the page is out of range it is left
-                // open and null is returned.
-                f.ClosePdf();
+                    int result = f.ToImage(outputPath, PageNumber);
 
-                return outputPath;
+                    // A failed conversion gives null, as an out-of-range page does.
+                    return result == 0 ? outputPath : null;
+                }
+                return null;
             }
-            return null;
+            finally
+            {
+                // The PDF is closed on every path.
+                f.ClosePdf();
+            }
         }
 
         /// <summary>

@@ -13,11 +13,17 @@ namespace Elrelia.Signer.Core.Utils
             XmlSerializer xmlSerializer;
             xmlSerializer = new XmlSerializer(o.GetType());
             // The name is appended straight after APP_DATA_PATH, so it must carry its own
-            // separator if needed. An existing file is overwritten, and an exception leaves the
-            // writer open.
+            // separator if needed. An existing file is overwritten; the writer is closed even when
+            // serialization throws.
             textWriter = new StreamWriter(Constants.APP_DATA_PATH + filename);
-            xmlSerializer.Serialize(textWriter, o);
-            textWriter.Close();
+            try
+            {
+                xmlSerializer.Serialize(textWriter, o);
+            }
+            finally
+            {
+                textWriter.Close();
+            }
         }
 
         public static T GetObjectfromXML<T>(Type objectType, string filename)
