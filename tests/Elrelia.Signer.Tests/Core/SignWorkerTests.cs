@@ -1,11 +1,14 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Elrelia.Signer.Core;
 using Elrelia.Signer.Core.Certificates;
 using Elrelia.Signer.Core.DataStructures;
+using Elrelia.Signer.Core.Utils;
 using Elrelia.Signer.Core.Utils.CRLogger;
+using Elrelia.Signer.Core.Utils.CRLogger.Models;
 using Elrelia.Signer.Tests.Support;
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.Cms;
@@ -167,6 +170,154 @@ namespace Elrelia.Signer.Tests.CoreLibrary
             Assert.Contains(reports, r => r.IsHeader && r.nodeRef.parent == null);
             Assert.Contains(reports, r => r.Contents == "Verifica certificato" && r.nodeRef.parent != null);
             Assert.Contains(reports, r => r.Contents == "Firmato con successo" && r.nodeRef.parent.parent != null);
+        }
+
+        [Fact]
+        public void SignWithoutConfigurationUsesTheStoredOne()
+        {
+            config.Save();
+            try
+            {
+                string input = Text("stored.txt"), output = Path.Combine(dir, "stored_signed.txt");
+                Result result = new SignWorker().Sign(input, output, FileCert()).Result;
+                Assert.NotEqual(Result.RESULT_FAIL, result.SuccessState);
+                AssertDetachedSigned(input, output);
+            }
+            finally
+            {
+                Configuration.Restore();
+            }
+        }
+
+        [Fact]
+        public void SignsPdfWithoutAppearanceSettings()
+        {
+            config.Appareance = null;
+            string output = Path.Combine(dir, "no_appearance.pdf");
+
+            Result result = Sign(TestEnv.MakePdf(Path.Combine(dir, "doc.pdf")), output, FileCert());
+
+            Assert.NotEqual(Result.RESULT_FAIL, result.SuccessState);
+            using (var reader = new PdfReader(output))
+                Assert.True(reader.AcroFields.VerifySignature(reader.AcroFields.GetSignatureNames().Single()).Verify());
+        }
+
+        [Fact]
+        public void ReportAfterASignIsAFreeHeader()
+        {
+            TreeLogger.Instance.PurgeAllRecords();
+            Sign(Text("free.txt"), Path.Combine(dir, "free_signed.txt"), FileCert());
+
+            TreeLogger.Instance.ReportProgress("after the sign");
+
+            Assert.Contains(TreeLogger.Instance.Reports, r => r.Contents == "after the sign" && r.IsHeader && r.nodeRef == null);
+        }
+
+        [Fact]
+        public void TreeLoggerGivesNullForANodeItDoesNotHold()
+        {
+            TreeLogger.Instance.PurgeAllRecords();
+            Sign(Text("ids.txt"), Path.Combine(dir, "ids_signed.txt"), FileCert());
+
+            Assert.NotNull(TreeLogger.Instance.GetReportFromIDs("1", 0));
+            Assert.Null(TreeLogger.Instance.GetReportFromIDs("7", 0));
+            Assert.Null(TreeLogger.Instance.GetReportFromIDs("1_40", 0));
+        }
+
+        [Fact]
+        public void SavedReportsFindTheirNodesWhenLoaded()
+        {
+            TreeLogger.Instance.PurgeAllRecords();
+            Sign(Text("reload.txt"), Path.Combine(dir, "reload_signed.txt"), FileCert());
+            string file = Path.Combine(dir, "reports.json");
+
+            JsonReportLoggerHandler.Save(file, TreeLogger.Instance.Reports);
+            List<Report> loaded = JsonReportLoggerHandler.Load(file);
+
+            Assert.NotEmpty(loaded);
+            Assert.All(loaded, r => Assert.Equal(r.NodeID, r.nodeRef?.id));
+            Assert.Contains(loaded, r => r.nodeRef != null && r.nodeRef.contents[r.ReportID].Contents == r.Contents);
+        }
+
+        [Fact]
+        public void ExportingANodeLeavesTheRestOfItsTree()
+        {
+            LogNode Node(int order, LogNode parent) => new LogNode
+            {
+                orderID = order, parent = parent, nodeName = "n" + order, children = new List<LogNode>(),
+                contents = new List<Report> { new Report { Contents = "r" + order } },
+            };
+            LogNode root = Node(1, null), first = Node(0, root), inner = Node(0, first), second = Node(1, root);
+            root.id = "1";
+            root.children.AddRange(new[] { first, second });
+            first.children.Add(inner);
+
+            string file = JsonNodeLoggerHandler.SaveForAttachment(first);
+            try
+            {
+                Assert.Contains("\"1_0_0\"", File.ReadAllText(file));
+                Assert.Same(root, first.parent);
+                Assert.Same(root, second.parent);
+                Assert.Null(second.id);
+                Assert.Equal("", second.contents[0].NodeID);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        private readonly AppearanceTemplate WatermarkTemplate = new AppearanceTemplate
+        {
+            WatermarkTopBottomMargin = 2, WatermarkLeftRightMargin = 2, WatermarkSpacePercentage = 40, BorderWidth = 2,
+        };
+
+        private static Bitmap RedWatermark()
+        {
+            var watermark = new Bitmap(400, 100);
+            watermark.SetResolution(96, 96);
+            using (var graphics = Graphics.FromImage(watermark))
+                graphics.Clear(Color.Red);
+            return watermark;
+        }
+
+        private static bool IsRed(Color c) => c.R > 200 && c.G < 60 && c.B < 60;
+
+        [Theory]
+        [InlineData(AppearanceTemplate.WatermarkPositioning.LOW_TEXT_HIGH_IMAGE)]
+        [InlineData(AppearanceTemplate.WatermarkPositioning.HIGH_TEXT_LOW_IMAGE)]
+        public void StampOfAWatermarkBesideIgnoredText(int position)
+        {
+            WatermarkTemplate.WatermarkPosition = position;
+            WatermarkTemplate.IgnoresText = true;
+
+            using (var stamp = (Bitmap)ImageGenerationHelper.DrawSignature(RedWatermark(), "Firmado por Elrelia Signer", WatermarkTemplate,
+                new Appearance { SignatureBoxWidth = 200, SignatureBoxHeight = 55 }))
+            {
+                Assert.Equal(new Size(800, 220), stamp.Size);
+                Assert.Contains(Enumerable.Range(0, stamp.Width), x => IsRed(stamp.GetPixel(x, stamp.Height - 20)));
+            }
+        }
+
+        [Fact]
+        public void BackgroundWatermarkLiesBehindTheText()
+        {
+            WatermarkTemplate.WatermarkPosition = AppearanceTemplate.WatermarkPositioning.BACKGROUND_IMAGE_WITH_DEFAULT_TEXT_FORMATTING;
+            WatermarkTemplate.IgnoresText = false;
+
+            using (var stamp = (Bitmap)ImageGenerationHelper.DrawSignature(RedWatermark(), "Firmado por Elrelia Signer con una firma de prueba del documento",
+                WatermarkTemplate, new Appearance { SignatureBoxWidth = 200, SignatureBoxHeight = 55 }))
+            {
+                Assert.Equal(new Size(800, 220), stamp.Size);
+                // Some letter of the text is drawn over the watermark: red lies on both sides of it in its row.
+                bool textOverWatermark = Enumerable.Range(0, stamp.Height).Any(y =>
+                {
+                    var row = Enumerable.Range(0, stamp.Width).Select(x => stamp.GetPixel(x, y)).ToList();
+                    int firstRed = row.FindIndex(IsRed), lastRed = row.FindLastIndex(IsRed);
+                    return Enumerable.Range(firstRed + 1, System.Math.Max(0, lastRed - firstRed - 1)).Any(x => row[x].R < 100 && row[x].G < 100 && row[x].B < 100);
+                });
+                Assert.True(textOverWatermark);
+            }
         }
     }
 }
