@@ -45,6 +45,7 @@ namespace Elrelia.Signer.Service.Api.Controllers
         {
             ResultDTO processResult = null;
             EnrollModel resultForCreateCSR = null;
+            bool processed = false;
 
             EventAggregatorSingleton.Instance.GetEvent<EnrollRequestReceived>().Publish(new EnrollRequestPayload()
             {
@@ -59,14 +60,19 @@ namespace Elrelia.Signer.Service.Api.Controllers
                         // Set reult and processed model.
                         processResult = result;
                         resultForCreateCSR = model;
+                        processed = true;
                     }
                 }
             });
 
-            // Place the current thread in a wait state until it is pulsed by input activity
+            // Place the current thread in a wait state until the callback has run; a callback that
+            // ran before this point has already set the flag, so its pulse is not needed.
             lock (_lockObj)
             {
-                System.Threading.Monitor.Wait(_lockObj);
+                while (!processed)
+                {
+                    System.Threading.Monitor.Wait(_lockObj);
+                }
             }
             
             if (processResult.SuccessState != SuccessState.Success)
@@ -88,6 +94,7 @@ namespace Elrelia.Signer.Service.Api.Controllers
         {
             ResultDTO processResult = null;
             EnrollModel resultForImportCert = null;
+            bool processed = false;
 
             EventAggregatorSingleton.Instance.GetEvent<QuickEnrollRequestReceived>().Publish(new QuickEnrollRequestPayload()
             {
@@ -102,14 +109,19 @@ namespace Elrelia.Signer.Service.Api.Controllers
                         // Set reult and processed modeĺ.
                         processResult = result;
                         resultForImportCert = model;
+                        processed = true;
                     }
                 }
             });
 
-            // Place the current thread in a wait state until it is pulsed by input activity
+            // Place the current thread in a wait state until the callback has run; a callback that
+            // ran before this point has already set the flag, so its pulse is not needed.
             lock (_lockObj)
             {
-                System.Threading.Monitor.Wait(_lockObj);
+                while (!processed)
+                {
+                    System.Threading.Monitor.Wait(_lockObj);
+                }
             }
 
             if (processResult.SuccessState != SuccessState.Success)
