@@ -71,6 +71,8 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
         private string _certificateName;
 
         private readonly object _lockObj = new object();
+        // Set under _lockObj by CloseWebservice and cleared when a new worker thread is started.
+        private bool _closeRequested;
         private Action<ResultDTO, EnrollModel> _resultCallback;
 
         private EnrollModel _enrollResultModel;
@@ -117,7 +119,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
             _enrollResultModel = null;
 
             // Starts the background thread that builds the token context; CloseWebservice later
-            // depends on that context existing.
+            // exits that context and ends the thread.
             StartWebservice();
         }
 
@@ -323,8 +325,9 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
                     this._certificateFlat = responseModel.certificate;
 
                     // Slashes in the short date are replaced with dashes because '/' would be read
-                    // as a path separator in the backup file name.
-                    SaveCertificate("User_" + _username + "_Date_" + DateTime.Now.ToShortDateString().Replace('/', '-'), _certificateFlat);
+                    // as a path separator in the backup file name; the time of day keeps a second
+                    // download on the same day from overwriting a backup not yet installed.
+                    SaveCertificate("User_" + _username + "_Date_" + DateTime.Now.ToShortDateString().Replace('/', '-') + "_" + DateTime.Now.ToString("HHmmssfff"), _certificateFlat);
 
                     outputHandler("Certificate downloaded successfully.");
                     return new ResultDTO()
@@ -432,22 +435,23 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
             {
                 return;
             }
+            _closeRequested = false;
             _serviceThread = new Thread(() => EnrollWebservice());
             _serviceThread.IsBackground = true;
             _serviceThread.Start();
         }
 
         /// <summary>
-        /// Exits the context first, then pulses the lock so the waiting worker thread wakes and
-        /// ends. _context is assigned on the worker thread, so this relies on that thread having
-        /// already run.
+        /// Under the lock, marks the close, exits the context if the worker thread has made one,
+        /// then pulses so the waiting worker thread wakes and ends. A close that comes before the
+        /// worker thread takes the lock stops it from making the context at all.
         /// </summary>
         public void CloseWebservice()
         {
-            this._context.Exit(null, null);
-
             lock(_lockObj)
             {
+                _closeRequested = true;
+                this._context?.Exit(null, null);
                 Monitor.Pulse(_lockObj);
             }
         }
@@ -455,20 +459,26 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
         #region Private Methods
         /// <summary>
         /// Holds the lock while creating the context, then Monitor.Wait releases it and blocks
-        /// until CloseWebservice pulses. The pulse has to come after this Wait starts, or it is
-        /// lost and the thread keeps waiting.
+        /// until CloseWebservice has marked the close; the flag is checked before each wait, so a
+        /// close that came first is not missed.
         /// </summary>
         private void EnrollWebservice()
         {
             lock (_lockObj)
             {
-                //Load token config from config class
-                EnrollConfigurationDTO enrollConfig = _serviceAdministrator.LoadEnrollConfiguration();
+                if (!_closeRequested)
+                {
+                    //Load token config from config class
+                    EnrollConfigurationDTO enrollConfig = _serviceAdministrator.LoadEnrollConfiguration();
 
-                _context = new TokenApplicationContext(enrollConfig);
+                    _context = new TokenApplicationContext(enrollConfig);
+                }
 
                 //Wait for user action to close webservice.
-                Monitor.Wait(_lockObj);
+                while (!_closeRequested)
+                {
+                    Monitor.Wait(_lockObj);
+                }
             }
         }
 
@@ -665,9 +675,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
 
                 String publicKeyName = String.Format("{0} PublicKey", subject[X509Name.CN].ToString());
 
-                // The public key label is built from privateKeyString, so both labels hold the
-                // same text.
-                byte[] publicKeyInfo = Encoding.Default.GetBytes(privateKeyString);
+                byte[] publicKeyInfo = Encoding.Default.GetBytes(publicKeyName);
 
                 List<ObjectAttribute> publicKeyTemplate = new List<ObjectAttribute>();
 
@@ -827,7 +835,9 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
             string fullName = remoteCertificate.GetNameInfo(X509NameType.SimpleName, true);
             bytes = remoteCertificate.GetRawCertData();
 
-            return ImportCertificateInner(bytes, _selectedSlot);
+            // The session's slot, which GenerateCSRPairedKeys replaces when the token was
+            // reinserted; _selectedSlot may then be the disposed one.
+            return ImportCertificateInner(bytes, (Pkcs11Slot)_sessionData.SlotObject);
         }
 
         public ResultDTO ImportCertificateInner(Byte[] fileContent, Pkcs11Slot _selectedSlot)
