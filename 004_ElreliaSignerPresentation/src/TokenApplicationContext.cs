@@ -39,8 +39,11 @@ namespace Elrelia.Signer.Presentation
 
                 server = WebApp.Start<Startup>(url);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // No service listens, so the tray icon is taken away and the user is told why.
+                notifyIcon.Visible = false;
+                MessageBox.Show("No se pudo iniciar el servicio en " + url + ": " + e.Message, Constants.AppName + " - Enroll");
             }            
         }
 
