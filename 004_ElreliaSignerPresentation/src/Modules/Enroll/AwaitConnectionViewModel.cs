@@ -56,8 +56,12 @@ namespace Elrelia.Signer.Presentation.Modules.Enroll
             Waiting = true;
 
             // The handler runs on the UI thread, so the navigation that follows it can change the
-            // wizard view directly. The token is stored, but nothing shown here unsubscribes, so
-            // each visit to this step adds another subscription.
+            // wizard view directly. The view model is reused on each visit, so the previous visit's
+            // subscription is removed first and a request is handled once.
+            if (_subToken != null)
+            {
+                EventAggregatorSingleton.Instance.GetEvent<EnrollRequestReceived>().Unsubscribe(_subToken);
+            }
             _subToken = EventAggregatorSingleton.Instance.GetEvent<EnrollRequestReceived>()
                 .Subscribe((o) =>
                 {

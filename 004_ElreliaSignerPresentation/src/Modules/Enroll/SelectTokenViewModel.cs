@@ -93,10 +93,11 @@ namespace Elrelia.Signer.Presentation.Modules.Enroll
             _dialogCoordinatorService = dialogCoordinatorService;
             _enrollProcessService = enrollProcessService;
             ListTokenCommand = new DelegateCommand(ListTokens);
-            // Re-evaluates CanNavigateNext whenever the mode or selected slot changes, so Next
-            // stays disabled until a slot is chosen.
+            // Re-evaluates CanNavigateNext whenever the mode, selected token or selected slot
+            // changes, so Next stays disabled until a token and a slot are chosen.
             NavigateWizzardCommand
                 .ObservesProperty(() => IsTokenCertificate)
+                .ObservesProperty(() => SelectedToken)
                 .ObservesProperty(() => SelectedTokenSlot);
             this.StepRegion = RegionNames.StepEnrollRegion;
         }
@@ -126,6 +127,9 @@ namespace Elrelia.Signer.Presentation.Modules.Enroll
 
         public async void ListSlotsInToken()
         {
+            // The slot of the previous token (or of the list before a reload) is cleared, so Next
+            // never passes a slot that does not belong to the new session data.
+            SelectedTokenSlot = new KeyValuePair<Pkcs11Slot, string>();
             if (SelectedToken == null)
             {
                 return;
@@ -168,8 +172,14 @@ namespace Elrelia.Signer.Presentation.Modules.Enroll
             catch
             {
                 // Any failure while reading slots drops the token selection, which also keeps Next
-                // disabled.
+                // disabled, and the user is told.
                 SelectedToken = null;
+                try
+                {
+                    await _dialogCoordinatorService.ShowMessageAsync(this, "Token no disponible",
+                                    "No se pudieron leer los slots del token. Compruebe que el driver está instalado correctamente.");
+                }
+                catch { }
             }
             finally
             {
@@ -182,24 +192,26 @@ namespace Elrelia.Signer.Presentation.Modules.Enroll
             if (SelectedTokenSlot.Key == null) return;
             LoginDialogData result = await _dialogCoordinatorService.ShowLoginAsync(this, "Autenticación",
                 "Ingrese la contraseña del token", new LoginDialogSettings { ShouldHideUsername = true });
-            // A cancelled dialog returns null; the slot stays selected but no login was done.
-            if (result != null)
+            // A cancelled dialog returns null; with no password no login is done, so the selection
+            // is cleared as after a failed login.
+            if (result != null && result.Password != null)
             {
-                if (result.Password != null)
+                try
                 {
-                    try
-                    {
-                        SelectedTokenSlot.Key.Login(CKU.CKU_USER, result.Password);
-                    }
-                    catch (System.Exception ex)
-                    {
-                        await _dialogCoordinatorService.ShowMessageAsync(this, "Acceso inválido",
-                                        "La contraseña no es válida.");
-                        // Resetting to the default pair clears the selection so Next disables and
-                        // the PIN is not asked again.
-                        SelectedTokenSlot = new KeyValuePair<Pkcs11Slot, string>();
-                    }
+                    SelectedTokenSlot.Key.Login(CKU.CKU_USER, result.Password);
                 }
+                catch (System.Exception ex)
+                {
+                    await _dialogCoordinatorService.ShowMessageAsync(this, "Acceso inválido",
+                                    "La contraseña no es válida.");
+                    // Resetting to the default pair clears the selection so Next disables and
+                    // the PIN is not asked again.
+                    SelectedTokenSlot = new KeyValuePair<Pkcs11Slot, string>();
+                }
+            }
+            else
+            {
+                SelectedTokenSlot = new KeyValuePair<Pkcs11Slot, string>();
             }
         }
 
