@@ -363,12 +363,14 @@ namespace Elrelia.Signer.Presentation.Modules.Configuration
         {
             PreviewWidth = 210;
             PreviewHeight = 297;
-            PreviewPdf();
 
+            // The sign process's file is taken before rendering, so the preview shows it.
             if (IsPreview)
             {
                 PdfSource = _signProcessService.GetFileSource();
             }
+
+            PreviewPdf();
 
             var model = _configurationService.getSignatureConfigurationModel();
             SignaturePages = model.SignaturePages;
@@ -493,7 +495,7 @@ namespace Elrelia.Signer.Presentation.Modules.Configuration
 
         /// <summary>
         /// Converts the preview values back to stored units before the base save writes the
-        /// configuration; _saved stops a second run after the first save.
+        /// configuration; _saved stops a second run only until the save command clears it.
         /// </summary>
         public override void Save()
         {
@@ -512,8 +514,8 @@ namespace Elrelia.Signer.Presentation.Modules.Configuration
             SignatureConfigurationModel.Appearance.PositionX = AppearanceModel.PositionX;
 
             // Templates are reread from storage, so edits saved by the dialogs are kept rather
-            // than overwritten by this screen's list.
-            SignatureConfigurationModel.SignTemplates = _configurationService.getSignatureConfiguration().SignTemplates.Select(x => new SignTemplateModel
+            // than overwritten by this screen's list; a stored null list stays null.
+            SignatureConfigurationModel.SignTemplates = _configurationService.getSignatureConfiguration().SignTemplates?.Select(x => new SignTemplateModel
             {
                 Name = x.Name,
                 Subject = new SignTemplateKeysModel
@@ -544,6 +546,11 @@ namespace Elrelia.Signer.Presentation.Modules.Configuration
                 // The optional "preview" parameter must parse as a boolean, or bool.Parse throws;
                 // when it is true, Init takes the file from the sign process.
                 IsPreview = bool.Parse(navigationContext.Parameters["preview"].ToString());
+            }
+            else
+            {
+                // A navigation without it is not a preview, whatever an earlier one was.
+                IsPreview = false;
             }
             Init();
         }

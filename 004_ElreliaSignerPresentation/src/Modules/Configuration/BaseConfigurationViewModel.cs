@@ -15,8 +15,9 @@ namespace Elrelia.Signer.Presentation.Modules.Configuration
     public abstract class BaseConfigurationViewModel : BaseViewModel
     {
         /// <summary>
-        /// Set after a save and cleared on each entry, so one visit writes at most once even when
-        /// both the shared command and navigation trigger a save.
+        /// Set after a save; cleared on each entry and before each save through the save command
+        /// (the shared save and the save on leaving), so edits made after an earlier save are
+        /// written too.
         /// </summary>
         protected bool _saved;
 
@@ -62,7 +63,11 @@ namespace Elrelia.Signer.Presentation.Modules.Configuration
             IApplicationCommands applicationCommands) : base(regionManager)
         {
             _applicationCommands = applicationCommands;
-            _saveCommand = new DelegateCommand(Save);
+            _saveCommand = new DelegateCommand(() =>
+            {
+                _saved = false;
+                Save();
+            });
             _configurationService = configurationService;
             
         }
