@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
@@ -74,6 +75,10 @@ namespace Elrelia.Signer.Presentation.Modules.Sign
         private List<SignTemplateDTO> _templates;
         private SignTemplateDTO _selectedTemplate;
         private SignatureConfigurationModel _signatureConfigurationModel;
+
+        // Frees the GDI bitmap that Bitmap.GetHbitmap creates; nothing else releases it.
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         #region PrismProperties
 
@@ -245,8 +250,8 @@ namespace Elrelia.Signer.Presentation.Modules.Sign
 
         /// <summary>
         /// Lists the source PDF's signature fields and shows the selector only when at least one
-        /// exists. Read errors are swallowed, leaving the previous list and visibility as they
-        /// were.
+        /// exists. On a read error the previous document's list is cleared and the selector
+        /// hidden.
         /// </summary>
         void SetAcroFields()
         {
@@ -298,6 +303,8 @@ namespace Elrelia.Signer.Presentation.Modules.Sign
             }
             catch (Exception)
             {
+                AcroFields = new List<string>();
+                AcroFieldsVisibility = Visibility.Hidden;
             }
         }
         #region INavigationAware
@@ -369,21 +376,25 @@ namespace Elrelia.Signer.Presentation.Modules.Sign
             if (image != null)
             {
                 // The GDI bitmap is converted to a WPF BitmapSource so an ImageBrush can show it;
-                // the System.Drawing copy is disposed once converted.
+                // the GDI handle is deleted and the System.Drawing copy disposed once converted.
                 var bitmap = new Bitmap(image);
+                var hBitmap = bitmap.GetHbitmap();
                 var bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(
-                    bitmap.GetHbitmap(),
+                    hBitmap,
                     IntPtr.Zero,
                     Int32Rect.Empty,
                     BitmapSizeOptions.FromEmptyOptions());
 
+                DeleteObject(hBitmap);
                 bitmap.Dispose();
                 SignatureStamp = new ImageBrush(bitmapSource);
             }
 
-            // The preview view receives the resolved PDF path as a navigation parameter.
-            _regionManager.RequestNavigate(RegionNames.PreviewRegion, "SignaturePreview",
-                new NavigationParameters("path=" + _previewPdfPath));
+            // The preview view receives the resolved PDF path as a navigation parameter, added as a
+            // value so characters such as '&', '#', '%' or '=' in the path are kept.
+            var previewParameters = new NavigationParameters();
+            previewParameters.Add("path", _previewPdfPath);
+            _regionManager.RequestNavigate(RegionNames.PreviewRegion, "SignaturePreview", previewParameters);
         }
 
         private void QuickConfiguration()
