@@ -273,6 +273,14 @@ namespace Elrelia.Signer.Tests.ApiServices
             Assert.True(admin.Register("second secret"));
             Assert.True(admin.Login("second secret"));
             Assert.False(admin.Login("first secret"));
+
+            // The password is stored salted, not as its bare SHA-256; a file of that older form is still read.
+            string file = Constants.APP_DATA_PATH + "security-file";
+            string sha256 = string.Concat(System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("second secret")).Select(x => x.ToString("x2")));
+            Assert.DoesNotContain(sha256, File.ReadAllText(file));
+            File.WriteAllText(file, "<SecurityConfiguration><Password>" + sha256 + "</Password></SecurityConfiguration>");
+            Assert.True(admin.Login("second secret"));
+            Assert.False(admin.Login("first secret"));
         }
 
         [Fact]
