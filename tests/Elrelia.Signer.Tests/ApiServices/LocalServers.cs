@@ -27,11 +27,8 @@ namespace Elrelia.Signer.Tests.ApiServices
         {
             if (Environment.GetEnvironmentVariable("ELRELIA_SMTP_PORT") != null)
                 return;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
             Environment.SetEnvironmentVariable("ELRELIA_SMTP_HOST", "127.0.0.1");
-            Environment.SetEnvironmentVariable("ELRELIA_SMTP_PORT", ((IPEndPoint)probe.LocalEndpoint).Port.ToString());
-            probe.Stop();
+            Environment.SetEnvironmentVariable("ELRELIA_SMTP_PORT", TestEnv.FreePort().ToString());
         }
     }
 
@@ -94,10 +91,7 @@ namespace Elrelia.Signer.Tests.ApiServices
 
         public FileServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            Url = "http://127.0.0.1:" + TestEnv.FreePort() + "/";
             listener.Prefixes.Add(Url);
             listener.Start();
             Task.Run(() =>

@@ -49,10 +49,7 @@ namespace Elrelia.Signer.Tests.Service
             TargetToken = tokens.Values.ToList().FindIndex(x => x.StartsWith("ElreliaTest"));
             TargetCert = TokenHelper.GetCerts(libraries, tokens.Keys.ElementAt(TargetToken), TestEnv.Pin).FindIndex(x => x.Name == "Elrelia Signer");
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            WebUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            WebUrl = "http://127.0.0.1:" + TestEnv.FreePort() + "/";
             web.Prefixes.Add(WebUrl);
             web.Start();
             Task.Run(() => Serve());

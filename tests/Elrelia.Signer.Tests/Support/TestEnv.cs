@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Elrelia.Signer.Core;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -76,6 +78,16 @@ namespace Elrelia.Signer.Tests.Support
                 document.Close();
             }
             return path;
+        }
+
+        // A loopback port free at the time of the call.
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public static string Run(string file, string arguments)

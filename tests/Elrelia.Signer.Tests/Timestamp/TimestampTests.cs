@@ -244,10 +244,7 @@ namespace Elrelia.Signer.Tests.Timestamp
 
             public Responder(Func<byte[], byte[]> answer)
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-                probe.Stop();
+                Url = "http://127.0.0.1:" + TestEnv.FreePort() + "/";
                 listener.Prefixes.Add(Url);
                 listener.Start();
                 Task.Run(() =>
