@@ -237,7 +237,7 @@ namespace Elrelia.Signer.API
 
         Task<ResultDTO> UploadFile(String fileName, String destUrl);
 
-        String GetOutboxPath(string sourceUrl);
+        String GetOutboxPath(string fileName);
 
         String GetValidFileName(string source);
 

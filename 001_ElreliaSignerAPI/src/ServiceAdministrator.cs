@@ -59,7 +59,7 @@ namespace Elrelia.Signer.API
         /// <param name="securityService">
         /// The security Service.
         /// </param>
-        /// <param name="enrollConfigurationService">
+        /// <param name="enrollService">
         /// The enroll Service.
         /// </param>
         /// <param name="fileTransferService">
@@ -73,7 +73,7 @@ namespace Elrelia.Signer.API
             IReportingService reportingService,
             IVerificationService verificationService,
             ISecurityService securityService,
-            IEnrollService enrollConfigurationService,
+            IEnrollService enrollService,
             IFileTransferService fileTransferService
             )
         {
@@ -84,7 +84,7 @@ namespace Elrelia.Signer.API
             this.ReportingService = reportingService;
             this.ConfigurationService = configurationService;
             this.SecurityService = securityService;
-            this.EnrollService = enrollConfigurationService;
+            this.EnrollService = enrollService;
             this.FileTransferService = fileTransferService;
             // This runs on every construction, after the fields are set, and it is outside any try
             // block. If installing the root certificate throws, the exception escapes the
@@ -908,9 +908,9 @@ namespace Elrelia.Signer.API
             return this.FileTransferService.CheckRemoteFile(target);
         }
 
-        public string GetOutboxPath(string sourceUrl)
+        public string GetOutboxPath(string fileName)
         {
-            return FileTransferService.GetOutboxPath(sourceUrl);
+            return FileTransferService.GetOutboxPath(fileName);
         }
 
         #endregion

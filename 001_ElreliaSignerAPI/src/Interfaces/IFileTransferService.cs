@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Elrelia.Signer.API.Interfaces
 {
     /// <summary>
-    /// GetOutboxPath and GetValidFileName derive local names from remote URLs.
+    /// GetValidFileName derives a local name from a remote URL; GetOutboxPath places a file name in the outbox folder.
     /// </summary>
     public interface IFileTransferService
     {
@@ -20,6 +20,6 @@ namespace Elrelia.Signer.API.Interfaces
 
         bool CheckRemoteFile(string target);
 
-        String GetOutboxPath(string sourceUrl);
+        String GetOutboxPath(string fileName);
     }
 }

@@ -20,15 +20,15 @@ namespace Elrelia.Signer.API.Services
         IMapperService _mapperService;
 
         private IConfigurationService ConfigurationService { get; set; }
-        private IEnrollService EnrollConfigurationService { get; set; }
+        private IEnrollService EnrollService { get; set; }
 
         private Certificate SelectedCertificateEntity { get; set; }
         private CertificateDTO SelectedCertificateDTO { get; set; }
         private List<CertificateToken> LoadedTokenCertificates { get; set; }
-        public CertificateService(IConfigurationService configurationService, IEnrollService enrollConfigurationService, IMapperService mapperService)
+        public CertificateService(IConfigurationService configurationService, IEnrollService enrollService, IMapperService mapperService)
         {
             ConfigurationService = configurationService;
-            EnrollConfigurationService = enrollConfigurationService;
+            EnrollService = enrollService;
             _mapperService = mapperService;
         }
         public Dictionary<string, string> ListTokens(ConfigurationDTO configuration = null)
@@ -51,7 +51,7 @@ namespace Elrelia.Signer.API.Services
 
         public Dictionary<string, TokenDetailDTO> ListDetailedTokens(EnrollConfigurationDTO configuration = null)
         {
-            configuration = configuration ?? EnrollConfigurationService.LoadConfiguration();
+            configuration = configuration ?? EnrollService.LoadConfiguration();
             return TokenHelper.GetDetailedTokens(configuration.Providers.ToList().ToDictionary(x => x.Name, x => x.Hardware))
                 .ToDictionary(x => x.Key, x => _mapperService.Map<TokenDetail, TokenDetailDTO>(x.Value));
         }
@@ -68,7 +68,7 @@ namespace Elrelia.Signer.API.Services
         }
         public List<TokenCertificateDTO> ListCertificatesInToken(string tokenID, string tokenPassword = null, EnrollConfigurationDTO configuration = null)
         {
-            configuration = configuration ?? EnrollConfigurationService.LoadConfiguration();
+            configuration = configuration ?? EnrollService.LoadConfiguration();
             var providers = configuration.Providers.ToList().ToDictionary(x => x.Name, x => x.Hardware);
 
             LoadedTokenCertificates = TokenHelper.GetCerts(providers, tokenID, tokenPassword).Select(x => new CertificateToken(x)).ToList();

@@ -62,7 +62,7 @@ namespace Elrelia.Signer.API.Services
         /// </summary>
         public void SaveEnrollCertificateData(string certificate, string filename)
         {
-            // The file may name a subfolder (004 passes Certificates\<name>), which is created first.
+            // The file may name a subfolder (the enrolment process passes Certificates\<name>), which is created first.
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Constants.APP_DATA_PATH + filename));
             XmlHelper.SetXMLForObject(certificate, filename);
         }

@@ -35,14 +35,14 @@ namespace Elrelia.Signer.API.Services
                 // Success is reported with SuccessState 0 and "Ok".
                 return new ResultDTO()
                 {
-                    SuccessState = 0,
+                    SuccessState = (int)ResultDTO.ResultStates.Success,
                     Message = "Ok"
                 };
             }
             catch (Exception ex)
             {
                 // The failure result has the Failure state, with the code 80003 and the message.
-                var result = new Result(80003)
+                var result = new Result((int)Core.HandledException.Codes.RemoteFileUploadError)
                 {
                     SuccessState = Result.RESULT_FAIL,
                     HandledException = ex,

@@ -31,9 +31,9 @@ namespace Elrelia.Signer.API.Services {
 
                 // Store Mapper
                 cfg.CreateMap<CertificateStore, StoreCertificateDTO>()
-                .ForMember(dest => dest.Name, opt => opt.MapFrom(src => src.StoreCertificate.FriendlyName.ToString()))
-                .ForMember(dest => dest.SubjectDN, opt => opt.MapFrom(src => src.StoreCertificate.Subject.ToString()))
-                .ForMember(dest => dest.Description, opt => opt.MapFrom(src => src.StoreCertificate.Issuer.ToString()));
+                .ForMember(dest => dest.Name, opt => opt.MapFrom(src => src.StoreCertificate.FriendlyName))
+                .ForMember(dest => dest.SubjectDN, opt => opt.MapFrom(src => src.StoreCertificate.Subject))
+                .ForMember(dest => dest.Description, opt => opt.MapFrom(src => src.StoreCertificate.Issuer));
 
                 // Config Mapper
                 cfg.CreateMap<Core.Configuration, ConfigurationDTO>();

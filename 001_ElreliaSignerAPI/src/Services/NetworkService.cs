@@ -12,13 +12,11 @@ namespace Elrelia.Signer.API.Services {
         /// </summary>
         public NetServiceDTO Load() {
             Core.ServiceConfiguration serviceConfig = Core.ServiceConfiguration.Load();
-            var model = new NetServiceDTO() {
+            return new NetServiceDTO() {
                 filename = serviceConfig.filename,
                 AllowServices = serviceConfig.AllowServices,
                 ServiceHTTPSMode = serviceConfig.ServiceHTTPSMode,
             };
-
-            return model;
         }
 
         /// <summary>

@@ -141,9 +141,9 @@ namespace Elrelia.Signer.API.Services
             // Code 1001 matches ResultCodes.APIMissingCertificate, so CodeName resolves to that
             // name after mapping.
             if(certificate == null){
-                return _mapperService.Map<Core.DataStructures.Result,ResultDTO>(new Core.DataStructures.Result(1001)
+                return _mapperService.Map<Core.DataStructures.Result,ResultDTO>(new Core.DataStructures.Result((int)ResultDTO.ResultCodes.APIMissingCertificate)
                     { 
-                        SuccessState = 2,
+                        SuccessState = Core.DataStructures.Result.RESULT_FAIL,
                         Message = "No certificate provided.",
                         HandledException = new Exception("No certificate provided."),
                     });
@@ -158,13 +158,13 @@ namespace Elrelia.Signer.API.Services
             {
                 // The fallback result carries no code, so Codes stays empty and Code reads as 0,
                 // the same as Ok; check SuccessState, not Code.
-                var t = new Core.DataStructures.Result() //Catch unhandled errors.
+                var result = new Core.DataStructures.Result() //Catch unhandled errors.
                 {
-                    SuccessState = 2,
+                    SuccessState = Core.DataStructures.Result.RESULT_FAIL,
                     Message = "Fatal error ocurred during multisign process.",
                     HandledException = ex,
                 };
-                return _mapperService.Map<Core.DataStructures.Result, ResultDTO>(t);
+                return _mapperService.Map<Core.DataStructures.Result, ResultDTO>(result);
 
             }
         }
@@ -207,7 +207,7 @@ namespace Elrelia.Signer.API.Services
                 results = new List<Core.DataStructures.Result>();
                 results.Add(new Core.DataStructures.Result() //Catch unhandled errors.
                 {
-                    SuccessState = 2,
+                    SuccessState = Core.DataStructures.Result.RESULT_FAIL,
                     Message = "Fatal error ocurred during multisign process.",
                     HandledException = ex,
                 });

@@ -36,8 +36,8 @@ namespace Elrelia.Signer.API.Services
 
             Core.Configuration configuration = _mapperService.Map<ConfigurationDTO, Core.Configuration>(config);
 
-            Core.VerifyWorker signer = new Core.VerifyWorker();
-            var result = await signer.Verify(filePath, configuration, certificatePath); //Actual verify code.
+            Core.VerifyWorker verifier = new Core.VerifyWorker();
+            var result = await verifier.Verify(filePath, configuration, certificatePath); //Actual verify code.
             return _mapperService.Map<Core.DataStructures.Result, ResultDTO>(result);
             
         }
