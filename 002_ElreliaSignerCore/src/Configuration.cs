@@ -84,17 +84,17 @@ namespace Elrelia.Signer.Core
                         new Provider {
                             Hardware = Environment.SystemDirectory + "\\asepkcs.dll",
                             Name = "Athena Token USB",
-                            Key = 1
+                            Key = ProvidersKeys.Athena_Token_USB
                         },
                         new Provider {
                             Hardware = Environment.SystemDirectory + "\\etpkcs11.dll",
                             Name = "Safenet Token USB",
-                            Key = 2
+                            Key = ProvidersKeys.Safenet_Token_USB
                         },
                         new Provider {
                             Hardware = Environment.SystemDirectory + "\\eps2003csp11.dll",
                             Name = "Feitian ePass2003 Token",
-                            Key = 3
+                            Key = ProvidersKeys.Feitian_ePass2003_Token
                         }
                     },
                     Proxy = new ProxyConfiguration
@@ -104,7 +104,7 @@ namespace Elrelia.Signer.Core
                         ConnectionUsername = "",
                         ConnectionPassword = ""
                     },
-                    SelectedProviderKey = 1,
+                    SelectedProviderKey = ProvidersKeys.Athena_Token_USB,
                     Suffix = "_signed",
                     Version = Assembly.GetAssembly(typeof(Configuration)).GetName().Version.Major,
                     CheckCrl = true,
@@ -303,7 +303,7 @@ namespace Elrelia.Signer.Core
                     {
                         Name = "Left Optimized",
                         PreviewImage = "Template_Left_Optimized",
-                        WatermarkPosition = 2,
+                        WatermarkPosition = AppearanceTemplate.WatermarkPositioning.LOW_TEXT_HIGH_IMAGE,
                         BackgroundColor = Color.White,
                         TextFont = new iTextSharp.text.Font(iTextSharp.text.Font.TIMES_ROMAN, 12f, iTextSharp.text.Font.NORMAL),
                         WatermarkTopBottomMargin = 2,
@@ -318,7 +318,7 @@ namespace Elrelia.Signer.Core
                     {
                         Name = "Right Optimized",
                         PreviewImage = "Template_Right_Optimized",
-                        WatermarkPosition = 0,
+                        WatermarkPosition = AppearanceTemplate.WatermarkPositioning.HIGH_TEXT_LOW_IMAGE,
                         BackgroundColor = Color.White,
                         TextFont = new iTextSharp.text.Font(iTextSharp.text.Font.TIMES_ROMAN, 12f, iTextSharp.text.Font.NORMAL),
                         WatermarkTopBottomMargin = 2,
@@ -333,7 +333,7 @@ namespace Elrelia.Signer.Core
                     {
                         Name = "Watermark Only",
                         PreviewImage = "Template_Watermark_Only",
-                        WatermarkPosition = 5,
+                        WatermarkPosition = AppearanceTemplate.WatermarkPositioning.BACKGROUND_IMAGE_WITH_DEFAULT_TEXT_FORMATTING,
                         BackgroundColor = Color.White,
                         TextFont = new iTextSharp.text.Font(iTextSharp.text.Font.TIMES_ROMAN, 12f, iTextSharp.text.Font.NORMAL),
                         WatermarkTopBottomMargin = 2,

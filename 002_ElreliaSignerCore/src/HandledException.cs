@@ -8,7 +8,7 @@ namespace Elrelia.Signer.Core
         /// Defaults to 0, the value of Codes.Ok, so an exception built without a code reports
         /// success. The property is an int, so Codes values must be cast when passed in.
         /// </summary>
-        public int Code { get; set; } = 0;
+        public int Code { get; set; } = (int)Codes.Ok;
 
         /// <summary>
         /// Codes are grouped by ten-thousands per area: signer 1xxxx, certificate 2xxxx, token

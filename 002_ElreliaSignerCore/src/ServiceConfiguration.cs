@@ -43,7 +43,7 @@ namespace Elrelia.Signer.Core
             return result;
         }
         /// <summary>
-        /// The local signing service program (006) this process started, while it runs.
+        /// The local signing service program this process started, while it runs.
         /// </summary>
         private static Process service;
 

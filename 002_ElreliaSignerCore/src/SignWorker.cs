@@ -29,7 +29,7 @@ namespace Elrelia.Signer.Core
                 }
                 catch (Exception e)
                 {
-                    process = new List<Result> { new Result(-1000) { SuccessState = Result.RESULT_FAIL, Message = e.Message, HandledException = e } };
+                    process = new List<Result> { new Result((int)HandledException.Codes.UnhandledErrorCode) { SuccessState = Result.RESULT_FAIL, Message = e.Message, HandledException = e } };
                     logger.ReportException(e);
                     // No signing with a certificate that failed; closing the caption closes the groups left open under it.
                     logger.FinalizeReportGroup(caption);
@@ -41,7 +41,7 @@ namespace Elrelia.Signer.Core
                 try
                 {
                     SignFileProcess(input, output, cert, signatureData);
-                    sign = new Result(0) { SuccessState = Result.RESULT_OK, Message = "Ok", HandledException = null };
+                    sign = new Result((int)HandledException.Codes.Ok) { SuccessState = Result.RESULT_OK, Message = "Ok", HandledException = null };
                 }
                 catch (HandledException he)
                 {
@@ -51,7 +51,7 @@ namespace Elrelia.Signer.Core
                 }
                 catch (Exception e)
                 {
-                    sign = new Result(-1000) { SuccessState = Result.RESULT_FAIL, Message = e.Message, HandledException = e };
+                    sign = new Result((int)HandledException.Codes.UnhandledErrorCode) { SuccessState = Result.RESULT_FAIL, Message = e.Message, HandledException = e };
 
                     logger.ReportException(e);
                 }
@@ -94,7 +94,7 @@ namespace Elrelia.Signer.Core
                                 output = FileHelper.GetRelocatedFilePath(FileHelper.GetPrependedFilePath(input, signatureData.Suffix), outputDirectory);
 
                             SignFileProcess(input, output, cert, signatureData);
-                            fileResult = new Result(0) { SuccessState = Result.RESULT_OK, Message = "Ok" };
+                            fileResult = new Result((int)HandledException.Codes.Ok) { SuccessState = Result.RESULT_OK, Message = "Ok" };
                         }
                         catch (HandledException e)
                         {
@@ -104,7 +104,7 @@ namespace Elrelia.Signer.Core
                         }
                         catch (Exception e)
                         {
-                            fileResult = new Result(-1000) { SuccessState = Result.RESULT_FAIL, Message = e.Message, HandledException = e };
+                            fileResult = new Result((int)HandledException.Codes.UnhandledErrorCode) { SuccessState = Result.RESULT_FAIL, Message = e.Message, HandledException = e };
 
                             logger.ReportException(e);
                         }
@@ -120,7 +120,7 @@ namespace Elrelia.Signer.Core
                 }
                 catch (Exception e)
                 {
-                    Result exceptionConstructedResult = new Result(-1000) { SuccessState = Result.RESULT_FAIL, Message = e.Message, HandledException = e };
+                    Result exceptionConstructedResult = new Result((int)HandledException.Codes.UnhandledErrorCode) { SuccessState = Result.RESULT_FAIL, Message = e.Message, HandledException = e };
                     results.Add(exceptionConstructedResult);
                     logger.ReportException(e);
                 }
@@ -154,18 +154,18 @@ namespace Elrelia.Signer.Core
                     if (cert.VerifyCRL())
                     {
                         logger.ReportProgress(Resource.CRLOk, false);
-                        results.Add(new Result(0) { SuccessState = Result.RESULT_OK, Message = "OK" });
+                        results.Add(new Result((int)HandledException.Codes.Ok) { SuccessState = Result.RESULT_OK, Message = "OK" });
                     }
                     else
                     {
                         logger.ReportProgress(Resource.CRLWarning, false);
-                        results.Add(new Result(60001) { SuccessState = Result.RESULT_WARNING, Message = "Warning. CRL verification failed, but the sign process was allowed to proceed." });
+                        results.Add(new Result((int)HandledException.Codes.CRLVerificationFailedWarning) { SuccessState = Result.RESULT_WARNING, Message = "Warning. CRL verification failed, but the sign process was allowed to proceed." });
                     }
                 }
                 catch (Exception ex)
                 {
                     logger.ReportProgress(Resource.CRLError, false);
-                    results.Add(new Result(60002) { SuccessState = Result.RESULT_FAIL, Message = "Fatal error on CRL verification. The sign process was allowed to proceed.", HandledException = ex });
+                    results.Add(new Result((int)HandledException.Codes.CRLVerificationFailedError) { SuccessState = Result.RESULT_FAIL, Message = "Fatal error on CRL verification. The sign process was allowed to proceed.", HandledException = ex });
                 }
 
                 logger.FinalizeReportGroup(Resource.CheckingCRL);
@@ -173,7 +173,7 @@ namespace Elrelia.Signer.Core
             else
             {
                 logger.ReportProgress(string.Format(Resource.SkippedValidationMessage, "CRL."), false);
-                results.Add(new Result(60003) { SuccessState = Result.RESULT_WARNING, Message = "CRL verification was disabled." });
+                results.Add(new Result((int)HandledException.Codes.CRLVerificationSkippedWarning) { SuccessState = Result.RESULT_WARNING, Message = "CRL verification was disabled." });
             }
 
             if (signatureData.CheckOcsp)
@@ -185,18 +185,18 @@ namespace Elrelia.Signer.Core
                     if (cert.VerifyOcsp())
                     {
                         logger.ReportProgress(Resource.OCSPOk, false);
-                        results.Add(new Result(0) { SuccessState = Result.RESULT_OK, Message = "OK" });
+                        results.Add(new Result((int)HandledException.Codes.Ok) { SuccessState = Result.RESULT_OK, Message = "OK" });
                     }
                     else
                     {
                         logger.ReportWarning(Resource.OCSPWarning);
-                        results.Add(new Result(40012) { SuccessState = Result.RESULT_WARNING, Message = "Warning. OCSP verification failed, but the sign process was allowed to proceed." });
+                        results.Add(new Result((int)HandledException.Codes.OCSPVerificationFailedWarning) { SuccessState = Result.RESULT_WARNING, Message = "Warning. OCSP verification failed, but the sign process was allowed to proceed." });
                     }
                 }
                 catch (Exception ex)
                 {
                     logger.ReportProgress(Resource.OCSPError, false);
-                    results.Add(new Result(40013) { SuccessState = Result.RESULT_FAIL, Message = "Fatal error on OCSP verification. The sign process was allowed to proceed.", HandledException = ex });
+                    results.Add(new Result((int)HandledException.Codes.OCSPVerificationFailedError) { SuccessState = Result.RESULT_FAIL, Message = "Fatal error on OCSP verification. The sign process was allowed to proceed.", HandledException = ex });
                 }
 
                 logger.FinalizeReportGroup(Resource.CheckingOCSP);
@@ -204,7 +204,7 @@ namespace Elrelia.Signer.Core
             else
             {
                 logger.ReportProgress(string.Format(Resource.SkippedValidationMessage, "OCSP."), false);
-                results.Add(new Result(40014) { SuccessState = Result.RESULT_WARNING, Message = "OCSP verification was disabled." });
+                results.Add(new Result((int)HandledException.Codes.OCSPVerificationSkippedWarning) { SuccessState = Result.RESULT_WARNING, Message = "OCSP verification was disabled." });
             }
 
             logger.ReportProgress(Resource.CertificateOK, false);

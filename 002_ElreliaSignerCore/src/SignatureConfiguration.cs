@@ -36,14 +36,14 @@ namespace Elrelia.Signer.Core
             }
 
              // On initialization we make sure that we have the correct config;
-             SignatureConfiguration o = XmlHelper.GetObjectfromXML<SignatureConfiguration>(typeof(SignatureConfiguration), FILENAME);
+             SignatureConfiguration config = XmlHelper.GetObjectfromXML<SignatureConfiguration>(typeof(SignatureConfiguration), FILENAME);
              // A null result means no stored settings could be read. Defaults are built and
              // written at once, so later starts load them from disk.
-             if (o == null)
+             if (config == null)
              {
-                 o = new SignatureConfiguration();
-                 o.filename = FILENAME;
-                 o.Appareance = new Appearance()
+                 config = new SignatureConfiguration();
+                 config.filename = FILENAME;
+                 config.Appareance = new Appearance()
                  {
                       OptionalField2 = "",
                       OptionalField3 = "",
@@ -58,53 +58,53 @@ namespace Elrelia.Signer.Core
                       StampTitleType=2,
                       IncludeDate=true
                  };
-                 o.Tsa = new Tsa()
+                 config.Tsa = new Tsa()
                  {
                      Url ="http://tsa.timestamp-authority.example/servicioTS",
                       Active = true,
                       ShouldContinueOnError = false,
                       ShouldTryHttp = true
                  };
-                 o.Providers = new List<Provider>(){
+                 config.Providers = new List<Provider>(){
                      new Provider()
                      {
                          Hardware = System.Environment.SystemDirectory +@"\asepkcs.dll",
                          Name ="Athena Token USB",
-                         Key = 1
+                         Key = ProvidersKeys.Athena_Token_USB
                      },
                      new Provider()
                      {
                          Hardware = System.Environment.SystemDirectory +@"\etpkcs11.dll",
                          Name ="Safenet Token USB",
-                         Key = 2
+                         Key = ProvidersKeys.Safenet_Token_USB
                      },
                      new Provider()
                      {
                          Hardware = System.Environment.SystemDirectory +@"\eps2003csp11.dll",
                          Name ="Feitian ePass2003 Token",
-                         Key = 3
+                         Key = ProvidersKeys.Feitian_ePass2003_Token
                      }
                  };
-                 o.Proxy = new ProxyConfiguration()
+                 config.Proxy = new ProxyConfiguration()
                  {
                      UsesProxy =false,
                      ProxyURL = "",
                      ConnectionUsername = "",
                      ConnectionPassword =""
                  };
-                 o.SelectedProviderKey = 1;
+                 config.SelectedProviderKey = ProvidersKeys.Athena_Token_USB;
                  // Recording the running major version keeps the check below from migrating
                  // settings that were just created.
-                 o.Version = Assembly.GetEntryAssembly().GetName().Version.Major;
-                 o.CheckCrl = true;
-                 o.CheckOcsp = true;
-                 XmlHelper.SetXMLForObject(o, FILENAME);
+                 config.Version = Assembly.GetEntryAssembly().GetName().Version.Major;
+                 config.CheckCrl = true;
+                 config.CheckOcsp = true;
+                 XmlHelper.SetXMLForObject(config, FILENAME);
              }
              // Runs on freshly written defaults too, but they already carry the current major
              // version, so only a file saved by an older major version reaches Migrate.
-             if (o.Version < Assembly.GetEntryAssembly().GetName().Version.Major)
-                 o = Migrate(o);
-             return o;
+             if (config.Version < Assembly.GetEntryAssembly().GetName().Version.Major)
+                 config = Migrate(config);
+             return config;
         }
 
         public String Save()

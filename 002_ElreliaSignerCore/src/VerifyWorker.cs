@@ -52,7 +52,7 @@ namespace Elrelia.Signer.Core
                 }
                 catch (Exception e)
                 {
-                    results.Add(new Result(-1000) { SuccessState = Result.RESULT_FAIL, Message = e.Message, HandledException = e });
+                    results.Add(new Result((int)HandledException.Codes.UnhandledErrorCode) { SuccessState = Result.RESULT_FAIL, Message = e.Message, HandledException = e });
                     logger.ReportException(e);
                 }
                 finally
@@ -78,7 +78,7 @@ namespace Elrelia.Signer.Core
                 return new List<string> { file };
             }
 
-            throw new HandledException(string.Format(Resource.UnsupportedValidateFile, file), 80001);
+            throw new HandledException(string.Format(Resource.UnsupportedValidateFile, file), (int)HandledException.Codes.FileMissingError);
         }
 
         private Result VerifyFile(string input, Configuration configuration, X509Certificate expected)
@@ -99,7 +99,7 @@ namespace Elrelia.Signer.Core
             catch (Exception e)
             {
                 logger.ReportException(e);
-                return new Result(-1000) { SuccessState = Result.RESULT_FAIL, Message = string.Format(Resource.ErrorValidating, input, e.Message), HandledException = e };
+                return new Result((int)HandledException.Codes.UnhandledErrorCode) { SuccessState = Result.RESULT_FAIL, Message = string.Format(Resource.ErrorValidating, input, e.Message), HandledException = e };
             }
             finally
             {
@@ -115,15 +115,15 @@ namespace Elrelia.Signer.Core
                 var names = fields.GetSignatureNames();
 
                 if (names.Count == 0)
-                    throw new HandledException(Resource.VerificationFailedNoSignature, 90001);
+                    throw new HandledException(Resource.VerificationFailedNoSignature, (int)HandledException.Codes.VerificationFailedNoSignatureError);
                 if (names.Count > 1)
-                    throw new HandledException(Resource.VerificationFailedMultipleSignature, 80000);
+                    throw new HandledException(Resource.VerificationFailedMultipleSignature, (int)HandledException.Codes.VerificationGenericError);
 
                 TreeLogger.Instance.ReportProgress(string.Format(Resource.ValidatingSignature, names[0]), false);
                 PdfPkcs7 pkcs7 = fields.VerifySignature(names[0]);
 
                 if (!fields.SignatureCoversWholeDocument(names[0]) || !pkcs7.Verify())
-                    throw new HandledException(Resource.VerificationFailedIntegrity, 90002);
+                    throw new HandledException(Resource.VerificationFailedIntegrity, (int)HandledException.Codes.VerificationFailedIntegrityError);
 
                 bool hasTimestamp = pkcs7.TimeStampToken != null;
                 DateTime date = hasTimestamp ? pkcs7.TimeStampDate : pkcs7.SignDate;
@@ -151,25 +151,25 @@ namespace Elrelia.Signer.Core
                 dataFile = Directory.GetFiles(Path.GetDirectoryName(Path.GetFullPath(input)))
                     .FirstOrDefault(x => !IsDetachedSignature(x) && (Path.GetFileName(x) == name || Path.GetFileNameWithoutExtension(x) == name));
                 if (dataFile == null)
-                    throw new HandledException(string.Format(Resource.UnsupportedValidateFile, input), 80001);
+                    throw new HandledException(string.Format(Resource.UnsupportedValidateFile, input), (int)HandledException.Codes.FileMissingError);
             }
 
             if (!File.Exists(signatureFile))
-                throw new HandledException(Resource.VerificationFailedNoSignature, 90001);
+                throw new HandledException(Resource.VerificationFailedNoSignature, (int)HandledException.Codes.VerificationFailedNoSignatureError);
 
             TreeLogger.Instance.ReportProgress(string.Format(Resource.ValidatingSignature, Path.GetFileName(signatureFile)), false);
             CmsSignedData signedData = new CmsSignedData(new CmsProcessableByteArray(File.ReadAllBytes(dataFile)), File.ReadAllBytes(signatureFile));
             var signers = signedData.GetSignerInfos().GetSigners();
 
             if (signers.Count == 0)
-                throw new HandledException(Resource.VerificationFailedNoSignature, 90001);
+                throw new HandledException(Resource.VerificationFailedNoSignature, (int)HandledException.Codes.VerificationFailedNoSignatureError);
             if (signers.Count > 1)
-                throw new HandledException(Resource.VerificationFailedMultipleSignature, 80000);
+                throw new HandledException(Resource.VerificationFailedMultipleSignature, (int)HandledException.Codes.VerificationGenericError);
 
             SignerInformation signer = signers[0];
             X509Certificate certificate = signedData.GetCertificates().EnumerateMatches(signer.SignerID).FirstOrDefault() ?? expected;
             if (certificate == null)
-                throw new HandledException(Resource.VerificationFailedNoSignature, 90001);
+                throw new HandledException(Resource.VerificationFailedNoSignature, (int)HandledException.Codes.VerificationFailedNoSignatureError);
 
             DateTime date = DateTime.UtcNow;
             var signingTime = signer.SignedAttributes?[CmsAttributes.SigningTime];
@@ -179,11 +179,11 @@ namespace Elrelia.Signer.Core
             try
             {
                 if (!signer.Verify(certificate))
-                    throw new HandledException(Resource.VerificationFailedIntegrity, 90002);
+                    throw new HandledException(Resource.VerificationFailedIntegrity, (int)HandledException.Codes.VerificationFailedIntegrityError);
             }
             catch (CmsException e)
             {
-                throw new HandledException(Resource.VerificationFailedIntegrity, e, 90002);
+                throw new HandledException(Resource.VerificationFailedIntegrity, e, (int)HandledException.Codes.VerificationFailedIntegrityError);
             }
             catch (Org.BouncyCastle.Security.Certificates.CertificateException)
             {
@@ -228,19 +228,19 @@ namespace Elrelia.Signer.Core
             {
                 string message = string.Format(Resource.InvalidSignture, Path.GetFileName(input), utcDate, signerName);
                 logger.ReportException(message);
-                return new Result(90003) { SuccessState = Result.RESULT_FAIL, Message = message };
+                return new Result((int)HandledException.Codes.VerificationFailedInvalidSignatureError) { SuccessState = Result.RESULT_FAIL, Message = message };
             }
 
             if (configuration != null && configuration.CheckCrl)
-                CheckRevocation(Resource.CheckingCRL, signingCertificate.VerifyCRL, Resource.CRLOk, Resource.CRLWarning, 99001, signerName, results);
+                CheckRevocation(Resource.CheckingCRL, signingCertificate.VerifyCRL, Resource.CRLOk, Resource.CRLWarning, (int)HandledException.Codes.VerificationFailedCRLTest, signerName, results);
 
             if (configuration != null && configuration.CheckOcsp)
-                CheckRevocation(Resource.CheckingOCSP, signingCertificate.VerifyOcsp, Resource.OCSPOk, Resource.OCSPWarning, 99002, signerName, results);
+                CheckRevocation(Resource.CheckingOCSP, signingCertificate.VerifyOcsp, Resource.OCSPOk, Resource.OCSPWarning, (int)HandledException.Codes.VerificationFailedOCSPTest, signerName, results);
 
             if (hasTimestamp && !timestampValid)
             {
                 logger.ReportWarning(string.Format(Resource.TSAError, signerName));
-                results.Add(new Result(99003) { SuccessState = Result.RESULT_FAIL, Message = string.Format(Resource.TSAError, signerName) });
+                results.Add(new Result((int)HandledException.Codes.VerificationFailedTSATest) { SuccessState = Result.RESULT_FAIL, Message = string.Format(Resource.TSAError, signerName) });
             }
 
             if (results.Count > 0)
@@ -248,7 +248,7 @@ namespace Elrelia.Signer.Core
 
             string valid = string.Format(Resource.ValidationOK, Path.GetFileName(input), utcDate, signerName);
             logger.ReportProgress(valid, false);
-            return new Result(0) { SuccessState = Result.RESULT_OK, Message = valid };
+            return new Result((int)HandledException.Codes.Ok) { SuccessState = Result.RESULT_OK, Message = valid };
         }
 
         /// <summary>
@@ -284,7 +284,7 @@ namespace Elrelia.Signer.Core
             }
             catch (Exception e)
             {
-                throw new HandledException(string.Format(Resource.ErrorLoadingCertificate, certificatePath, e.Message), e, 20002);
+                throw new HandledException(string.Format(Resource.ErrorLoadingCertificate, certificatePath, e.Message), e, (int)HandledException.Codes.CertificateLoadingError);
             }
         }
 

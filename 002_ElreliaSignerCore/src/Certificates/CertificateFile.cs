@@ -33,7 +33,7 @@ namespace Elrelia.Signer.Core.Certificates
 			}
 			catch (Exception e)
 			{
-				throw new HandledException(Resource.ErrorLoadingCertificate, e, 20002);
+				throw new HandledException(Resource.ErrorLoadingCertificate, e, (int)HandledException.Codes.CertificateLoadingError);
 			}
 
 			try
@@ -58,7 +58,7 @@ namespace Elrelia.Signer.Core.Certificates
 			}
 			catch (Exception e)
 			{
-				throw new HandledException(Resource.ErrorProcessingCertificate, e, 20003);
+				throw new HandledException(Resource.ErrorProcessingCertificate, e, (int)HandledException.Codes.CertificateProcessingError);
 			}
 		}
 	}

@@ -63,7 +63,7 @@ namespace Elrelia.Signer.Core.Certificates
             catch(Exception e)
             {
                 // Every failure here surfaces as a handled error with code 20003.
-                throw new HandledException(Resource.ErrorProcessingCertificate, e, 20003);
+                throw new HandledException(Resource.ErrorProcessingCertificate, e, (int)HandledException.Codes.CertificateProcessingError);
             }
         }
     }

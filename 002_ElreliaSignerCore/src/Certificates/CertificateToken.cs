@@ -56,7 +56,7 @@ namespace Elrelia.Signer.Core.Certificates
             }
             catch (Exception e)
             {
-                throw new HandledException(Resource.ErrorProcessingCertificate, e, 20003);
+                throw new HandledException(Resource.ErrorProcessingCertificate, e, (int)HandledException.Codes.CertificateProcessingError);
             }
         }
 

@@ -28,9 +28,9 @@ namespace Elrelia.Signer.Core.Clients
             Byte[] crldpExt = cert.SigningCertificate.GetExtensionValue(new Org.BouncyCastle.Asn1.DerObjectIdentifier(X509Extensions.CrlDistributionPoints.Id))?.GetOctets();
             if (crldpExt == null) throw new Exception("No CRL distribution point in the certificate");
             Asn1InputStream oct = new Asn1InputStream(crldpExt);
-            Asn1Object obj = oct.ReadObject();
+            Asn1Object crldpObject = oct.ReadObject();
 
-            CrlDistPoint dist = CrlDistPoint.GetInstance(obj);
+            CrlDistPoint dist = CrlDistPoint.GetInstance(crldpObject);
             foreach (var distP in dist.GetDistributionPoints())
             {
                 GeneralNames generalNames = (GeneralNames)distP.DistributionPointName.Name;
@@ -55,8 +55,7 @@ namespace Elrelia.Signer.Core.Clients
             string innerHtml = HttpHelper.GetInnerHtml(crlUrl);
             Byte[] crlBinaries = HttpHelper.GetData(innerHtml);
             X509CrlParser parser = new X509CrlParser();
-            X509Crl crl = parser.ReadCrl(crlBinaries);
-            return crl;
+            return parser.ReadCrl(crlBinaries);
         }
     }
 }

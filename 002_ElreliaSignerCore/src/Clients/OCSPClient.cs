@@ -92,7 +92,7 @@ namespace Elrelia.Signer.Core.Clients
                     throw new HandledException(Resource.ErrorOCSPServer + " - Server is too busy", HandledException.Errors.OCSP_ERROR_503);
                 case OcspRespStatus.Unauthorized:
                     throw new HandledException(Resource.ErrorOCSPServer + " - Server can not authenticate", HandledException.Errors.OCSP_ERROR_502);
-                case 0:
+                case OcspRespStatus.Successful:
                     break;
                 default:
                     throw new HandledException(Resource.ErrorOCSPServer + " - Unknown response code (int: " + r.Status + ")", HandledException.Errors.OCSP_ERROR_UNKNOWN);
@@ -150,16 +150,16 @@ namespace Elrelia.Signer.Core.Clients
 
         private OcspReq GenerateOcspRequest(X509Certificate issuerCert, BigInteger serialNumber)
         {
-            var certificateId = new CertificateID("1.3.14.3.2.26", issuerCert, serialNumber);
+            var certificateId = new CertificateID(CertificateID.HashSha1, issuerCert, serialNumber);
 
             var oids = new System.Collections.Generic.List<DerObjectIdentifier>();
             var values = new System.Collections.Generic.List<X509Extension>();
             var ocspGenerator = new OcspReqGenerator();
-            Asn1OctetString privKeyAsn = new DerOctetString(createDocumentId());
+            Asn1OctetString nonceAsn = new DerOctetString(CreateNonce());
             oids.Add(OcspObjectIdentifiers.PkixOcspNonce);
 
 
-            X509Extension nonceExt = new X509Extension(true, privKeyAsn);
+            X509Extension nonceExt = new X509Extension(true, nonceAsn);
             ocspGenerator.AddRequest(certificateId);
             values.Add(nonceExt);
             ocspGenerator.SetRequestExtensions(new X509Extensions(oids, values));
@@ -167,13 +167,12 @@ namespace Elrelia.Signer.Core.Clients
             return ocspGenerator.Generate();
         }
 
-        private byte[] createDocumentId()
+        private byte[] CreateNonce()
         {
             SHA1 sha = SHA1.Create();
             String nonce = DateTime.Now.ToString();
             byte[] ChallengeData = System.Text.Encoding.ASCII.GetBytes(nonce);
-            byte[] ChallengeDataHash = sha.ComputeHash(ChallengeData);
-            return ChallengeDataHash;
+            return sha.ComputeHash(ChallengeData);
         }
     }
 }

@@ -99,7 +99,6 @@ namespace Elrelia.Signer.Core.Clients
 
         public virtual byte[] GetTimeStampToken(byte[] imprint)
         {
-            byte[] respBytes = null;
             // Setup the time stamp request
             var tsqGenerator = new TimeStampRequestGenerator();
             tsqGenerator.SetCertReq(true);
@@ -109,9 +108,7 @@ namespace Elrelia.Signer.Core.Clients
             byte[] requestBytes = request.GetEncoded();
 
             // Call the communications layer
-            respBytes = GetTSAResponse(requestBytes);
-
-            return respBytes;
+            return GetTSAResponse(requestBytes);
         }
 
         protected internal byte[] GetTSAResponse(byte[] requestBytes)

@@ -44,7 +44,7 @@ namespace Elrelia.Signer.Core.DataStructures
         {
             // Worst state wins because Success < Warning < Failure; e.g. Success, Warning, Failure
             // gives 2. An empty list gives Success with no codes and an empty message.
-            this.SuccessState = inners.Aggregate(0, (accum, curr) => Math.Max(accum, curr.SuccessState));
+            this.SuccessState = inners.Aggregate(RESULT_OK, (accum, curr) => Math.Max(accum, curr.SuccessState));
             // Codes are concatenated in order; duplicates are kept.
             this.Codes = inners.Aggregate(new List<int>(), (accum, curr) => { accum.AddRange(curr.Codes); return accum; });
             this.Message = inners.Aggregate(new StringBuilder(), (accum, curr) => accum.AppendLine(curr.Message)).ToString();

@@ -80,13 +80,13 @@ namespace Elrelia.Signer.Core.Pkcs11Helper
             var dict = new Dictionary<string, string>();
 
             //Iterate through all providers in the configuration file and add all of their tokens to the response.
-            foreach (var dllPath in libraries)
+            foreach (var library in libraries)
             {
                 // Libraries whose file is missing are skipped without notice.
-                if (!File.Exists(dllPath.Value))
+                if (!File.Exists(library.Value))
                     continue;
 
-                using (var pkcsExplorer = new Pkcs11Explorer(dllPath.Value))
+                using (var pkcsExplorer = new Pkcs11Explorer(library.Value))
                 {
                     var tokens = pkcsExplorer.GetTokens();
 
@@ -94,7 +94,7 @@ namespace Elrelia.Signer.Core.Pkcs11Helper
                     {
                         // A serial number seen again, for example when two libraries expose the same
                         // token, keeps the last library. The value reads as "Label - Model (library key)".
-                        dict[token.SerialNumber] = $"{token.Label} - {token.Model} ({dllPath.Key})";
+                        dict[token.SerialNumber] = $"{token.Label} - {token.Model} ({library.Key})";
                     }
                 }
             }
@@ -112,12 +112,12 @@ namespace Elrelia.Signer.Core.Pkcs11Helper
             var dict = new Dictionary<string, TokenDetail>();
 
             //Iterate through all providers in the configuration file and add all of their tokens to the response.
-            foreach (var dllPath in libraries)
+            foreach (var library in libraries)
             {
-                if (!File.Exists(dllPath.Value))
+                if (!File.Exists(library.Value))
                     continue;
 
-                using (var pkcsExplorer = new Pkcs11Explorer(dllPath.Value))
+                using (var pkcsExplorer = new Pkcs11Explorer(library.Value))
                 {
                     var tokens = pkcsExplorer.GetTokens();
 
@@ -127,9 +127,9 @@ namespace Elrelia.Signer.Core.Pkcs11Helper
                         dict[token.SerialNumber] = new TokenDetail()
                         {
                             ID = token.SerialNumber,
-                            TokenName = $"{token.Label} - {token.Model} ({dllPath.Key})",
-                            LibraryName = dllPath.Key,
-                            LibraryPath = dllPath.Value
+                            TokenName = $"{token.Label} - {token.Model} ({library.Key})",
+                            LibraryName = library.Key,
+                            LibraryPath = library.Value
                         };
                     }
                 }

@@ -91,14 +91,14 @@ namespace Elrelia.Signer.Core.Security
         private static string Encrypt(string password, string salt = null)
         {
             byte[] bytesInput = System.Text.Encoding.UTF8.GetBytes(password);
-            byte[] uniqueMachineValue;
+            byte[] passwordHash;
             if (salt == null)
-                uniqueMachineValue = new SHA256Managed().ComputeHash(bytesInput);
+                passwordHash = new SHA256Managed().ComputeHash(bytesInput);
             else
                 using (var pbkdf2 = new Rfc2898DeriveBytes(bytesInput, Convert.FromBase64String(salt), ITERATIONS, HashAlgorithmName.SHA256))
-                    uniqueMachineValue = pbkdf2.GetBytes(32);
+                    passwordHash = pbkdf2.GetBytes(32);
             string encodedValue = salt == null ? string.Empty : salt + ":";
-            foreach (byte b in uniqueMachineValue)
+            foreach (byte b in passwordHash)
             {
                 encodedValue += string.Format("{0:x2}", b);
             }

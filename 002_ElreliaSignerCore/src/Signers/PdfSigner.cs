@@ -44,17 +44,17 @@ namespace Elrelia.Signer.Core.Signers
                     // Si "no esta permitido ningun cambio"
                     if (certificationLevel == PdfSignatureAppearance.CERTIFIED_NO_CHANGES_ALLOWED)
                     {
-                        throw new HandledException("Could not apply new information (LTV). Document contains a certification that does not allow any changes.", 10003);
+                        throw new HandledException("Could not apply new information (LTV). Document contains a certification that does not allow any changes.", (int)HandledException.Codes.SignerRestrictionLevelError);
                     }
                     // Si "solo cambios de lleno de formulario"
                     if (certificationLevel == PdfSignatureAppearance.CERTIFIED_FORM_FILLING)
                     {
-                        throw new HandledException("Could not apply new information (LTV). Document contains a certification that does not allow any changes.", 10003);
+                        throw new HandledException("Could not apply new information (LTV). Document contains a certification that does not allow any changes.", (int)HandledException.Codes.SignerRestrictionLevelError);
                     }
                     // Si "solo cambios de lleno de formulario no relevantes"
                     if (certificationLevel == PdfSignatureAppearance.CERTIFIED_FORM_FILLING_AND_ANNOTATIONS)
                     {
-                        throw new HandledException("Could not apply new information (LTV). Document contains a certification that does not allow any changes.", 10003);
+                        throw new HandledException("Could not apply new information (LTV). Document contains a certification that does not allow any changes.", (int)HandledException.Codes.SignerRestrictionLevelError);
                     }
 
                     using (FileStream fs = new FileStream(destination, FileMode.Create, FileAccess.Write))
@@ -86,16 +86,16 @@ namespace Elrelia.Signer.Core.Signers
                         stamp.SignatureCreator = CertificateInfoHelper.ExtractCertificateOrganizationName(cert);
                         switch (signatureData.RestrictionLevel)
                         {
-                            case 0:
+                            case (int)RestrictionLevels.CERTIFIED_NO_CHANGES_ALLOWED:
                                 stamp.CertificationLevel = PdfSignatureAppearance.CERTIFIED_NO_CHANGES_ALLOWED;
                                 break;
-                            case 1:
+                            case (int)RestrictionLevels.CERTIFIED_FORM_FILLING:
                                 stamp.CertificationLevel = PdfSignatureAppearance.CERTIFIED_FORM_FILLING;
                                 break;
-                            case 2:
+                            case (int)RestrictionLevels.CERTIFIED_FORM_FILLING_AND_ANNOTATIONS:
                                 stamp.CertificationLevel = PdfSignatureAppearance.CERTIFIED_FORM_FILLING_AND_ANNOTATIONS;
                                 break;
-                            case 3:
+                            case (int)RestrictionLevels.NOT_CERTIFIED:
                                 stamp.CertificationLevel = PdfSignatureAppearance.NOT_CERTIFIED;
                                 break;
                         }
@@ -164,7 +164,7 @@ namespace Elrelia.Signer.Core.Signers
                     Resource.TSAError
                     + "(Url: "+signatureData.Tsa.Url+")",
                     ex,
-                    50002);
+                    (int)HandledException.Codes.TSAConnectionError);
             }
         }
 
@@ -201,11 +201,11 @@ namespace Elrelia.Signer.Core.Signers
                     appearance.Render = PdfSignatureAppearance.SignatureRender.Description;
                     appearance.Layer2Text = "";
 
-                    Image tmp =
+                    Image stampImage =
                         Stamp.StampHelper.GetStampImage(signatureData, cert);
                     float calculatedHeigth = (float)signatureData.Appareance.SignatureBoxHeight;
-                    float calculatedwidth = (float)signatureData.Appareance.SignatureBoxHeight * tmp.Width /
-                                            tmp.Height;
+                    float calculatedwidth = (float)signatureData.Appareance.SignatureBoxHeight * stampImage.Width /
+                                            stampImage.Height;
 
                     //Se calcula por posicion
                     Rectangle cropBox = stamper.Reader.GetCropBox(page);
@@ -219,7 +219,7 @@ namespace Elrelia.Signer.Core.Signers
                     y1 = cropBox.Top - moveYby;
                     Rectangle signatureRectangle = new Rectangle(x, y, x1, y1);
                     appearance.SetVisibleSignature(signatureRectangle, page, Guid.NewGuid().ToString());
-                    appearance.SignatureGraphic = appearance.Image = tmp;
+                    appearance.SignatureGraphic = appearance.Image = stampImage;
                     appearance.SignatureGraphic.Alignment = Image.DEFAULT;
                     appearance.Acro6Layers = true;
                 }
@@ -244,7 +244,7 @@ namespace Elrelia.Signer.Core.Signers
                 {
                     if (string.IsNullOrEmpty(signatureData.Tsa.Url))
 
-                        throw new HandledException(Resource.TSAUrlError, 50001);
+                        throw new HandledException(Resource.TSAUrlError, (int)HandledException.Codes.TSAUrlError);
 
                     tsaClient = new TSAClientCustom(signatureData.Tsa.Url, SigningCertificate);
                 }

@@ -52,7 +52,7 @@ namespace Elrelia.Signer.Core.Signers
             {
                 throw new HandledException(
                     "Error: El archivo fuente no se pudo encontrar.",
-                    80001
+                    (int)HandledException.Codes.FileMissingError
                     );
             }
             try
@@ -85,7 +85,7 @@ namespace Elrelia.Signer.Core.Signers
             }
             catch (FileNotFoundException ex)
             {
-                throw new HandledException(string.Format("Error: El archivo fuente ({0}) no se pudo acceder para su lectura.", ex.FileName), 80002);
+                throw new HandledException(string.Format("Error: El archivo fuente ({0}) no se pudo acceder para su lectura.", ex.FileName), (int)HandledException.Codes.FileInaccessibleError);
             }
         }
     }

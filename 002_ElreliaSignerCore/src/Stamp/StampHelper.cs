@@ -40,7 +40,6 @@ namespace Elrelia.Signer.Core.Stamp
 
 		public static string GetTitle(Configuration signatureData, Certificate cert)
 		{
-			StringBuilder mensaje = new StringBuilder();
 			switch (signatureData.Appareance.StampTitleType)
 			{
 				case 1:

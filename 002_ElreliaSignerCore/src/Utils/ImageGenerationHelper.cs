@@ -35,11 +35,10 @@ namespace Elrelia.Signer.Core.Utils
         {
             if (watermark != null)
             {
-                var signatureSize = new Size((int)config.SignatureBoxWidth, (int)config.SignatureBoxHeight);
                 // Content area is the box scaled by 4, less 6 border widths per axis: 3 per side
                 // for the border plus the 2-width white background. A 200x55 box with border 2
                 // gives 788x208.
-                var scaledContentSize = new Size((int)config.SignatureBoxWidth * 4 - template.BorderWidth * 6, (int)config.SignatureBoxHeight * 4 - template.BorderWidth * 6);
+                var scaledContentSize = new Size((int)config.SignatureBoxWidth * SignatureScalingFactor - template.BorderWidth * 6, (int)config.SignatureBoxHeight * SignatureScalingFactor - template.BorderWidth * 6);
                 // Watermark takes this percentage of the content width and the text gets the rest;
                 // 30% of 788 gives 236 and 551, with truncation dropping a pixel.
                 var watermarkSize = new Size((int)(template.WatermarkSpacePercentage / 100f * scaledContentSize.Width), scaledContentSize.Height);
@@ -112,7 +111,6 @@ namespace Elrelia.Signer.Core.Utils
             }
             else
             {
-                var signatureSize = new Size((int)config.SignatureBoxWidth, (int)config.SignatureBoxHeight);
                 // Same arithmetic as the watermark branch, but the whole content width is given to
                 // the text.
                 var scaledContentSize = new Size((int)config.SignatureBoxWidth * SignatureScalingFactor - template.BorderWidth * 6, (int)config.SignatureBoxHeight * SignatureScalingFactor - template.BorderWidth * 6);
@@ -143,7 +141,7 @@ namespace Elrelia.Signer.Core.Utils
                     // Without a watermark and without text there is nothing to draw, so this case
                     // is reported and raised as error 10004.
                     TreeLogger.Instance.ReportWarning("The template requested that text be ignored in favour of a watermark image, but no image was provided or the file could not be accessed.");
-                    throw new Core.HandledException("The template requested that text be ignored in favour of a watermark image, but no image was provided or the file could not be accessed.", 10004);
+                    throw new Core.HandledException("The template requested that text be ignored in favour of a watermark image, but no image was provided or the file could not be accessed.", (int)Core.HandledException.Codes.SignerInvalidWatermarkError);
                 }
             }
         }
@@ -431,18 +429,17 @@ namespace Elrelia.Signer.Core.Utils
             {
                 switch (verticalAlign)
                 {
-                    // Values match the VerticalAlign enum order: Top is 0, Center is 1, Bottom is
-                    // 2. An unknown value draws at the top.
-                    case 1: // Center
+                    // An unknown value draws at the top.
+                    case (int)VerticalAlign.Center:
                         // Odd height differences put the extra pixel below the image.
                         graphics.DrawImage(image, new Rectangle(currentX, (int)Math.Floor((newImageHeight - image.Height) / 2f), image.Width, image.Height));
                         currentX += image.Width;
                         break;
-                    case 2: // Bottom
+                    case (int)VerticalAlign.Bottom:
                         graphics.DrawImage(image, new Rectangle(currentX, newImageHeight - image.Height, image.Width, image.Height));
                         currentX += image.Width;
                         break;
-                    case 0: // Top
+                    case (int)VerticalAlign.Top:
                     default:
                         graphics.DrawImage(image, new Rectangle(currentX, 0, image.Width, image.Height));
                         currentX += image.Width;

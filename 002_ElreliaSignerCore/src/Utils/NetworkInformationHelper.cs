@@ -75,8 +75,7 @@ namespace Elrelia.Signer.Core.Utils
 
                 var host = Dns.GetHostEntry(Dns.GetHostName());
                 // Picks the first IPv4 address; with none it returns null.
-                var address = host.AddressList.FirstOrDefault((ip) => ip.AddressFamily == AddressFamily.InterNetwork)?.ToString();
-                return address;
+                return host.AddressList.FirstOrDefault((ip) => ip.AddressFamily == AddressFamily.InterNetwork)?.ToString();
             }
         }
 
@@ -101,8 +100,7 @@ namespace Elrelia.Signer.Core.Utils
                     string response = sr.ReadToEnd().Trim();
                     string[] splitA = response.Split(':');
                     string[] paramVal = splitA[1].Substring(1).Split('<');
-                    string output = paramVal[0];
-                    return output;
+                    return paramVal[0];
                 }
             }
         }

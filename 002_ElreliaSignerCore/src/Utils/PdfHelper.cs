@@ -21,14 +21,13 @@ namespace Elrelia.Signer.Core.Utils
         public static string LoadImage(string InputPDFFile, int PageNumber)
         {
             PdfFocus f = new PdfFocus();
-            string InputPath = InputPDFFile;
-            string dirPath = Path.GetDirectoryName(InputPath);
+            string dirPath = Path.GetDirectoryName(InputPDFFile);
             // Always uses the same file, so each call overwrites the previous preview.
             string outputPath = GetAvailableTempPath();
 
             try
             {
-                f.OpenPdf(InputPath);
+                f.OpenPdf(InputPDFFile);
                 // Page numbers are 1-based. A negative value passes this check, and 0 means the last
                 // page.
                 if (f.PageCount > 0 && PageNumber <= f.PageCount)

@@ -30,14 +30,14 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                 return toReturn;
             }
         }
-        public static void Save(string filePath, List<Report> exceptionList)
+        public static void Save(string filePath, List<Report> reports)
         {
             // FileMode.Create truncates, so the list fully replaces what the file held before.
             using (FileStream utilityFileStream = new FileStream(filePath, FileMode.Create))
             {
                 StreamWriter streamWriter = new StreamWriter(utilityFileStream);
-                exceptionList = exceptionList == null ? new List<Report>() : exceptionList;
-                foreach (var report in exceptionList)
+                reports = reports == null ? new List<Report>() : reports;
+                foreach (var report in reports)
                 {
                     // ReportID is the report's index in its node's contents and NodeID the node's
                     // path, so together they locate the report again through
@@ -47,7 +47,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                         report.ReportID = nodeRef.contents.IndexOf(report);
                     report.NodeID = report.nodeRef?.id;
                 }
-                string json = JsonConvert.SerializeObject(exceptionList);
+                string json = JsonConvert.SerializeObject(reports);
                 streamWriter.Write(json);
                 streamWriter.Close();
             }

@@ -129,7 +129,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                 // the comparison always find a report. If any level-2 report exists anywhere in
                 // the tree, the header is raised to level 3 to mark the group as holding an error.
                 // Otherwise the header keeps its own level.
-                PointerNode.contents.First().LogLevel = headReportLevel.LogLevel == 2 ? 3 : PointerNode.contents.First().LogLevel;
+                PointerNode.contents.First().LogLevel = headReportLevel.LogLevel == (int)LogLevel.Exception ? (int)LogLevel.Error : PointerNode.contents.First().LogLevel;
                 PointerNode.contents.First().IsHeader = true;
                 existingRoots.Add(PointerNode);
                 _filedTreeRoots = existingRoots;
@@ -157,9 +157,9 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
             if (node.children.Count == 0)
             {
                 Report reportToReturn;
-                reportToReturn = node.contents.FirstOrDefault(x => x.LogLevel == 2);
-                reportToReturn = reportToReturn != null ? reportToReturn : node.contents.FirstOrDefault(x => x.LogLevel == 1);
-                reportToReturn = reportToReturn != null ? reportToReturn : node.contents.FirstOrDefault(x => x.LogLevel == 0);
+                reportToReturn = node.contents.FirstOrDefault(x => x.LogLevel == (int)LogLevel.Exception);
+                reportToReturn = reportToReturn != null ? reportToReturn : node.contents.FirstOrDefault(x => x.LogLevel == (int)LogLevel.Warning);
+                reportToReturn = reportToReturn != null ? reportToReturn : node.contents.FirstOrDefault(x => x.LogLevel == (int)LogLevel.Debug);
                 toReturn = reportToReturn;
             }
             else
@@ -169,9 +169,9 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                     collectedReports.Add(RecursiveReportComparison(child));
                 var comparisonList = collectedReports.Concat(node.contents);
                 Report reportToReturn;
-                reportToReturn = comparisonList.FirstOrDefault(x => x != null && x.LogLevel == 2);
-                reportToReturn = reportToReturn != null ? reportToReturn : comparisonList.FirstOrDefault(x => x != null && x.LogLevel == 1);
-                reportToReturn = reportToReturn != null ? reportToReturn : comparisonList.FirstOrDefault(x => x != null && x.LogLevel == 0);
+                reportToReturn = comparisonList.FirstOrDefault(x => x != null && x.LogLevel == (int)LogLevel.Exception);
+                reportToReturn = reportToReturn != null ? reportToReturn : comparisonList.FirstOrDefault(x => x != null && x.LogLevel == (int)LogLevel.Warning);
+                reportToReturn = reportToReturn != null ? reportToReturn : comparisonList.FirstOrDefault(x => x != null && x.LogLevel == (int)LogLevel.Debug);
                 toReturn = reportToReturn;
             }
             return toReturn;
@@ -214,7 +214,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
             secureLogger.Error(exception.Message, exception);
             Report newReport = new Report()
             {
-                LogLevel = 2,
+                LogLevel = (int)LogLevel.Exception,
                 Contents = exception.Message,
                 Details = ExceptionHelper.GetMessageStack(exception),
                 ReportTime = DateTime.Now,
@@ -241,7 +241,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
             secureLogger.Error(exceptionMessage);
             Report newReport = new Report()
             {
-                LogLevel = 2,
+                LogLevel = (int)LogLevel.Exception,
                 Contents = exceptionMessage,
                 ReportTime = DateTime.Now
             };
@@ -265,7 +265,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
             secureLogger.Info(description);
             Report newReport = new Report()
             {
-                LogLevel = 0,
+                LogLevel = (int)LogLevel.Debug,
                 Contents = description,
                 ReportTime = DateTime.Now
             };
@@ -290,7 +290,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
             secureLogger.Warn(warning);
             Report newReport = new Report()
             {
-                LogLevel = 1,
+                LogLevel = (int)LogLevel.Warning,
                 Contents = warning,
                 ReportTime = DateTime.Now
             };
@@ -345,10 +345,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
         {
             string idString = id.ToString();
             // Roots are matched by their id string, not by their position in the list.
-            var rootNode = FiledTreeRoots.FirstOrDefault(x => string.Compare(x.id, idString) == 0);
-            if (rootNode == null)
-                return null;
-            return rootNode;
+            return FiledTreeRoots.FirstOrDefault(x => string.Compare(x.id, idString) == 0);
         }
         /// <summary>
         /// Rereads both files on every call instead of using the caches. The result lists free
@@ -401,8 +398,7 @@ namespace Elrelia.Signer.Core.Utils.CRLogger
                     }
                 }
             }
-            List<Report> toReturn = readFreeReports.Concat(readDistributedReports).ToList();
-            return toReturn;
+            return readFreeReports.Concat(readDistributedReports).ToList();
         }
         /// <summary>
         /// Empties both caches and overwrites both files. A tree that is still open is left
