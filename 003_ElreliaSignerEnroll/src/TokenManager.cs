@@ -73,7 +73,7 @@ namespace Elrelia.Signer.Enroll
             DoWithFirstSafenetSlot(sessionData, (aSlot) =>
             {
                 var session = PKCS11Token.OpenSession(aSlot, (int) (SessionFlags.CKF_SERIAL_SESSION | SessionFlags.CKF_RW_SESSION));
-                if (session.Login(1, sessionData.Pass) != (int) PKCS11Rv.CKR_OK)
+                if (session.Login((int)UserType.CKU_USER, sessionData.Pass) != (int) PKCS11Rv.CKR_OK)
                 {
                     aSlot.CloseAllSessions();
                     throw new Exception("Not Login Complete.");

@@ -97,9 +97,8 @@ namespace Elrelia.Signer.Enroll
             DoWithFirstSafenetSlot((aSlot) =>
             {
                 var session = PKCS11Token.OpenSession(aSlot, (int) (SessionFlags.CKF_SERIAL_SESSION | SessionFlags.CKF_RW_SESSION));
-                // The value 1 is passed as the user type, and any return code other than CKR_OK
-                // closes the sessions and stops the work.
-                if (session.Login(1, _sessionData.Pass) != (int) PKCS11Rv.CKR_OK)
+                // Any return code other than CKR_OK closes the sessions and stops the work.
+                if (session.Login((int)UserType.CKU_USER, _sessionData.Pass) != (int) PKCS11Rv.CKR_OK)
                 {
                     aSlot.CloseAllSessions();
                     throw new Exception("Not Login Complete.");
