@@ -54,7 +54,7 @@ namespace Elrelia.Signer.Presentation.Helpers.SelfService
                 // HTTPS picks a port in 10016..10020 and must set up SSL for that exact port
                 // before the URL is used; the order matters because the SSL setup is keyed on the
                 // chosen port.
-                port = PortHelper.GetAvailableSafePort(10016, 10020);
+                port = PortHelper.GetAvailableSafePort(EnrollConfigurationDTO.minSafePort, EnrollConfigurationDTO.maxSafePort);
                 SslHelper.ConfigureSslEnviroment(port);
             }
             else

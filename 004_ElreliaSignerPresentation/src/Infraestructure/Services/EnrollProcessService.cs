@@ -113,7 +113,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
             //Clear previous result
             _enrollResult = new ResultDTO 
             { 
-                SuccessState = 0, 
+                SuccessState = (int)ResultDTO.ResultStates.Success, 
                 Message = "OK",
             };
             _enrollResultModel = null;
@@ -131,7 +131,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
         {
             _enrollResult = new ResultDTO
             {
-                SuccessState = 2,
+                SuccessState = (int)ResultDTO.ResultStates.Failure,
                 Message = reason,
             };
             _enrollResultModel = null;
@@ -256,7 +256,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
             {
                 return new ResultDTO()
                 {
-                    SuccessState = 2,
+                    SuccessState = (int)ResultDTO.ResultStates.Failure,
                     Message = e.Message,
                     HandledException = e,
                 };
@@ -332,7 +332,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
                     outputHandler("Certificate downloaded successfully.");
                     return new ResultDTO()
                     {
-                        SuccessState = 0,
+                        SuccessState = (int)ResultDTO.ResultStates.Success,
                     };
                 }
                 else
@@ -341,7 +341,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
                     // is used as the message.
                     return new ResultDTO((Int32)response.StatusCode)
                     {
-                        SuccessState = 2,
+                        SuccessState = (int)ResultDTO.ResultStates.Failure,
                         Message = response.ReasonPhrase,
                         HandledException = null,
                     };
@@ -351,9 +351,9 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
             {
                 // -10000 marks any exception in the download, including network, JSON or file-save
                 // failures.
-                return new ResultDTO(-10000)
+                return new ResultDTO((int)ResultDTO.ResultCodes.UnhandledErrorCode)
                 {
-                    SuccessState = 2,
+                    SuccessState = (int)ResultDTO.ResultStates.Failure,
                     Message = "Unexpected error: " + e.Message,
                     HandledException = e,
                 };
@@ -520,9 +520,9 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
                 //Subject info
                 if (string.IsNullOrEmpty(subjectText))
                 {
-                    return new ResultDTO(9999)
+                    return new ResultDTO((int)ResultDTO.ResultCodes.CoreBaseError)
                     {
-                        SuccessState = 2,
+                        SuccessState = (int)ResultDTO.ResultStates.Failure,
                         HandledException = null,
                         Message = "Subject Info is empty.",
                     };
@@ -545,7 +545,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
                 String emailAsSubject = SubjectParser.ExtractDataField("E", subjectAltNameText);
                 if (!string.IsNullOrEmpty(emailAsSubject))
                 {
-                    subjectAlternateName.Add(1, emailAsSubject);
+                    subjectAlternateName.Add(GeneralName.Rfc822Name, emailAsSubject);
                 }
                 else
                 {
@@ -575,7 +575,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
                          * Instead of setting the certificate right, it will only contain a string like this:
                          * 97/100/114/83/101/114/105/97/108/78/117/109/98/101/114/61/73/68/ 
                         **/
-                        subjectAlternateName.Add(4, dirNameString.ToString().TrimEnd(','));
+                        subjectAlternateName.Add(GeneralName.DirectoryName, dirNameString.ToString().TrimEnd(','));
                     }
                 }
 
@@ -773,9 +773,9 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
                 }
                 else
                 {
-                    return new ResultDTO(-10000)
+                    return new ResultDTO((int)ResultDTO.ResultCodes.UnhandledErrorCode)
                     {
-                        SuccessState = 2,
+                        SuccessState = (int)ResultDTO.ResultStates.Failure,
                         HandledException = null,
                         Message = "Key generation executed with no exception, but returned a null value.",
                     };
@@ -783,16 +783,16 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
 
                 // SuccessState 0 is success and 2 is failure throughout this class; the
                 // constructor number is separate from that state.
-                return new ResultDTO(0)
+                return new ResultDTO((int)ResultDTO.ResultCodes.Ok)
                 {
-                    SuccessState = 0,
+                    SuccessState = (int)ResultDTO.ResultStates.Success,
                 };
             }
             catch(Exception e)
             {
-                return new ResultDTO(-10000)
+                return new ResultDTO((int)ResultDTO.ResultCodes.UnhandledErrorCode)
                 {
-                    SuccessState = 2,
+                    SuccessState = (int)ResultDTO.ResultStates.Failure,
                     HandledException = e,
                     Message = e.Message,
                 };
@@ -840,7 +840,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
             return ImportCertificateInner(bytes, (Pkcs11Slot)_sessionData.SlotObject);
         }
 
-        public ResultDTO ImportCertificateInner(Byte[] fileContent, Pkcs11Slot _selectedSlot)
+        public ResultDTO ImportCertificateInner(Byte[] fileContent, Pkcs11Slot slot)
         {
             try
             {
@@ -890,23 +890,23 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
 
                 // The object is created before the backup is deleted, so a failed write leaves the
                 // local copy for a retry.
-                _selectedSlot.CreateObject(template);
+                slot.CreateObject(template);
 
                 SaveCommonLabel(labelCommon);
 
                 DiscardCertificate(_certificateName);
 
                 // SuccessState 0 means success here even though the code passed is -10000.
-                return new ResultDTO(-10000)
+                return new ResultDTO((int)ResultDTO.ResultCodes.UnhandledErrorCode)
                 {
-                    SuccessState = 0
+                    SuccessState = (int)ResultDTO.ResultStates.Success
                 };
             }
             catch (Exception e)
             {
-                return new ResultDTO(-10000)
+                return new ResultDTO((int)ResultDTO.ResultCodes.UnhandledErrorCode)
                 {
-                    SuccessState = 2,
+                    SuccessState = (int)ResultDTO.ResultStates.Failure,
                     Message = e.Message,
                     HandledException = e
                 };

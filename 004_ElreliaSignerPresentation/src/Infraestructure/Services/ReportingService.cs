@@ -38,8 +38,8 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
 
         public ReportTreeModel GetExpandedReportFor(ReportDTO shortReport)
         {
-            ReportExpandedDTO shortOne = _serviceAdministrator.GetExpandedReportFor(shortReport);
-            return _mapperService.Map<ReportTreeModel, ReportExpandedDTO>(shortOne);
+            ReportExpandedDTO expandedReport = _serviceAdministrator.GetExpandedReportFor(shortReport);
+            return _mapperService.Map<ReportTreeModel, ReportExpandedDTO>(expandedReport);
         }
 
         /// <summary>

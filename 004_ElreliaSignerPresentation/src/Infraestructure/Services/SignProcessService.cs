@@ -1,6 +1,7 @@
 using Elrelia.Signer.API;
 using Elrelia.Signer.API.DataTransferObjects;
 using Elrelia.Signer.API.DataTransferObjects.Certificates;
+using Elrelia.Signer.Presentation.Model;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -174,7 +175,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
 
             // File selection type 1 signs one file; any other value treats the source as a
             // directory and signs every file in it.
-            if (this._fileSelectionType == 1)
+            if (this._fileSelectionType == (int)FileSelectionType.SingleFile)
             {
                 string fileSource = this.GetFileSource();
                 string fileDestination = this.GetFileDestination();
@@ -211,8 +212,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
             {
                 var filesFound = this._fileExplorerService.GetFilesFromDirectory(this._fileSource);
                 var destination = this.GetFileDestination();
-                List<ResultDTO> result = null;
-                result = await this._serviceAdministrator.SignMultiple(
+                List<ResultDTO> result = await this._serviceAdministrator.SignMultiple(
                     filesFound,
                     destination);
 

@@ -76,12 +76,10 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
             {
                 var config = this._configurationService.getSignatureConfiguration();
 
-                var result = config.Providers
+                return config.Providers
                     .Where(x => x.Key == config.SelectedProviderKey)
                     .ToList()
                     .ToDictionary(x => x.Name, x=> x.Hardware);
-
-                return result;
             }
             catch
             {

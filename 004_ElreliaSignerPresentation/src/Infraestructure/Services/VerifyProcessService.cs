@@ -41,7 +41,7 @@ namespace Elrelia.Signer.Presentation.Infraestructure.Services
             this._serviceAdministrator.RegisterEventOutput(outputHandler);
             return await this._serviceAdministrator.Verify(
                 this._fileSource,
-                (ConfigurationDTO)null,
+                null,
                 this._certificatePath);
         }
 

@@ -351,8 +351,7 @@ namespace Elrelia.Signer.Presentation.Modules.Configuration
 
             // Reselects the template named in the appearance settings; if none matches, the
             // selection becomes null.
-            var currentTemplate = Templates.FirstOrDefault(x => x.Name == AppearanceModel.SeletedSignTemplate);
-            SelectedTemplate = currentTemplate;
+            SelectedTemplate = Templates.FirstOrDefault(x => x.Name == AppearanceModel.SeletedSignTemplate);
         }
 
         /// <summary>
@@ -448,25 +447,25 @@ namespace Elrelia.Signer.Presentation.Modules.Configuration
             // Clearing the brush first means a failed render leaves no stale page on screen.
             PdfPreview = null;
 
-            string firstPageSource;
+            string pageImagePath;
             if (AppearanceModel.Page.Key == 1)
             {
-                firstPageSource = _pdfService.LoadFirstPageImage(PdfSource);
+                pageImagePath = _pdfService.LoadFirstPageImage(PdfSource);
             }
             else
             {
-                firstPageSource = _pdfService.LoadLastPageImage(PdfSource);
+                pageImagePath = _pdfService.LoadLastPageImage(PdfSource);
             }
 
             PdfSource = dataFile;
 
-            if (firstPageSource == null)
+            if (pageImagePath == null)
             {
                 return;
             }
 
             var image = new BitmapImage();
-            var fileStream = File.OpenRead(firstPageSource);
+            var fileStream = File.OpenRead(pageImagePath);
             image.BeginInit();
             // OnLoad reads the whole stream during EndInit, so the file can be closed right after.
             image.CacheOption = BitmapCacheOption.OnLoad;
@@ -479,7 +478,7 @@ namespace Elrelia.Signer.Presentation.Modules.Configuration
             fileStream.Dispose();
 
             float ratio = 1.0f;
-            using (var fsh = File.OpenRead(firstPageSource))
+            using (var fsh = File.OpenRead(pageImagePath))
             {
                 var decoder = BitmapDecoder.Create(fsh, BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.Default);
                 // Height over width of the rendered page; for example a 1000 by 1414 image gives

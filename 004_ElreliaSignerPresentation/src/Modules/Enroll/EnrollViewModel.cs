@@ -95,9 +95,9 @@ namespace Elrelia.Signer.Presentation.Modules.Enroll
         /// Only Retry and Restart are wired here; OpenCommand is never assigned in this class.
         /// </summary>
         public EnrollViewModel(IRegionManager regionManager, IRegionNavigationJournal navigationJournal,
-            IEnrollProcessService signProcessService) : base(regionManager, navigationJournal)
+            IEnrollProcessService enrollProcessService) : base(regionManager, navigationJournal)
         {
-            _enrollProcessService = signProcessService;
+            _enrollProcessService = enrollProcessService;
             RetryCommand = new DelegateCommand(Retry);
             RestartCommand = new DelegateCommand(Restart);
         }
@@ -145,7 +145,7 @@ namespace Elrelia.Signer.Presentation.Modules.Enroll
                 ResultDTO result = await _enrollProcessService.CreateCSRAsync((x) => ProgressText = x);
                 // Any nonzero SuccessState counts as failure; the stage stops and later stages are
                 // not attempted.
-                if (result.SuccessState != 0)
+                if (result.SuccessState != (int)ResultDTO.ResultStates.Success)
                 {
                     IsError = true;
                     // A localized text keyed by CodeName is preferred; the service message is used
@@ -165,7 +165,7 @@ namespace Elrelia.Signer.Presentation.Modules.Enroll
                 }
 
                 result = await _enrollProcessService.DownloadCertificateAsync((x) => ProgressText = x);
-                if (result.SuccessState != 0)
+                if (result.SuccessState != (int)ResultDTO.ResultStates.Success)
                 {
                     IsError = true;
                     ErrorText = Resources.ResourceManager.GetString(result.CodeName);
@@ -183,7 +183,7 @@ namespace Elrelia.Signer.Presentation.Modules.Enroll
                 }
 
                 result = await _enrollProcessService.InstallCertificateAsync((x) => ProgressText = x);
-                if (result.SuccessState != 0)
+                if (result.SuccessState != (int)ResultDTO.ResultStates.Success)
                 {
                     IsError = true;
                     ErrorText = Resources.ResourceManager.GetString(result.CodeName);
@@ -230,7 +230,7 @@ namespace Elrelia.Signer.Presentation.Modules.Enroll
                 {
                     IsGeneratingCSR = true;
                     ResultDTO result = await _enrollProcessService.CreateCSRAsync((x) => ProgressText = x);
-                    if (result.SuccessState != 0)
+                    if (result.SuccessState != (int)ResultDTO.ResultStates.Success)
                     {
                         IsError = true;
                         ErrorText = Resources.ResourceManager.GetString(result.CodeName);
@@ -250,7 +250,7 @@ namespace Elrelia.Signer.Presentation.Modules.Enroll
                 {
                     IsDownloading = true;
                     ResultDTO result = await _enrollProcessService.DownloadCertificateAsync((x) => ProgressText = x);
-                    if (result.SuccessState != 0)
+                    if (result.SuccessState != (int)ResultDTO.ResultStates.Success)
                     {
                         IsError = true;
                         ErrorText = Resources.ResourceManager.GetString(result.CodeName);
@@ -271,7 +271,7 @@ namespace Elrelia.Signer.Presentation.Modules.Enroll
                     IsInstalling = true;
 
                     ResultDTO result = await _enrollProcessService.InstallCertificateAsync((x) => ProgressText = x);
-                    if (result.SuccessState != 0)
+                    if (result.SuccessState != (int)ResultDTO.ResultStates.Success)
                     {
                         IsError = true;
                         ErrorText = Resources.ResourceManager.GetString(result.CodeName);

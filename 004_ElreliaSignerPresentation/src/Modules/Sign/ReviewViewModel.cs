@@ -336,7 +336,7 @@ namespace Elrelia.Signer.Presentation.Modules.Sign
         {
             SourcePath = _signProcessService.GetFileSource();
             DestinationPath = _signProcessService.GetFileDestination();
-            IsFile = _signProcessService.GetSourceType() == 1;
+            IsFile = _signProcessService.GetSourceType() == (int)FileSelectionType.SingleFile;
             Certificate = _signProcessService.GetCurrentCertificateName();
 
             var signatureConfigurationModel = _configurationService.getSignatureConfigurationModel();

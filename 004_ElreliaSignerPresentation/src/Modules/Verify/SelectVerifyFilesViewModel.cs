@@ -1,6 +1,7 @@
 using Elrelia.Signer.Presentation.Infraestructure.Base;
 using Elrelia.Signer.Presentation.Infraestructure.Constants;
 using Elrelia.Signer.Presentation.Infraestructure.Services;
+using Elrelia.Signer.Presentation.Model;
 using Prism.Commands;
 using Prism.Regions;
 
@@ -83,11 +84,11 @@ namespace Elrelia.Signer.Presentation.Modules.Verify
             {
                 // Mode 1 means a single file, mode 2 a folder; the path may still be null if
                 // nothing was picked.
-                _verifyProcessService.FinishSelectFileStep(1, SourcePath);
+                _verifyProcessService.FinishSelectFileStep((int)FileSelectionType.SingleFile, SourcePath);
                 return;
             }
 
-            _verifyProcessService.FinishSelectFileStep(2, SourceDirectory);
+            _verifyProcessService.FinishSelectFileStep((int)FileSelectionType.Directory, SourceDirectory);
         }
 
         /// <summary>

@@ -96,7 +96,7 @@ namespace Elrelia.Signer.Presentation.Modules.Verify
 
             // A SuccessState of 0 means success; any other value shows the service message as the
             // error.
-            if (result.SuccessState == 0)
+            if (result.SuccessState == (int)ResultDTO.ResultStates.Success)
                 IsSuccess = true;
             else
             {
