@@ -73,19 +73,19 @@ namespace Elrelia.Signer.Service
                 X509Certificate2Enumerator certificates = store.Certificates.GetEnumerator();
                 while(certificates.MoveNext())
                 {
-                    X509Certificate2 temp = certificates.Current;
-                    if (temp.HasPrivateKey)
+                    X509Certificate2 certificate = certificates.Current;
+                    if (certificate.HasPrivateKey)
                     {
-                        if (issuer != null && temp.IssuerName != null)
+                        if (issuer != null && certificate.IssuerName != null)
                         {
-                            if (temp.IssuerName.Name.ToUpper().Contains(issuer.ToUpper()))
+                            if (certificate.IssuerName.Name.ToUpper().Contains(issuer.ToUpper()))
                             {
-                                certs.Add(temp);
+                                certs.Add(certificate);
                             }
                         }
                         else
                         {
-                            certs.Add(temp);
+                            certs.Add(certificate);
                         }
                     }
                 }
@@ -128,13 +128,13 @@ namespace Elrelia.Signer.Service
                 return;
             }
 
-            string dllName = "";
+            string tokenSerialNumber = "";
             // Dictionary enumerates Keys and Values in the same order, so an index into this list
             // maps to the same key via ElementAt.
             List<string> tokenNameList = tokens.Values.ToList();
             if (tokenNameList.Count == 1)
             {
-                dllName = tokens.Keys.FirstOrDefault();
+                tokenSerialNumber = tokens.Keys.FirstOrDefault();
             }
             else
             {
@@ -142,7 +142,7 @@ namespace Elrelia.Signer.Service
                 l.Text = "Seleccionar el dispositivo";
                 if (l.ShowDialog() == DialogResult.OK)
                 {
-                    dllName = tokens.Keys.ElementAt(l.position);
+                    tokenSerialNumber = tokens.Keys.ElementAt(l.position);
                 }
                 else
                 {
@@ -156,7 +156,7 @@ namespace Elrelia.Signer.Service
                 spf.Text = "Indique acceso al dispositivo";
                 if (spf.ShowDialog() == DialogResult.OK)
                 {
-                    certs = TokenHelper.GetCerts(d_dll, dllName, spf.pass);
+                    certs = TokenHelper.GetCerts(d_dll, tokenSerialNumber, spf.pass);
                 }
             }
             catch (Exception e)
@@ -190,7 +190,6 @@ namespace Elrelia.Signer.Service
 
         private void ConfirmSelect()
         {
-            SignWorker sw = new SignWorker();
             Cert = this.certificateInToken == null ? null : new CertificateToken(this.certificateInToken);
             this.Close();
         }
@@ -269,7 +268,6 @@ namespace Elrelia.Signer.Service
         /// </summary>
         private void ConfirmAutoResolve(TokenCertificate selectedCertificate)
         {
-            SignWorker sw = new SignWorker();
 
             this.certificateInToken = selectedCertificate;
             Cert = new CertificateToken(selectedCertificate);
