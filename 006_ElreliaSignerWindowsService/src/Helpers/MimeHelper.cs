@@ -19,7 +19,7 @@ namespace Elrelia.Signer.WindowsService.Helpers
             (new byte[] { 0x50, 0x4B, 0x03, 0x04 }, "application/zip"),
         };
 
-        public static string GetExtensionForFile(string path)
+        public static string GetMimeType(string path)
         {
             byte[] head = new byte[8];
             int read;

@@ -462,7 +462,7 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
 
                 client.DownloadFile(url, destination);
 
-                string Extension = MimeHelper.GetExtensionForFile(destination).Split('/')[1].ToLowerInvariant();
+                string Extension = MimeHelper.GetMimeType(destination).Split('/')[1].ToLowerInvariant();
 
                 if (Extension.Equals("pdf") && !destination.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                 {
@@ -529,11 +529,11 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
 
             if (lockDocument)
             {
-                configuration.RestrictionLevel = 0;
+                configuration.RestrictionLevel = (int)RestrictionLevels.CERTIFIED_NO_CHANGES_ALLOWED;
             }
             else
             {
-                configuration.RestrictionLevel = 2;
+                configuration.RestrictionLevel = (int)RestrictionLevels.CERTIFIED_FORM_FILLING_AND_ANNOTATIONS;
             }
 
             string tmpFile = null;
@@ -616,11 +616,11 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
 
             if (lockDocument)
             {
-                configuration.RestrictionLevel = 0;
+                configuration.RestrictionLevel = (int)RestrictionLevels.CERTIFIED_NO_CHANGES_ALLOWED;
             }
             else
             {
-                configuration.RestrictionLevel = 2;
+                configuration.RestrictionLevel = (int)RestrictionLevels.CERTIFIED_FORM_FILLING_AND_ANNOTATIONS;
             }
 
             string tmpFile = null;
@@ -785,8 +785,7 @@ namespace Elrelia.Signer.WindowsService.Api.Controllers
 
         public string ContentToString(HttpContent httpContent)
         {
-            var readAsStringAsync = httpContent.ReadAsStringAsync();
-            return readAsStringAsync.Result;
+            return httpContent.ReadAsStringAsync().Result;
         }
     }
 }
