@@ -127,8 +127,8 @@ namespace Elrelia.Signer.View
 			// Sender and recipient default to the helpdesk address.
 			return new SMTPMail
 			{
-				Subject = header.LogLevel >= 2 ? Resources.ReportHeaderSubjectError
-					: header.LogLevel == 1 ? Resources.ReportHeaderSubjectWarn : Resources.ReportHeaderSubjectInfo,
+				Subject = header.LogLevel >= (int)Core.Utils.CRLogger.LogLevel.Exception ? Resources.ReportHeaderSubjectError
+					: header.LogLevel == (int)Core.Utils.CRLogger.LogLevel.Warning ? Resources.ReportHeaderSubjectWarn : Resources.ReportHeaderSubjectInfo,
 				Body = body
 			};
 		}

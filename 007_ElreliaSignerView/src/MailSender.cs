@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Elrelia.Signer.Core.Utils;
 using Elrelia.Signer.View.Properties;
-using CR = Elrelia.Signer.Core.Utils.SMTPManager;
 
 namespace Elrelia.Signer.View
 {
@@ -53,8 +52,8 @@ namespace Elrelia.Signer.View
 		/// </summary>
 		private void MailSender_Load(object sender, EventArgs e)
 		{
-			CR.Instance.Host = Constants.SMTP_HOST;
-			CR.Instance.Port = Constants.SMTP_PORT;
+			SMTPManager.Instance.Host = Constants.SMTP_HOST;
+			SMTPManager.Instance.Port = Constants.SMTP_PORT;
 			this.TextBox_From.Text = this.savedMail;
 			this.TextBox_MailBody.Text = this.baseMail.Body;
 		}

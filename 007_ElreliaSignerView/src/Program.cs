@@ -41,7 +41,7 @@ namespace Elrelia.Signer.View
         {
 			// SetUnhandledExceptionMode only works before the first window is created, so this
 			// must stay ahead of Application.Run.
-			Application.ThreadException += new ThreadExceptionEventHandler(Form1_UIThreadException);
+			Application.ThreadException += new ThreadExceptionEventHandler(Application_ThreadException);
 			// Set the unhandled exception mode to force all Windows Forms errors to go through
 			// our handler.
 			Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
@@ -55,7 +55,7 @@ namespace Elrelia.Signer.View
 		/// Logs the exception and shows it with its stack trace. The application keeps running
 		/// after the dialog closes.
 		/// </summary>
-		private static void Form1_UIThreadException(Object sender, ThreadExceptionEventArgs t)
+		private static void Application_ThreadException(Object sender, ThreadExceptionEventArgs t)
 		{
 			TreeLogger.Instance.ReportException(t.Exception);
 			ShowThreadExceptionDialog(Properties.Resources.UnhandledError, t.Exception);
